@@ -82,7 +82,7 @@ namespace Selronor.Demo
         /// when requested, and corners are rounded with quadratic curves whose size
         /// grows with the bend.
         /// </summary>
-        public static List<Vector3> DisplayLine(LandPath path, float scale, bool subdivideStraight = true)
+        public static List<Vector3> DisplayLine(LandPath path, float scale, bool ensureSpacing = true)
         {
             float Length(Vector3 a, Vector3 z) => Vector2.Distance(new Vector2(a.x, a.z), new Vector2(z.x, z.z));
             // Consecutive samples closer than a centimetre are dropped.
@@ -139,7 +139,7 @@ namespace Selronor.Demo
                 var previous = line.Last(); var gap = Length(previous, end); if (gap < .001f) return;
                 // A 20-unit gap becomes ceil(20/8) = 3 equal pieces. Without subdivision it stays
                 // a single piece.
-                var count = subdivideStraight ? Math.Max(1, (int)Math.Ceiling(gap / 8f)) : 1;
+                var count = ensureSpacing ? Math.Max(1, (int)Math.Ceiling(gap / 8f)) : 1;
                 for (var i = 1; i <= count; i++) line.Add(Vector3.Lerp(previous, end, i / (float)count));
             }
             // If every sample was dropped, an empty line is returned, and Build then skips the

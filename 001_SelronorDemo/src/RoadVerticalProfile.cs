@@ -12,7 +12,7 @@ namespace Selronor.Demo {
     /// samples return the floor unchanged.
     /// </summary>
     public static float[] Fit(float[] distance, float[] floor, float radius,
-                              bool pinEndpoints = false) {
+                              bool pinEnds = false) {
       var n = floor.Length;
       var result = (float[])floor.Clone();
       if (n < 3) return result;
@@ -53,7 +53,7 @@ namespace Selronor.Demo {
 
       var active = new bool[n];
       // Pinned endpoints start active, so they stay exactly on the floor.
-      if (pinEndpoints) active[0] = active[n - 1] = true;
+      if (pinEnds) active[0] = active[n - 1] = true;
       var solution = new double[n];
       // Each pass fixes every sample that fell below the floor; the count is bounded by n+1 and
       // never exceeds 96 passes.

@@ -56,7 +56,7 @@ namespace Selronor.Demo {
     /// An empty list is returned when no level yields a route.
     /// </remarks>
     public static IList<Point> Propose(DepthGrid strict, VesselProfile vessel, RouteProblem[] flags,
-      Point start, Point goal, double[] preferenceCosts) {
+      Point start, Point goal, double[] preferenceCosts = null) {
       // Outside the grid counts as land. Penalties rank land 1e6, hazard, restriction or bridge
       // 1e5, missing coverage 1e4, and shallow water 400.
       double Penalty(int x, int z) {

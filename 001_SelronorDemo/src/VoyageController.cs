@@ -563,7 +563,7 @@ namespace Selronor.Demo
                 // negative elevation. Until it completes, depth warnings are replaced by a notice.
                 sourceBottom = Task.Run(() => new LandSurfaceGeometry(
                     data.seabedVertices.Select(p => new LandVertex { x = p.x, z = p.z, elevation = -p.depth }).ToArray(),
-                    data.seabedTriangles));
+                    data.seabedTriangles, 1f, false));
             }
             GeoPoint local = new GeoPoint(boat.x, boat.z);
             if (Active)

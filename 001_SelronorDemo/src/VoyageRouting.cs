@@ -27,12 +27,12 @@ namespace Selronor.Demo
             beam = beam, confirmed = true }, margin, RoutePreference.PreferFairways, null, null); }
         public static Result Plan(EncData data, WaterwayBundle waterways, GeoPosition origin, Vector3 start,
             Vector3 goal, PlanningVessel selected, float margin, RoutePreference preference,
-            IList<Vector3> ownHazards, RoutingConditions conditions, IList<Vector3> manual = null,
-            LandSurfaceGeometry sourceLand = null)
+            IList<Vector3> ownHazards = null, RoutingConditions conditions = null, IList<Vector3> manualWaypoints = null,
+            LandSurfaceGeometry landMask = null)
         {
             // Land from the source surface or from version 1 routing data makes a point unusable
             // as an endpoint.
-            bool OnLand(Vector3 p) => sourceLand != null && sourceLand.TryHeight(p.x, p.z, out _) ||
+            bool OnLand(Vector3 p) => landMask != null && landMask.TryHeight(p.x, p.z, out _) ||
                 data?.routing?.version == 1 && data.routing.Land.TryHeight(p.x, p.z, out _);
             // A point counts as doubtful when version 1 depth is missing or when the charted depth
             // (stored negative) is less than draft plus margin plus 0.3 m. Example: a 1.5 m draft
@@ -42,9 +42,9 @@ namespace Selronor.Demo
                  selected != null && -depth < selected.draft + margin + 0.3f);
             // Edited waypoints are checked once, in diagnose mode, on a fine 20 m grid with no
             // widening.
-            if (manual != null)
+            if (manualWaypoints != null)
                 return PlanArea(data, waterways, origin, start, goal, selected, margin, preference, ownHazards,
-                    conditions, manual, sourceLand, 0f, 20f, true);
+                    conditions, manualWaypoints, landMask, 0f, 20f, true);
             Result result = null;
             int attempts = 0;
             if (OnLand(start) || OnLand(goal))
@@ -54,7 +54,7 @@ namespace Selronor.Demo
             foreach (var area in new[] { new Vector2(0f, 20f), new Vector2(6000f, 25f), new Vector2(float.PositiveInfinity, 40f) })
             {
                 result = PlanArea(data, waterways, origin, start, goal, selected, margin, preference, ownHazards,
-                    conditions, null, sourceLand, area.x, area.y, false);
+                    conditions, null, landMask, area.x, area.y, false);
                 attempts++;
                 if (!result.SearchFailed)
                 {
@@ -65,7 +65,7 @@ namespace Selronor.Demo
             // After all three passes fail, a diagnose pass over the whole coverage still returns a
             // proposal with its problems marked.
             result = PlanArea(data, waterways, origin, start, goal, selected, margin, preference, ownHazards,
-                conditions, null, sourceLand, float.PositiveInfinity, 40f, true);
+                conditions, null, landMask, float.PositiveInfinity, 40f, true);
             result.SearchAttempts = attempts;
             // The shallow-endpoint text replaces the generic text because it is the likelier cause
             // of the failure.

@@ -104,7 +104,7 @@ namespace Selronor.Demo
         public static void Validate(VoyagePlan plan)
         {
             if(plan==null||string.IsNullOrWhiteSpace(plan.id)||plan.id.Length>100||plan.name==null||plan.name.Length>256||plan.kind!="route"&&plan.kind!="track"||
-                !PersonalNavigationValidation.Finite(plan.draft,.1f,40f)||!PersonalNavigationValidation.Finite(plan.margin,0,10)||plan.preference<RoutePreference.Automatic||plan.preference>RoutePreference.MostSheltered||plan.points==null||plan.points.Count>200000||
+                !PersonalNavigationValidation.Finite(plan.draft,.1f,40f)||!PersonalNavigationValidation.Finite(plan.margin,0,10)||plan.preference<RoutePreference.PreferFairways||plan.preference>RoutePreference.Islands||plan.points==null||plan.points.Count>200000||
                 plan.points.Exists(p=>p==null||!VesselProfile.Finite(p.lat)||!VesselProfile.Finite(p.lon)||Math.Abs(p.lat)>90||Math.Abs(p.lon)>180))throw new InvalidDataException("Virheellinen tallennettu suunnitelma tai GPS-jälki.");
             // Validation also repairs the plan: a null appearance or a null issue list is replaced
             // with an empty default before checking.
