@@ -294,6 +294,7 @@ namespace Selronor.Demo
 
             RegionalWorldLink.Attach(view, origin, 0d, 0d,
                 (target, distance) => FocusMap(target, distance));
+            InterfaceReady = true; InterfaceSeconds = startup.Elapsed.TotalSeconds;
             Ready = true;
         }
 

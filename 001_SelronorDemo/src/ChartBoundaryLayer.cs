@@ -63,7 +63,7 @@ namespace Selronor.Demo
         /// </summary>
         public int StyledPaths { get; private set; }
 
-        public void Initialize(SpatialMapPresentation spatial, FairwayPresentation labels)
+        public void Initialize(SpatialMapPresentation spatial = null, FairwayPresentation labels = null)
         {
             presentation = spatial;
             annotations = labels;

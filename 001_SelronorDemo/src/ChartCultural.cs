@@ -6,26 +6,6 @@ using UnityEngine;
 
 namespace Selronor.Demo
 {
-    public enum ChartCulturalKind
-    {
-        None,
-        Mast,
-        RadioMast,
-        Wind,
-        WaterTower,
-        Tower,
-        Customs,
-        Coastguard,
-        Border,
-        Pilot,
-        Ferry,
-        UnknownFerry,
-        CableFerry,
-        IceFerry,
-        Pipeline,
-        Cable
-    }
-
     public static class ChartCultural
     {
         [Serializable]
@@ -46,10 +26,10 @@ namespace Selronor.Demo
 
         public static bool IsClass(string kind) => classes.Contains(kind);
         /// <summary>
-        /// Relies on enum order: every kind from Pilot onward counts as a line, so new kinds must
-        /// be placed accordingly.
+        /// Relies on enum order: every kind from Cable onward (cables, pipelines and ferries) counts
+        /// as a line, so new kinds must be placed accordingly.
         /// </summary>
-        public static bool IsLine(ChartCulturalKind kind) => kind >= ChartCulturalKind.Pilot;
+        public static bool IsLine(ChartCulturalKind kind) => kind >= ChartCulturalKind.Cable;
         public static bool IsLand(ChartCulturalKind kind) => kind != ChartCulturalKind.None && !IsLine(kind);
 
         /// <summary>

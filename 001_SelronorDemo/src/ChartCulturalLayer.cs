@@ -252,7 +252,7 @@ namespace Selronor.Demo
             // count is therefore the number of passed checks.
             int n = 0; void Check(bool ok, string name) { if (!ok) throw new System.Exception("Stations/landmarks/installations: " + name); n++; }
             Check(of("PILBOP") == ChartCulturalKind.Pilot, "pilot boarding place");
-            Check(of("BUISGL", "{\"FUNCTN\":[\"11\"]}") != ChartCulturalKind.None, "pilot office is not offshore boarding place");
+            Check(of("BUISGL", "{\"FUNCTN\":[\"11\"]}") != ChartCulturalKind.Pilot, "pilot office is not offshore boarding place");
             Check(of("CGUSTA") == ChartCulturalKind.Coastguard, "coastguard station");
             Check(of("CHKPNT", "{\"CATCHP\":2}") == ChartCulturalKind.Border, "border checkpoint explicit category");
             Check(of("CHKPNT", "{\"INFORM\":\"Border Control for pleasure boats\"}") == ChartCulturalKind.Border, "explicit source border information");
@@ -283,7 +283,7 @@ namespace Selronor.Demo
             var host = new GameObject("Station cluster check"); var cameraObject = host.AddComponent<Camera>(); var layer = host.AddComponent<ChartCulturalLayer>();
             layer.Initialize(cameraObject, new Rect(), null, null);
             // The two points are about 0.81 apart, which falls inside the 2-unit cluster radius.
-            // Border sorts after Coastguard here, since the checks expect Border to get the
+            // Border sorts before Coastguard here, since the checks expect Border to get the
             // positive slot.
             layer.AddPoint(ChartCulturalKind.Coastguard, 0, 0); layer.AddPoint(ChartCulturalKind.Border, .646f, .493f);
             Check(layer.ScreenOffset(ChartCulturalKind.Border, .646f, .493f).y > 0 && layer.ScreenOffset(ChartCulturalKind.Coastguard, 0, 0).y < 0, "co-located services retain distinct positions on screen");

@@ -14,7 +14,7 @@ namespace Selronor.Demo
         private FairwayPresentation labels;
         private SpatialMapPresentation spatial;
 
-        public void Initialize(Camera camera, Rect panel, SpatialMapPresentation presentation)
+        public void Initialize(Camera camera, Rect panel, SpatialMapPresentation presentation = null)
         {
             spatial = presentation;
             labels = gameObject.AddComponent<FairwayPresentation>();

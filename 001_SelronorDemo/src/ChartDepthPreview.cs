@@ -106,7 +106,7 @@ namespace Selronor.Demo
             var obj = new GameObject("3D chart depth colours") { layer = 31 };
             obj.transform.SetParent(root.transform, false);
             obj.AddComponent<MeshFilter>().sharedMesh = mesh;
-            var material = new Material(Shader.Find("MireVia/Seabed depth"));
+            var material = new Material(Shader.Find("UXV30fleet/Seabed depth"));
             ChartDepthStyle.ApplyPalette(material, chart: true, fade: false, scale: 3);
             obj.AddComponent<MeshRenderer>().sharedMaterial = material;
             presentation.Build();

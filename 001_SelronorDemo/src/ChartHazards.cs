@@ -6,26 +6,6 @@ using UnityEngine.Rendering;
 
 namespace Selronor.Demo
 {
-    public enum ChartHazardKind
-    {
-        Unknown,
-        RockAbove,
-        RockAwash,
-        RockUnder,
-        Islet,
-        VisibleWreck,
-        KnownWreck,
-        SafeWreck,
-        DangerWreck,
-        KnownObstruction,
-        UnknownObstruction,
-        SubmergedPile,
-        AbovePile,
-        CoversRock,
-        UnclassifiedWreck,
-        Foul
-    }
-
     public sealed class ChartHazard
     {
         public ChartHazardKind Kind;
@@ -181,7 +161,7 @@ namespace Selronor.Demo
         public int SymbolCount { get; private set; }
 
         public void Initialize(
-            Camera view, Rect panel, SpatialMapPresentation presentation)
+            Camera view, Rect panel, SpatialMapPresentation presentation = null)
         {
             spatial = presentation;
             labels = gameObject.AddComponent<FairwayPresentation>();
@@ -297,7 +277,7 @@ namespace Selronor.Demo
         public void Build()
         {
             // One shared material for all batches; it is tracked so that OnDestroy can release it.
-            var material = new Material(Shader.Find("MireVia/Chart hazards"));
+            var material = new Material(Shader.Find("UXV30fleet/Chart hazards"));
             materials.Add(material);
             foreach (var batch in batches.Values)
             {

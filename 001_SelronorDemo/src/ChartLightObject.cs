@@ -140,7 +140,7 @@ namespace Selronor.Demo
                     fill.RecalculateBounds(); meshes.Add(fill);
                     var fillNode = Node("White light yellow sector fill");
                     fillNode.AddComponent<MeshFilter>().sharedMesh = fill;
-                    var fillMaterial = new Material(Shader.Find("MireVia/Marine annotations")) { color = new Color(1f, 0.83f, 0.05f, 0.30f), renderQueue = 3180 };
+                    var fillMaterial = new Material(Shader.Find("UXV30fleet/Marine annotations")) { color = new Color(1f, 0.83f, 0.05f, 0.30f), renderQueue = 3180 };
                     materials.Add(fillMaterial); fillNode.AddComponent<MeshRenderer>().sharedMaterial = fillMaterial;
                 }
                 // Drawn in three passes, widest first (white halo, ink outline, sector tint).
@@ -221,7 +221,7 @@ namespace Selronor.Demo
             text.anchor = title ? TextAnchor.UpperLeft : TextAnchor.MiddleCenter;
             // Glyphs are requested up front so the font atlas holds them before the first render.
             font.RequestCharactersInTexture(value, 48);
-            var fontMaterial = new Material(Shader.Find("MireVia/Chart light text")) { mainTexture = font.material.mainTexture, renderQueue = 3260 };
+            var fontMaterial = new Material(Shader.Find("UXV30fleet/Chart light text")) { mainTexture = font.material.mainTexture, renderQueue = 3260 };
             materials.Add(fontMaterial);
             node.GetComponent<MeshRenderer>().sharedMaterial = fontMaterial;
             labels.Add(Tuple.Create(node.transform, local, title));

@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Networking;
 using GeoPosition = Selronor.Core.GeoPosition;
-using GeoRouteGuidance = Selronor.Core.GeoRouteGuidance;
 using Selronor.Core;
 
 namespace Selronor.Demo

@@ -1,8 +1,7 @@
 using System;
-using Selronor.Core.Bokerchart;
 using UnityEngine;
 
-namespace Selronor.Demo;
+namespace Selronor.Demo {
 
 /// <summary>
 /// Metadata for one loaded chart cell. The datum and unit fields are kept as integer codes.
@@ -54,4 +53,5 @@ public sealed class EncData
     /// </summary>
     public int[] seabedTriangles;
     public EncRoutingData routing;
+}
 }

@@ -65,7 +65,7 @@ namespace Selronor.Demo {
             if (!d.hasDepth || (!d.approved && !d.estimated)) return "< — >";
             return "< " + d.designDraft.ToString("0.#", CultureInfo.GetCultureInfo("fi-FI")) + " >";
         }
-        public void Initialize(Camera camera, Rect settings, SpatialMapPresentation spatial) { view = camera; panel = settings; presentation = spatial; }
+        public void Initialize(Camera camera, Rect settings, SpatialMapPresentation spatial = null) { view = camera; panel = settings; presentation = spatial; }
         public void AddChartAnnotation(GameObject root, Vector3 position, Vector3 tangent, string text, Color colour, float maximumPixel = 25f, bool mask = true, bool underline = false,
             Vector2 pixelOffset = default(Vector2), bool italic = false, string collisionGroup = null, bool frame = false, ZoomClass category = ZoomClass.Always) {
             annotations.Add(new Annotation {

@@ -46,7 +46,7 @@ namespace Selronor.Demo
         /// Collapsed, the menu is a 44 px bar; the main navigation page is capped at 670 px tall,
         /// other pages fill the screen less 12 px margins.
         /// </summary>
-        public Rect Bounds { get { return new Rect(12, 12, Mathf.Min(390, Screen.width - 24), visible ? (NavigationLayout && Page == NavigationMenuPage.Main ? Mathf.Min(670, Screen.height - 24) : Screen.height - 24) : 44); } }
+        public Rect Bounds { get { return new Rect(12, 12, Mathf.Min(390, Screen.width - 24), visible ? (NavigationLayout && Page == NavigationMenuPage.Map ? Mathf.Min(670, Screen.height - 24) : Screen.height - 24) : 44); } }
         /// <summary>
         /// Navigation layout reserves 132 px on top for the header and page buttons and 52 px below
         /// for the settings button; height never drops under 1.

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-namespace Selronor.Demo;
+namespace Selronor.Demo {
 
 /// <summary>
 /// Runs after default-order scripts so the quad cameras are placed after other LateUpdate code has
@@ -29,7 +29,7 @@ public sealed class MapViewportRig : MonoBehaviour
     /// Views start linked to the shared centre; panning, following a target or choosing a free view
     /// clears the flag.
     /// </summary>
-    readonly bool[] linked = [true, true, true, true];
+    readonly bool[] linked = { true, true, true, true };
     /// <summary>
     /// Zero means no AIS target is followed; any other value is the followed target's MMSI.
     /// </summary>
@@ -37,7 +37,7 @@ public sealed class MapViewportRig : MonoBehaviour
     /// <summary>
     /// An empty string means no fleet vessel is followed.
     /// </summary>
-    readonly string[] followFleet = ["", "", "", ""];
+    readonly string[] followFleet = { "", "", "", "" };
     /// <summary>
     /// Index of the view whose options menu is open, or -1 when none is.
     /// </summary>
@@ -259,8 +259,8 @@ public sealed class MapViewportRig : MonoBehaviour
     /// </summary>
     public static Camera[] Cameras(Camera primary)
         => Current != null && Current.main == primary
-            ? (Current.Quad ? Current.views : Current.singleView ??= [primary])
-            : [primary];
+            ? (Current.Quad ? Current.views : Current.singleView ??= new[] { primary })
+            : new[] { primary };
 
     public static Camera PointerCamera(Camera primary, Vector2 point)
     {
@@ -613,4 +613,5 @@ public sealed class MapViewportRig : MonoBehaviour
         for (int i = 1; i < 4; i++)
             if (views[i] != null) UnityEngine.Object.Destroy(views[i].gameObject);
     }
+}
 }

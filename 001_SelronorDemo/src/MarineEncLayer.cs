@@ -246,8 +246,8 @@ public sealed class MarineEncLayer : MonoBehaviour {
             UnityEngine.Debug.Log("SELRONOR_DEPTH_COLOUR_CACHE " +
                 (!cached ? "computed" : "validated"));
             presentation.Add(bottom.name, bottom.transform, geometry.Vertices,
-                geometry.Indices, geometry.Colors, material, mapHeight: 0f,
-                topology: MeshTopology.Triangles, normals: geometry.Normals);
+                geometry.Indices, geometry.Colors, material, detailMetres: 0f,
+                topology: MeshTopology.Triangles, suppliedNormals: geometry.Normals);
         }
         // The seabed starts hidden. SetBottomVisible controls it together with the water
         // visibility callback.
@@ -325,7 +325,7 @@ public sealed class MarineEncLayer : MonoBehaviour {
                 else if (boundary != ChartBoundaryKind.None)
                     boundaryLayer.Add(boundary, points, group,
                         p.featureIndex.ToString(), feature.attributes,
-                        sideOffset: p.boundarySide, key: new Vector3(
+                        interiorSide: p.boundarySide, labelPosition: new Vector3(
                             feature.x, 2f, feature.z));
                 else if (kind == "DEPCNT")
                     depthPresentation.AddContour(group, points, p.depth);
@@ -374,8 +374,8 @@ public sealed class MarineEncLayer : MonoBehaviour {
                     if (edge.Length > 0)
                         GetComponent<FairwayPresentation>()
                             ?.AddChartAnnotation(group, position, Vector3.zero,
-                                edge, ChartAidSymbols.Ink, 35f, keepLegible: true,
-                                occlude: false, new Vector2(18, 10));
+                                edge, ChartAidSymbols.Ink, 35f, mask: true,
+                                underline: false, new Vector2(18, 10));
                     // Each outline becomes a triangle fan around its centroid. For a square
                     // outline, vertex first is the centre and the triangles are (first, first+1,
                     // first+2) through (first, first+4, first+1). Every vertex stores the same
@@ -413,15 +413,15 @@ public sealed class MarineEncLayer : MonoBehaviour {
             // kind built.
             AntialiasSupported = mat.shader.isSupported;
             lines.Register(presentation, group.name, group.transform, mat,
-                layer: kind == "SOUNDG" ? 2 : 0);
+                detail: kind == "SOUNDG" ? 2 : 0);
             Material glyphMaterial = null;
             if (glyphVertices.Count > 0) {
                 glyphMaterial = new Material(Shader.Find("MireVia/Waterway symbols"));
                 materials.Add(glyphMaterial);
                 presentation.Add(group.name + " chart symbols", group.transform,
                     glyphVertices.ToArray(), glyphIndices.ToArray(),
-                    glyphColors.ToArray(), glyphMaterial, offsets: glyphOffsets.ToArray(),
-                    radius: 1000f);
+                    glyphColors.ToArray(), glyphMaterial, uv: glyphOffsets.ToArray(),
+                    boundsPadding: 1000f);
             }
             // Groups are created before the toggles are applied. This applies the current
             // visibility to each group once it is built.
@@ -434,7 +434,7 @@ public sealed class MarineEncLayer : MonoBehaviour {
         foreach (var index in anchorGroup) {
             var feature = Data.features[index];
             if (!feature.displayed || feature.isPoint) continue;
-            boundaryLayer.AddAnchor(Point(feature), groups["ACHARE"]);
+            boundaryLayer.AddAnchor(Point(feature), groups["ACHARE"], false);
         }
         progress?.Invoke(.92f);
         boundaryLayer.Build();

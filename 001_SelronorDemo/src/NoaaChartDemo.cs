@@ -355,9 +355,9 @@ namespace Selronor.Demo
                 lines.AddComponent<MeshRenderer>().sharedMaterial = material;
             }
             foreach (ChartFeature f in Data.features) {
-                ChartCulturalKind cultural = ChartCultural.FromEnc(f.kind, f.attributes);
-                if (cultural != ChartCulturalKind.None && !ChartCultural.IsLine(cultural)) {
-                    culturalLayer.AddPoint(cultural, f.x, f.z);
+                ChartCulturalKind culturalPoint = ChartCultural.FromEnc(f.kind, f.attributes);
+                if (culturalPoint != ChartCulturalKind.None && !ChartCultural.IsLine(culturalPoint)) {
+                    culturalLayer.AddPoint(culturalPoint, f.x, f.z);
                 }
             }
             // The cultural layer is built only after both its lines and its points have been

@@ -231,7 +231,7 @@ namespace Selronor.Demo
                 // Gather the heights of the rendered vertices in this surface's index range of the
                 // shared triangle list.
                 float[] renderedHeight = water.triangles.Skip(flowing.firstIndex)
-                    .Take(flowing.indexCount).Select(index => water.vertices[index].y).ToArray();
+                    .Take(flowing.indexCount).Select(index => water.vertices[index].elevation).ToArray();
                 Expect(renderedHeight.Max() - renderedHeight.Min() > 1f, "rendered river vertices follow a varying water surface");
                 Expect(water.waterSurfaces.Where(s => s.kind == "jarvi" || s.kind == "meri")
                     .All(s => s.minHeight == s.maxHeight), "river correction preserves flat lake and sea levels");

@@ -183,50 +183,50 @@ public sealed partial class RuntimeSmokeCheck : MonoBehaviour
     /// <summary>
     /// A check is counted only when it passes. A failure throws before the counter changes.
     /// </summary>
-    static void Verify(bool passed,string name,ref ha state){if(!passed)throw new Exception("Player verification failed: "+name);state.checks++;}
-    static void VerifyWorld(bool passed,string name,ref hc state){if(!passed){Application.Quit(1);throw new Exception("World player: "+name);}state.checks++;}
+    static void Verify(bool passed,string name,ref UnifiedValidationSummary state){if(!passed)throw new Exception("Player verification failed: "+name);state.checks++;}
+    static void VerifyWorld(bool passed,string name,ref WorldValidationSummary state){if(!passed){Application.Quit(1);throw new Exception("World player: "+name);}state.checks++;}
 
     /// <summary>
     /// Checks run in order and several toggle scene layers. Each toggle is restored before later
     /// checks depend on it. Any exception is logged, quits with code 1 and returns false.
     /// </summary>
-    bool VerifyChartScene(string cell,ref hd state)
+    bool VerifyChartScene(string cell,ref NoaaValidationSummary state)
     {
         try{
-            re(runtimeErrors==0,"no runtime errors",ref state);
-            re(OpenCpnGeodesy.IsAvailable,"OpenCPN DLL loads",ref state);
-            re(Camera.allCamerasCount==1,"one navigation camera",ref state);
-            re(state.chart.Data.cell==cell,"correct chart loaded",ref state);
+            Require(runtimeErrors==0,"no runtime errors",ref state);
+            Require(OpenCpnGeodesy.IsAvailable,"OpenCPN DLL loads",ref state);
+            Require(Camera.allCamerasCount==1,"one navigation camera",ref state);
+            Require(state.chart.Data.cell==cell,"correct chart loaded",ref state);
             // The Finland traffic feed must load more than 100 targets, yet none may be visible on
             // this cell.
-            re(state.chart.Ais!=null&&state.chart.Ais.Traffic.Count>100&&state.chart.Ais.VisibleCount==0,
+            Require(state.chart.Ais!=null&&state.chart.Ais.Traffic.Count>100&&state.chart.Ais.VisibleCount==0,
                 "Finland AIS does not produce false Alaska targets",ref state);
-            re(state.chart.SuccessfulRoutes==3,"three chart-grid simulation routes",ref state);
-            re(state.chart.RouteOverlay!=null&&state.chart.RouteOverlay.PointCount>1,
+            Require(state.chart.SuccessfulRoutes==3,"three chart-grid simulation routes",ref state);
+            Require(state.chart.RouteOverlay!=null&&state.chart.RouteOverlay.PointCount>1,
                 "planned route point annotations available",ref state);
-            re(state.chart.Data.features.Length>1000,"chart object attributes loaded",ref state);
-            re(state.chart.Land!=null&&state.chart.Land.Loaded&&state.chart.Land.Data.cell==cell,"matching land environment loaded",ref state);
+            Require(state.chart.Data.features.Length>1000,"chart object attributes loaded",ref state);
+            Require(state.chart.Land!=null&&state.chart.Land.Loaded&&state.chart.Land.Data.cell==cell,"matching land environment loaded",ref state);
             GameObject land=GameObject.Find("Land terrain mesh");
-            re(land!=null&&land.GetComponent<MeshFilter>().sharedMesh.vertexCount>1000,"land terrain rendered",ref state);
+            Require(land!=null&&land.GetComponent<MeshFilter>().sharedMesh.vertexCount>1000,"land terrain rendered",ref state);
             Mesh landMesh=land.GetComponent<MeshFilter>().sharedMesh;
             // Every vertex needs a colour, and at least two distinct colours must appear.
-            re(landMesh.colors.Length==landMesh.vertexCount&&landMesh.colors.Distinct().Count()>1,
+            Require(landMesh.colors.Length==landMesh.vertexCount&&landMesh.colors.Distinct().Count()>1,
                 "land-cover color classes rendered",ref state);
-            re(land.GetComponent<Renderer>().sharedMaterial.shader.isSupported,"land shader supported",ref state);
+            Require(land.GetComponent<Renderer>().sharedMaterial.shader.isSupported,"land shader supported",ref state);
             // The highest rendered vertex must equal the highest source elevation times
             // DisplayHeightScale, within 0.01. For example, a 120 m peak at scale 0.5 must render
             // at y=60.
-            re(Mathf.Abs(landMesh.vertices.Max(v=>v.y)-state.chart.Land.Data.vertices.Max(v=>v.elevation)*state.chart.DisplayHeightScale)<.01f,"land and sea share display height scale",ref state);
+            Require(Mathf.Abs(landMesh.vertices.Max(v=>v.y)-state.chart.Land.Data.vertices.Max(v=>v.elevation)*state.chart.DisplayHeightScale)<.01f,"land and sea share display height scale",ref state);
             // With every flag false the terrain object must be inactive. With all flags true it
             // must be active again.
             state.chart.Land.SetVisibility(false,false,false);
-            re(!land.activeInHierarchy,"land layer can be hidden",ref state);
+            Require(!land.activeInHierarchy,"land layer can be hidden",ref state);
             state.chart.Land.SetVisibility(true,true,true);
-            re(land.activeInHierarchy,"land layer can be restored",ref state);
+            Require(land.activeInHierarchy,"land layer can be restored",ref state);
             state.chart.Land.SetVisibility(true,true,true);
-            re(GameObject.Find("Shore objects "+cell)!=null&&GameObject.Find("Illustrative vegetation "+cell)!=null,"shore object and vegetation layers initialized",ref state);
+            Require(GameObject.Find("Shore objects "+cell)!=null&&GameObject.Find("Illustrative vegetation "+cell)!=null,"shore object and vegetation layers initialized",ref state);
             GameObject shore=GameObject.Find("Shore objects "+cell);
-            re(shore.GetComponentsInChildren<MeshFilter>().Any(m=>m.name.StartsWith("Road ")),"terrain-draped road ribbons rendered",ref state);
+            Require(shore.GetComponentsInChildren<MeshFilter>().Any(m=>m.name.StartsWith("Road ")),"terrain-draped road ribbons rendered",ref state);
             bool roadPavementAboveTerrain=true;
             foreach(MeshFilter roadMesh in shore.GetComponentsInChildren<MeshFilter>())
             {
@@ -243,7 +243,7 @@ public sealed partial class RuntimeSmokeCheck : MonoBehaviour
                         roadPavementAboveTerrain&=center.y>=terrain+.12f;
                 }
             }
-            re(roadPavementAboveTerrain,"real roads and pavements clear the rendered terrain across triangle interiors",ref state);
+            Require(roadPavementAboveTerrain,"real roads and pavements clear the rendered terrain across triangle interiors",ref state);
             bool vegetationAboveTerrain=true;
             foreach(MeshFilter filter in GameObject.Find("Illustrative vegetation "+cell)
                 .GetComponentsInChildren<MeshFilter>())
@@ -254,57 +254,57 @@ public sealed partial class RuntimeSmokeCheck : MonoBehaviour
                         if(state.chart.Land.Surface.TryHeight(vertex.x,vertex.z,out height))
                             vegetationAboveTerrain&=vertex.y>=height+.12f;
                     }
-            re(vegetationAboveTerrain,"real vegetation display vertices remain above terrain",ref state);
-            re(state.chart.Land.VegetationPatchCount>100,"land-cover vegetation abstraction populated across tile",ref state);
+            Require(vegetationAboveTerrain,"real vegetation display vertices remain above terrain",ref state);
+            Require(state.chart.Land.VegetationPatchCount>100,"land-cover vegetation abstraction populated across tile",ref state);
             GameObject trees=GameObject.Find("Land-cover vegetation abstraction");
-            re(trees!=null&&trees.GetComponent<MeshFilter>().sharedMesh.vertexCount>1000,
+            Require(trees!=null&&trees.GetComponent<MeshFilter>().sharedMesh.vertexCount>1000,
                 "batched ground vegetation geometry rendered",ref state);
             // With only the third flag false, vegetation alone must be hidden.
             state.chart.Land.SetVisibility(true,true,false);
-            re(!trees.activeInHierarchy,"vegetation abstraction can be hidden",ref state);
+            Require(!trees.activeInHierarchy,"vegetation abstraction can be hidden",ref state);
             state.chart.Land.SetVisibility(true,true,true);
             // One cell must report update "2"; every other cell must report "0".
-            re(state.chart.Data.update==(cell=="US5A1KMJ"?"2":"0"),"updated chart version",ref state);
+            Require(state.chart.Data.update==(cell=="US5A1KMJ"?"2":"0"),"updated chart version",ref state);
             ChartHazardLayer marks = GameObject.Find("NOAA feature markers").GetComponent<ChartHazardLayer>();
-            re(marks.KindCount(ChartHazardKind.VisibleWreck)>=1&&marks.SymbolCount>100,"actual NOAA hazard symbols built",ref state);
-            re(GameObject.Find("NOAA feature markers").GetComponentsInChildren<Renderer>().Any(r=>
+            Require(marks.KindCount(ChartHazardKind.VisibleWreck)>=1&&marks.SymbolCount>100,"actual NOAA hazard symbols built",ref state);
+            Require(GameObject.Find("NOAA feature markers").GetComponentsInChildren<Renderer>().Any(r=>
                 r.sharedMaterial.shader.name=="UXV30fleet/Chart hazards" && r.sharedMaterial.shader.isSupported),
                 "hazard shader renders on player GPU",ref state);
-            re(Shader.Find("UXV30fleet/Stations landmarks").isSupported,"shared landmark shader supported in NOAA scene",ref state);
-            if(cell=="US5A1KFV")re(GameObject.Find("S-57 stations landmarks installations").GetComponent<ChartCulturalLayer>().
+            Require(Shader.Find("UXV30fleet/Stations landmarks").isSupported,"shared landmark shader supported in NOAA scene",ref state);
+            if(cell=="US5A1KFV")Require(GameObject.Find("S-57 stations landmarks installations").GetComponent<ChartCulturalLayer>().
                 KindCount(ChartCulturalKind.Tower)==1,"actual NOAA tower rendered with shared style",ref state);
             GameObject water=GameObject.Find("NOAA seabed");
-            re(water!=null&&water.GetComponent<MeshFilter>().sharedMesh.triangles.Length>1000,"real chart bathymetry rendered",ref state);
-            re(water.GetComponent<Renderer>().sharedMaterial.shader.isSupported,"supported chart shader",ref state);
-            re(GameObject.Find("NOAA chart "+cell).GetComponentsInChildren<MeshRenderer>().Any(r=>r.sharedMaterial.shader.name=="UXV30fleet/S57 antialiased line" && r.sharedMaterial.shader.isSupported),
+            Require(water!=null&&water.GetComponent<MeshFilter>().sharedMesh.triangles.Length>1000,"real chart bathymetry rendered",ref state);
+            Require(water.GetComponent<Renderer>().sharedMaterial.shader.isSupported,"supported chart shader",ref state);
+            Require(GameObject.Find("NOAA chart "+cell).GetComponentsInChildren<MeshRenderer>().Any(r=>r.sharedMaterial.shader.name=="UXV30fleet/S57 antialiased line" && r.sharedMaterial.shader.isSupported),
                 "NOAA uses shared S-57 analytic line renderer",ref state);
             Vector3[] bottomVertices=water.GetComponent<MeshFilter>().sharedMesh.vertices;
             // Source seabed vertex i is compared with mesh vertex i. The softened mesh must keep
             // source vertices at their original indices, with shoreline vertices at y=0.
-            re(state.chart.Data.seabedVertices.Select((v,i)=>new{v,i}).Where(entry=>entry.v.shoreline).All(entry=>bottomVertices[entry.i].y==0),"shoreline stays at zero in softened player mesh",ref state);
-            re(GameObject.Find("NOAA chart "+cell).GetComponentsInChildren<LineRenderer>().Where(l=>l.name=="COALNE").All(
+            Require(state.chart.Data.seabedVertices.Select((v,i)=>new{v,i}).Where(entry=>entry.v.shoreline).All(entry=>bottomVertices[entry.i].y==0),"shoreline stays at zero in softened player mesh",ref state);
+            Require(GameObject.Find("NOAA chart "+cell).GetComponentsInChildren<LineRenderer>().Where(l=>l.name=="COALNE").All(
                 l=>Enumerable.Range(0,l.positionCount).All(i=>l.GetPosition(i).y==0)),"coastline rendered at exact surface level",ref state);
             // The bottom must start opaque. The opaque/transparent round trip below must end in
             // the opaque state again.
-            re(state.chart.BottomOpaque&&water.GetComponent<Renderer>().sharedMaterial.shader.name=="UXV30fleet/Seabed depth","bottom starts opaque",ref state);
+            Require(state.chart.BottomOpaque&&water.GetComponent<Renderer>().sharedMaterial.shader.name=="UXV30fleet/Seabed depth","bottom starts opaque",ref state);
             state.chart.SetBottomOpaque(false);
             // Transparency is detected by material alpha below 1.
-            re(!state.chart.BottomOpaque&&water.GetComponent<Renderer>().sharedMaterial.shader.isSupported&&water.GetComponent<Renderer>().sharedMaterial.color.a<1,"transparent bottom shader loads",ref state);
+            Require(!state.chart.BottomOpaque&&water.GetComponent<Renderer>().sharedMaterial.shader.isSupported&&water.GetComponent<Renderer>().sharedMaterial.color.a<1,"transparent bottom shader loads",ref state);
             state.chart.SetBottomOpaque(true);
-            re(state.chart.BottomOpaque&&water.GetComponent<Renderer>().sharedMaterial.color.a==1,"opaque bottom can be restored",ref state);
+            Require(state.chart.BottomOpaque&&water.GetComponent<Renderer>().sharedMaterial.color.a==1,"opaque bottom can be restored",ref state);
             // Softening splits each source triangle into four. The index count must therefore be
             // exactly four times the source count.
-            re(water.GetComponent<MeshFilter>().sharedMesh.triangles.Length==state.chart.Data.seabedTriangles.Length*4,"softened subdivided bottom enabled",ref state);
-            re(state.chart.DepthFilmCount>1&&state.chart.ChartColours&&!state.chart.FilmsVisible,"chart depth palette preserves pale colours without film darkening",ref state);
+            Require(water.GetComponent<MeshFilter>().sharedMesh.triangles.Length==state.chart.Data.seabedTriangles.Length*4,"softened subdivided bottom enabled",ref state);
+            Require(state.chart.DepthFilmCount>1&&state.chart.ChartColours&&!state.chart.FilmsVisible,"chart depth palette preserves pale colours without film darkening",ref state);
             state.chart.SetVisualization(true,true,.09f);
             GameObject films=GameObject.Find("NOAA translucent depth films");
-            re(films.GetComponentsInChildren<Renderer>().All(r=>r.sharedMaterial.shader.isSupported),"depth film shaders supported",ref state);
+            Require(films.GetComponentsInChildren<Renderer>().All(r=>r.sharedMaterial.shader.isSupported),"depth film shaders supported",ref state);
             // A film counts as horizontal when every vertex is within 0.01 of its bounds centre
             // height.
-            re(films.GetComponentsInChildren<MeshFilter>().All(f=>f.sharedMesh.vertices.All(
+            Require(films.GetComponentsInChildren<MeshFilter>().All(f=>f.sharedMesh.vertices.All(
                 v=>Mathf.Abs(v.y-f.sharedMesh.bounds.center.y)<.01f)),"all depth films are horizontal",ref state);
             state.chart.SetVisualization(true,false,.09f);
-            re(!state.chart.FilmsVisible,"film visibility can be disabled",ref state);
+            Require(!state.chart.FilmsVisible,"film visibility can be disabled",ref state);
             state.chart.SetVisualization(true, true, .09f);
             Camera camera=Camera.allCameras[0];bool hoveredMarker=false;
             foreach(ChartFeature feature in state.chart.Data.features.Where(f=>ChartHoverIndex.IsMarker(f.kind)))
@@ -323,8 +323,8 @@ public sealed partial class RuntimeSmokeCheck : MonoBehaviour
                 // include a metre value.
                 if(state.chart.Data.features[state.chart.HoveredFeature].hasDepth){hoveredMarker=true;break;}
             }
-            re(hoveredMarker&&state.chart.HoverText.Contains(" m"),"marker hover exposes source depth",ref state);
-            re(GameObject.Find("Hovered chart object")!=null,"hover highlight is visible",ref state);
+            Require(hoveredMarker&&state.chart.HoverText.Contains(" m"),"marker hover exposes source depth",ref state);
+            Require(GameObject.Find("Hovered chart object")!=null,"hover highlight is visible",ref state);
             state.chart.SetChartVisibility(false,true,true);
             // hiddenPick keeps the screen point that hit a contour. The same point is retried
             // after contours are hidden.
@@ -349,27 +349,27 @@ public sealed partial class RuntimeSmokeCheck : MonoBehaviour
                 }
                 if(contourHover)break;
             }
-            re(contourHover&&state.chart.HoverText.Contains("SYVYYSKÄYRÄ"),"depth contour hover identifies the original curve",ref state);
+            Require(contourHover&&state.chart.HoverText.Contains("SYVYYSKÄYRÄ"),"depth contour hover identifies the original curve",ref state);
             // The hovered feature must be the exact featureIndex stored on the picked path.
-            re(contourHover&&state.chart.HoveredFeature==
+            Require(contourHover&&state.chart.HoveredFeature==
                 state.chart.Data.paths[state.chart.HoveredPath].featureIndex,
                 "hovered curve uses exact original feature reference",ref state);
             // With contours hidden, the same point must miss, pick nothing, or pick something
             // other than a contour.
             state.chart.SetChartVisibility(false,false,true);
-            re(!state.chart.InspectAt(hiddenPick)||state.chart.HoveredPath<0||
+            Require(!state.chart.InspectAt(hiddenPick)||state.chart.HoveredPath<0||
                 state.chart.Data.paths[state.chart.HoveredPath].kind!="DEPCNT",
                 "hidden contour is excluded from picking",ref state);
             state.chart.SetChartVisibility(true,true,true);
             // This point near the top-left corner must not select any chart object.
-            re(!state.chart.InspectAt(new Vector2(20,Screen.height-20)),"settings panel does not select chart objects",ref state);
+            Require(!state.chart.InspectAt(new Vector2(20,Screen.height-20)),"settings panel does not select chart objects",ref state);
             // Width in metres divided by metres per pixel at the line's depth gives its pixel
             // width. For example, 3 m at 2 m per pixel is 1.5 px. The 1.49 threshold leaves room
             // for rounding.
-            re(GameObject.Find("NOAA depth contours").GetComponentsInChildren<LineRenderer>().All(l=>
+            Require(GameObject.Find("NOAA depth contours").GetComponentsInChildren<LineRenderer>().All(l=>
                 l.startWidth/ChartHoverIndex.MetresPerPixel(camera,camera.WorldToScreenPoint(l.bounds.center).z)>=1.49f),
                 "depth curves remain at least 1.5 pixels wide at overview distance",ref state);
-            foreach(string vessel in new[]{"UXV30-9m","Saatto-1","Syva-1"})re(GameObject.Find(vessel+" route").GetComponent<LineRenderer>().positionCount>1,"boat route "+vessel,ref state);
+            foreach(string vessel in new[]{"UXV30-9m","Saatto-1","Syva-1"})Require(GameObject.Find(vessel+" route").GetComponent<LineRenderer>().positionCount>1,"boat route "+vessel,ref state);
             // Films are switched off again so the chart ends in its default visual state.
             state.chart.SetVisualization(true, false, .09f);
             return true;

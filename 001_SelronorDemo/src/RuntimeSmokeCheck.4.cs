@@ -25,21 +25,31 @@ namespace Selronor.Demo
                 throw new Exception("AIS player: " + name);
             summary.checks++;
         }
+        /// <summary>
+        /// Throws with the claim on failure; callers count passes themselves. The player is told to
+        /// quit with 1 first, since the suites that call this have no catch.
+        /// </summary>
+        static void Require(bool passed, string name)
+        {
+            if (passed) return;
+            Application.Quit(1);
+            throw new Exception("Player verification failed: " + name);
+        }
 
         /// <summary>
-        /// Runs both charts through VerifyChart, then the camera and hover checks, optional
+        /// Runs both charts through VerifyChartScene, then the camera and hover checks, optional
         /// screenshots and the report. It quits with 1 on a failed check or a runtime error, and
         /// with 0 otherwise.
         /// </summary>
         IEnumerator RunNoaaChecks(NoaaChartDemo chart)
         {
             NoaaValidationSummary summary = new NoaaValidationSummary { chart = chart };
-            if (!VerifyChart("US5A1KFV", ref summary)) yield break;
+            if (!VerifyChartScene("US5A1KFV", ref summary)) yield break;
 
             chart.LoadChart(1);
             for (int frame = 0; frame < 5; frame++) yield return null;
 
-            if (!VerifyChart("US5A1KMJ", ref summary)) yield break;
+            if (!VerifyChartScene("US5A1KMJ", ref summary)) yield break;
             try
             {
                 int cameraChecks = CameraNavigationChecks.Run();
@@ -155,4 +165,7 @@ namespace Selronor.Demo
             Application.Quit(0);
         }
     }
+    struct NoaaValidationSummary { public int checks; public NoaaChartDemo chart; }
+    struct UnifiedValidationSummary { public int checks; }
+    struct WorldValidationSummary { public int checks; }
 }

@@ -14,7 +14,16 @@ namespace Selronor.Demo
 {
     public sealed partial class RuntimeSmokeCheck : MonoBehaviour
     {
-        private IEnumerator RunChecks(KotkaOverview overview)
+        /// <summary>
+        /// True when any active light shows its sector chart lines: an active "Sector chart lines"
+        /// child with an enabled renderer and vertices. Labels do not count.
+        /// </summary>
+        private bool SectorGraphicsDrawn()
+        {
+            return FindObjectsByType<ChartLightObject>(FindObjectsSortMode.None).Any(light => light.GetComponentsInChildren<MeshRenderer>()
+                .Any(r => r.gameObject.name == "Sector chart lines" && r.enabled && r.GetComponent<MeshFilter>()?.sharedMesh?.vertexCount > 0));
+        }
+        private IEnumerator RunChecks(AisGulfDemo overview)
         {
             // The combined result of the shared navigation checks is written verbatim as the
             // report's "passed" value.
@@ -174,9 +183,8 @@ namespace Selronor.Demo
             // The first plan runs from the origin to a point 9 km east and 9 km north. Its
             // endpoints then become the shared sea and seaDestination used everywhere below.
             var sea = Vector3.zero;
-            var plannedRoute = Task.Run(() => RouteFinder.Plan(nativeOrigin, GeodeticPoint.FromUnity(sea), GeodeticPoint.FromUnity(sea + new Vector3(9000f, 0f, 9000f)),
-                overview.Marine.Data.routing, routingHazards, routingLand,
-                new PlanningVessel { confirmed = true }, RoutePreference.Direct));
+            var plannedRoute = Task.Run(() => VoyageRouting.Plan(overview.Marine.Data, overview.Waterways?.Data, nativeOrigin, sea, sea + new Vector3(9000f, 0f, 9000f),
+                new PlanningVessel { confirmed = true }, 0.5f, RoutePreference.Direct, routingHazards, null, null, routingLand));
             int responsiveFrames = 0;
             // Gives up after 120 s. The Require then fails through IsCompleted.
             while (!plannedRoute.IsCompleted && routeWatch.Elapsed.TotalSeconds < 120)
@@ -247,8 +255,8 @@ namespace Selronor.Demo
             // The reported Kotkansaari case must never produce a land-crossing proposal.
             var kotkaStart = planner.World(60.4671695165749, 26.92311240185244);
             var kotkaEnd = planner.World(60.44631306383926, 26.918117506437003);
-            var kotkaReport = Task.Run(() => RouteFinder.Plan(nativeOrigin, GeodeticPoint.FromUnity(kotkaStart), GeodeticPoint.FromUnity(kotkaEnd), overview.Marine.Data.routing,
-                routingHazards, routingLand, new PlanningVessel { confirmed = true }, RoutePreference.Direct));
+            var kotkaReport = Task.Run(() => VoyageRouting.Plan(overview.Marine.Data, overview.Waterways?.Data, nativeOrigin, kotkaStart, kotkaEnd,
+                new PlanningVessel { confirmed = true }, 0.5f, RoutePreference.Direct, routingHazards, null, null, routingLand));
             float kotkaReportStart = Time.realtimeSinceStartup;
             while (!kotkaReport.IsCompleted && Time.realtimeSinceStartup - kotkaReportStart < 240f) yield return null;
             if (kotkaReport.IsCompleted && !kotkaReport.IsFaulted) Debug.Log("SELRONOR_KOTKANSAARI_REPORT attempts=" + kotkaReport.Result.SearchAttempts +
@@ -265,8 +273,8 @@ namespace Selronor.Demo
             // surrounding actual ENC corridor provides a valid water route.
             var detourStart = planner.World(60.43384605, 26.935921036363638);
             var detourEnd = planner.World(60.43384605, 26.946127863636363);
-            var sourceRoute = Task.Run(() => RouteFinder.Plan(nativeOrigin, GeodeticPoint.FromUnity(detourStart), GeodeticPoint.FromUnity(detourEnd), overview.Marine.Data.routing,
-                routingHazards, routingLand, new PlanningVessel { confirmed = true }, RoutePreference.Direct));
+            var sourceRoute = Task.Run(() => VoyageRouting.Plan(overview.Marine.Data, overview.Waterways?.Data, nativeOrigin, detourStart, detourEnd,
+                new PlanningVessel { confirmed = true }, 0.5f, RoutePreference.Direct, routingHazards, null, null, routingLand));
             float sourceDeadline = Time.realtimeSinceStartup + 120f;
             while (!sourceRoute.IsCompleted && Time.realtimeSinceStartup < sourceDeadline) yield return null;
             if (sourceRoute.IsCompleted && !sourceRoute.IsFaulted) Debug.Log("SELRONOR_S57_DETOUR_REPORT " + sourceRoute.Result.Message +
@@ -350,11 +358,11 @@ namespace Selronor.Demo
 
             var landData = overview.Land.Data;
             // Triangle indices come in groups of three. Each group yields the horizontal centroid,
-            // with the mesh's y taken as world z.
+            // with the vertex z as world z.
             Vector3 diagnosticDestination = Enumerable.Range(0, landData.triangles.Length / 3).Select(i => {
-                Vector3 a = new Vector3(landData.vertices[landData.triangles[i * 3]].x, 0f, landData.vertices[landData.triangles[i * 3]].y);
-                Vector3 b = new Vector3(landData.vertices[landData.triangles[i * 3 + 1]].x, 0f, landData.vertices[landData.triangles[i * 3 + 1]].y);
-                Vector3 c = new Vector3(landData.vertices[landData.triangles[i * 3 + 2]].x, 0f, landData.vertices[landData.triangles[i * 3 + 2]].y);
+                Vector3 a = new Vector3(landData.vertices[landData.triangles[i * 3]].x, 0f, landData.vertices[landData.triangles[i * 3]].z);
+                Vector3 b = new Vector3(landData.vertices[landData.triangles[i * 3 + 1]].x, 0f, landData.vertices[landData.triangles[i * 3 + 1]].z);
+                Vector3 c = new Vector3(landData.vertices[landData.triangles[i * 3 + 2]].x, 0f, landData.vertices[landData.triangles[i * 3 + 2]].z);
                 return new Vector3((a.x + b.x + c.x) / 3f, 0f, (a.z + b.z + c.z) / 3f);
             }).Where(p => Vector3.Distance(p, sea) > 5000f && (p - sea).x < 0f).OrderBy(p => Vector3.Distance(p, sea)).First();
             voyages.SetPlan(new VoyagePlan { name = "Korjattava reittiehdotus", vessel = new PlanningVessel { confirmed = true }, preference = RoutePreference.Direct });

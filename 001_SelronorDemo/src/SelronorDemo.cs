@@ -248,7 +248,7 @@ namespace Selronor.Demo
                 {
                     // Each grid square is split into two triangles. The winding order sets which
                     // side faces up for normals and culling.
-                    triangles.AddRange(new[]{index,index+cols+1,index+1,index+1,index+cols+1,index+cols+2});
+                    triangles.AddRange(new[]{index,index+cols+1,index+1,index,index+cols,index+cols+1});
                 }
             }
             var mesh=new Mesh(){name="Synthetic bathymetry",vertices=vertices,triangles=triangles.ToArray(),colors=colours};

@@ -750,7 +750,7 @@ namespace Selronor.Demo
                 else
                 {
                     // The simulation starts at the first waypoint, otherwise at the map centre.
-                    Vector3 seed = Plan.points.Count > 0 ? World(Plan.points[0]) : MapViewportRig.Current != null ? MapViewportRig.Current.Centre() : Vector3.zero;
+                    Vector3 seed = Plan.points.Count > 0 ? World(Plan.points[0]) : MapViewportRig.Current != null ? MapViewportRig.Current.Centre(0) : Vector3.zero;
                     gps.SetSimulation(true, seed); MapViewportRig.Current?.FollowOwn(0, true);
                 }
                 show = true;

@@ -185,7 +185,7 @@ namespace Selronor.Demo
                     if (anchorage || restricted)
                     {
                         for (int r = 0; r < f.Paths.Length; r++)
-                            boundaryChart.Add(anchorage ? ChartBoundaryKind.Anchorage : ChartBoundaryKind.Restricted, f.Paths[r],
+                            boundaryChart.Add(anchorage ? ChartBoundaryKind.Anchorage : ChartBoundaryKind.RestrictedArea, f.Paths[r],
                                 group.Root, source.id, source.attributes,
                                 !clipArea.HasValue && r < source.paths.Length ? source.paths[r].boundarySide : 0f);
                         if (anchorage && source.boundaryAnchor != null) boundaryChart.AddAnchor(World(source.boundaryAnchor), group.Root, false);

@@ -216,7 +216,7 @@ public static class LandPlacementChecks {
         };
         // The exaggeration factor is 5, so the apex elevation of 10 is displayed at 50.
         var surface = new LandSurfaceGeometry(vertices,
-            new[] {0,4,1, 1,4,2, 2,4,3, 3,4,0}, 5f, flipFacing:false);
+            new[] {0,4,1, 1,4,2, 2,4,3, 3,4,0}, 5f, referenceFloor:false);
         Check(surface.TryHeight(10,10,out float apex) &&
               apex == 50f, "display exaggeration sampled at real mesh peak");
         // x = −1 lies outside the 0–20 square. No height may be invented there.
@@ -259,7 +259,7 @@ public static class LandPlacementChecks {
                 .Concat(footprint.Select(p => new LandVertex{x=p.x,z=p.y,elevation=8})).ToArray(),
             triangles = new[] { 4,6,5, 4,7,6 }
         };
-        var placed = surface.Building(building, outset:5f, out var skirt);
+        var placed = surface.Building(building, scale:5f, out var skirt);
         Check(placed.Take(4).All(p => Mathf.Abs(p.y - 50f - .18f) < .001f),
             "building remains upright on a level terrain-clearing base");
         // The 8 height is exaggerated by 5 to 40, then stacked on the 50 foundation and 0.18 lift:

@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Selronor.Demo;
+using Selronor.Player;
+using UnityEngine;
+using Xunit;
+
+namespace Selronor.Tests
+{
+    // Each scene starts in the player on the plain data under 001_SelronorDemo/Resources and reaches its ready state
+    // with no error in the log. The player's engine is one per process, hence the shared collection.
+    [Collection("Player")]
+    public class SceneStartTests
+    {
+        /// <summary>
+        /// Runs the scene for the given frames with a fresh persistentDataPath; returns the errors it logged. The AIS
+        /// layer's fetch goes to a closed local port, so it fails at once and the bundled snapshot stays in use.
+        /// </summary>
+        static List<string> Run(string scene, int frames)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "selronor-" + scene + "-" + Guid.NewGuid().ToString("N"));
+            string saved = Environment.GetEnvironmentVariable("SELRONOR_PERSISTENT_DATA");
+            string savedHosts = Environment.GetEnvironmentVariable("SELRONOR_WEB_HOSTS");
+            var errors = new List<string>();
+            Application.LogCallback capture = (message, trace, type) =>
+            {
+                if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) errors.Add(message);
+            };
+            Environment.SetEnvironmentVariable("SELRONOR_PERSISTENT_DATA", folder);
+            Environment.SetEnvironmentVariable("SELRONOR_WEB_HOSTS", "meri.digitraffic.fi=http://127.0.0.1:9");
+            Application.logMessageReceived += capture;
+            try { Assert.Equal(0, PlayerProgram.Run(new[] { "-scene", scene, "-frames", frames.ToString() })); }
+            finally
+            {
+                Application.logMessageReceived -= capture;
+                Environment.SetEnvironmentVariable("SELRONOR_PERSISTENT_DATA", saved);
+                Environment.SetEnvironmentVariable("SELRONOR_WEB_HOSTS", savedHosts);
+                try { Directory.Delete(folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            }
+            return errors;
+        }
+
+        [Fact]
+        public void NoaaChartsLoadsTheFirstCellAndPlansEveryBoat()
+        {
+            var errors = Run("NoaaCharts", 30);
+            var scene = UnityEngine.Object.FindAnyObjectByType<NoaaChartDemo>();
+            Assert.NotNull(scene);
+            Assert.Empty(errors);
+            Assert.Equal("US5A1KFV", scene.Data.cell);
+            Assert.True(scene.Land.Loaded, "the cell's land did not load");
+            Assert.Equal(3, scene.SuccessfulRoutes);
+        }
+
+        [Fact]
+        public void WorldAtlasLoadsItsVisibleTiles()
+        {
+            var errors = Run("WorldAtlas", 30);
+            var scene = UnityEngine.Object.FindAnyObjectByType<WorldAtlasDemo>();
+            Assert.NotNull(scene);
+            Assert.Empty(errors);
+            Assert.True(scene.LoadedTiles > 0, "no atlas tile loaded");
+        }
+
+        [Fact]
+        public void AisGulfReachesReadyWithVesselsAndWaterways()
+        {
+            var errors = Run("AisGulf", 30);
+            var scene = UnityEngine.Object.FindAnyObjectByType<AisGulfDemo>();
+            Assert.NotNull(scene);
+            Assert.False(scene.UseKotkaTerrain);
+            Assert.Empty(errors);
+            Assert.True(scene.Ready, "AisGulf did not reach Ready");
+            Assert.True(scene.Ais.Traffic.Count > 0, "no vessel from the AIS snapshot");
+            Assert.True(scene.Waterways.FeatureCount > 0, "no waterway feature");
+        }
+    }
+}
