@@ -9,6 +9,7 @@ namespace Selronor.Tests
     // The enum, glyph and cultural-kind rules of the chart layers, through the project's own code
     // (modelled on the parts of BuoyageChecks, WaterwayChecks, ChartHazardChecks and
     // ChartCulturalChecks that need no recorded Kotka data).
+    [Collection("Player")]
     public class ChartTests
     {
         static List<(Vector2[] Points, Color Tint)> Glyph(WaterwayFeature feature, string layer = "marks")

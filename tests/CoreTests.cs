@@ -7,6 +7,7 @@ using Xunit;
 
 namespace Selronor.Tests
 {
+    [Collection("Player")] // ChartEncryption reads SELRONOR_DPAPI_DIR, which player runs set
     public class CoreTests
     {
         static string Nmea(string body) => "$" + body + "*" + body.Aggregate(0, (x, c) => x ^ c).ToString("X2");

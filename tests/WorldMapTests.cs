@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Selronor.Tests
 {
+    [Collection("Player")]
     public class WorldMapTests
     {
         [Theory]

@@ -84,8 +84,8 @@ public sealed class LandEnvironment : MonoBehaviour {
             var node=Root(name); node.transform.SetParent(parent,false); bool distant=name=="MTK footprints";
             // Roads, batched buildings, foundations and vegetation get an offset of 3; everything
             // else gets 0.
-            float offset=name.StartsWith("Road")||name=="MTK buildings"||name=="MTK foundations"||name.Contains("vegetation")?3:0;
-            Presentation.Add(name,node.transform,points,triangles,colors,material,name.StartsWith("Road")?SpatialLayer.Roads:name.Contains("vegetation")?SpatialLayer.Vegetation:name.StartsWith("MTK",StringComparison.Ordinal)?SpatialLayer.Buildings:SpatialLayer.Land,
+            float offset=name.StartsWith("Road")||name=="MTK buildings"||name=="MTK foundations"||name.Contains("vegetation",StringComparison.OrdinalIgnoreCase)?3:0;
+            Presentation.Add(name,node.transform,points,triangles,colors,material,name.StartsWith("Road")?SpatialLayer.Roads:name.Contains("vegetation",StringComparison.OrdinalIgnoreCase)?SpatialLayer.Vegetation:name.StartsWith("MTK",StringComparison.Ordinal)?SpatialLayer.Buildings:SpatialLayer.Land,
                 MeshTopology.Triangles,uv,0,null,offset,distant?3:0);
             return;
         }

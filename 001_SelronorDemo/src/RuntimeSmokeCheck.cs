@@ -270,11 +270,12 @@ namespace Selronor.Demo
 
         /// <summary>
         /// The counter only moves for a passing claim. A failure throws with the claim text as the
-        /// message, which the callers' catch blocks log.
+        /// message, which the callers' catch blocks log; the player is told to quit with 1 first,
+        /// since Run(WorldAtlasDemo) has no catch.
         /// </summary>
         private static void Require(bool condition, string claim, ref int checks)
         {
-            if (!condition) throw new Exception(claim);
+            if (!condition) { Application.Quit(1); throw new Exception(claim); }
             checks++;
         }
     }

@@ -779,7 +779,7 @@ namespace Selronor.Demo
             if (GUILayout.Button("Uusi reitti")) { SetPlan(new VoyagePlan()); editing = true; show = true; }
             if (GUILayout.Button(editing ? "Lopeta pisteiden lisääminen" : "Lisää reittipisteitä karttaa napsauttamalla")) { editing = !editing; show = true; }
             if (Plan.points.Count > 0 && GUILayout.Button("Poista viimeinen piste"))
-            { revision++; Plan.points.RemoveAt(Plan.points.Count - 1); Active = false; Redraw(); }
+                RemoveWaypoint(Plan.points.Count - 1);
             Vector3 boat;
             if (gps.TryPosition(out boat) && GUILayout.Button("Oma sijainti reittipisteeksi")) AddWaypoint(boat);
             bool wasEnabled = GUI.enabled; GUI.enabled = wasEnabled && !Planning && Plan.points.Count >= 2;

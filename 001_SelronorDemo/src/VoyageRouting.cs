@@ -255,7 +255,7 @@ namespace Selronor.Demo
                 // maximum of 6.
                 float land = shore[i] < 0 ? 100000 : shore[i] * cellSize;
                 float isle = island[i] < 0 ? 100000 : island[i] * cellSize;
-                if (preference == RoutePreference.Direct) volume[i] = suitable[i] ? 1 : 3;
+                if (preference == RoutePreference.PreferFairways) volume[i] = suitable[i] ? 1 : 3;
                 else if (preference == RoutePreference.AvoidFairways) volume[i] = fairway[i] ? 6 : 1;
                 else if (preference == RoutePreference.FollowShore) volume[i] = 1 + Math.Min(5, Math.Abs(land - shoreRange) / shoreRange);
                 else if (preference == RoutePreference.Islands) volume[i] = 1 + Math.Min(5, Math.Abs(isle - shoreRange) / shoreRange);
