@@ -75,5 +75,17 @@ namespace Selronor.Tests
             Assert.True(scene.Ais.Traffic.Count > 0, "no vessel from the AIS snapshot");
             Assert.True(scene.Waterways.FeatureCount > 0, "no waterway feature");
         }
+
+        [Fact]
+        public void Kotka3DReachesReadyWithLandChartAndRouting()
+        {
+            var errors = Run("Kotka3D", 600);
+            var scene = UnityEngine.Object.FindAnyObjectByType<AisGulfDemo>();
+            Assert.NotNull(scene);
+            Assert.True(scene.UseKotkaTerrain);
+            Assert.Empty(errors);
+            Assert.True(scene.Ready, "Kotka3D did not reach Ready");
+            Assert.True(scene.Land.Loaded && scene.Marine.Loaded && scene.Marine.RoutingReady);
+        }
     }
 }
