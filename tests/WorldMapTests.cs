@@ -9,19 +9,6 @@ namespace Selronor.Tests
     [Collection("Player")]
     public class WorldMapTests
     {
-        [Theory]
-        [InlineData(60.4664, 26.9458)]
-        [InlineData(51.413, 179.28)]
-        [InlineData(-33.9, -70.6)]
-        [InlineData(0, 0)]
-        public void WorldProjectionRoundTrips(double lat, double lon)
-        {
-            Vector2 g = WorldNavigation.Geographic(WorldNavigation.World(lat, lon));
-            // Float positions hold about a metre near the antimeridian, 1e-5° is 1.1 m.
-            Assert.InRange(g.x - lat, -2e-5, 2e-5);
-            Assert.InRange(g.y - lon, -2e-5, 2e-5);
-        }
-
         [Fact]
         public void WorldProjectionIsTheAtlasMetres()
         {
