@@ -98,22 +98,23 @@ namespace Selronor.Tests
         public void PlannerRoutesAroundAnObstacleAndReportsBlockedRoutes()
         {
             var boat = new VesselProfile("test", 9, 3, 1, .5, 1);
-            var result = MarineRoutePlanner.Plan(Bay(false), boat, new Point(40, 40), new Point(260, 40), 0, .3);
+            var bay = Bay(false);
+            var result = MarineRoutePlanner.Plan(bay, boat, new Point(40, 40), new Point(260, 40), 0, .3);
             Assert.True(result.Found, result.Reason);
             Assert.Equal(new Point(40, 40), result.Points[0]);
             Assert.Equal(new Point(260, 40), result.Points[^1]);
             Assert.Contains(result.Points, p => p.Z > 150); // around the north end of the wall
-            for (int i = 1; i < result.Points.Count; i++) Assert.True(Bay(false).CanTraverse(result.Points[i - 1], result.Points[i], boat, 0, .3));
+            for (int i = 1; i < result.Points.Count; i++) Assert.True(bay.CanTraverse(result.Points[i - 1], result.Points[i], boat, 0, .3));
             var blocked = MarineRoutePlanner.Plan(Bay(true), boat, new Point(40, 40), new Point(260, 40), 0, .3);
             Assert.False(blocked.Found);
             Assert.Single(blocked.Points);
             Assert.False(string.IsNullOrEmpty(blocked.Reason));
             // Too deep a draft for 10 m of water: the start itself is refused; high water lets it pass.
             var deep = new VesselProfile("deep", 9, 3, 9.5, .5, 1);
-            Assert.False(Bay(false).CanOccupy(new Point(40, 40), deep, 0, .3));
-            Assert.True(Bay(false).CanOccupy(new Point(40, 40), deep, 1, .3));
-            Assert.False(Bay(false).CanOccupy(new Point(2, 40), boat, 0, .3)); // footprint reaches off the grid
-            Assert.False(MarineRoutePlanner.Plan(Bay(false), deep, new Point(40, 40), new Point(260, 40), 0, .3).Found);
+            Assert.False(bay.CanOccupy(new Point(40, 40), deep, 0, .3));
+            Assert.True(bay.CanOccupy(new Point(40, 40), deep, 1, .3));
+            Assert.False(bay.CanOccupy(new Point(2, 40), boat, 0, .3)); // footprint reaches off the grid
+            Assert.False(MarineRoutePlanner.Plan(bay, deep, new Point(40, 40), new Point(260, 40), 0, .3).Found);
         }
 
         [Fact]
