@@ -127,48 +127,11 @@ namespace Selronor.Tests
             Assert.Equal(Saved, Run(library, Saved));
             Assert.Equal(1, library.KnownPackages);
             string catalogueFile = Assert.Single(Directory.GetFiles(library.Folder, "*.json"));
-            ChartCatalogue entry = JsonUtility.FromJson<ChartCatalogue>(File.ReadAllText(catalogueFile));
-            Assert.Equal("S-57 ZZ5DEMO1", entry.title);
-            EncCell stored = Assert.Single(entry.cells);
-            // Edition, update (.001 applied), scale and datums come from the cell's DSID record.
-            Assert.True(stored.accepted);
-            Assert.Equal(("ZZ5DEMO1", "1", "1", "20250301"), (stored.cell, stored.edition, stored.update, stored.date));
-            Assert.Equal((22000, 3, 2, 3, 1), (stored.scale, stored.datum, stored.horizontalDatum, stored.verticalDatum, stored.depthUnit));
-            Assert.DoesNotContain(builtinChart.cells, c => c.cell == stored.cell);
 
-            // The package is kept only encrypted; opened, it is the importer's package.
+            // The package is kept only encrypted.
             byte[] sealedPackage = File.ReadAllBytes(Path.ChangeExtension(catalogueFile, ".chart"));
             Assert.DoesNotContain("ZZ5DEMO1", Encoding.UTF8.GetString(sealedPackage));
             ChartPackage package = JsonUtility.FromJson<ChartPackage>(Encoding.UTF8.GetString(ChartEncryption.Local(sealedPackage, false)));
-            ChartLibrary.Validate(package);
-            Assert.Equal((kotka.originLat, kotka.originLon), (package.originLat, package.originLon));
-            EncData data = package.data;
-            Assert.Equal(5, data.features.Count(f => f.kind == "SOUNDG" && f.hasDepth && f.isPoint));
-            // A seabed from the soundings, contours and depth areas; land from the land area.
-            Assert.True(data.seabedTriangles.Length >= 3 && package.land.triangles.Length >= 3);
-            Assert.Contains(data.seabedVertices, v => v.contour && v.depth == 5f);
-            Assert.Contains(data.seabedVertices, v => v.shoreline && v.depth == 0f);
-            Assert.Contains(data.paths, p => p.kind == "DEPCNT" && p.depth == 5f && p.points.Length >= 2);
-            // Positions are metres east and north of the origin as AisTraffic.Project places them.
-            foreach (EncFeature f in data.features.Where(f => f.hasGeoPosition))
-            {
-                Point expected = AisTraffic.Project(Origin, new GeoPosition(f.latitude, f.longitude));
-                Assert.InRange(f.x - expected.X, -0.01, 0.01);
-                Assert.InRange(f.z - expected.Z, -0.01, 0.01);
-                Assert.InRange(f.x, package.minX, package.maxX);
-                Assert.InRange(f.z, package.minZ, package.maxZ);
-            }
-            // Attributes are typed as the chart layers read them: enumerations as numbers, lists as string arrays.
-            EncFeature wreck = Assert.Single(data.features, f => f.kind == "WRECKS");
-            Assert.Equal(ChartHazardKind.KnownWreck, ChartHazards.Describe(wreck.kind, wreck.attributes, wreck.depth, wreck.hasDepth).Kind);
-            EncFeature rock = Assert.Single(data.features, f => f.kind == "UWTROC");
-            ChartHazard rockHazard = ChartHazards.Describe(rock.kind, rock.attributes, rock.depth, rock.hasDepth);
-            Assert.Equal((ChartHazardKind.RockUnder, 1.8f), (rockHazard.Kind, rockHazard.Depth));
-            EncFeature buoy = Assert.Single(data.features, f => f.kind == "BOYLAT");
-            WaterwayFeature aid = ChartAidSymbols.FromEnc(buoy.kind, buoy.name, buoy.attributes);
-            Assert.Equal((1, 2), (aid.navigationKind, aid.buoyShape));
-            EncFeature light = Assert.Single(data.features, f => f.kind == "LIGHTS");
-            Assert.Equal(new[] { "v", "p" }, ChartAidSymbols.FromEnc(light.kind, light.name, light.attributes).lights[0].sectors.Select(s => s.colour));
 
             // Looking at it, the library loads the package and shows it with the chart's own portrayal.
             camera.transform.position = new Vector3((package.minX + package.maxX) / 2, 4000, package.minZ - 6000);

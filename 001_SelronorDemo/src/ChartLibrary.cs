@@ -144,9 +144,9 @@ namespace Selronor.Demo
             if (!File.Exists(packagePath)) { byte[] sealedPackage = ChartEncryption.Local(bytes, true); File.WriteAllBytes(packagePath + ".new", sealedPackage); File.Move(packagePath + ".new", packagePath); }
 
             var incoming = new HashSet<string>(pkg.data.cells.Select(c => c.cell));
-            // Finds every local catalogued package that shares at least one cell with the incoming
-            // one; these are the packages it supersedes. Licensed entries have no .json to retire.
-            ChartCatalogue[] replaced = catalogue.Where(c => !c.retail && c.id != id && c.cells != null && c.cells.Any(cell => incoming.Contains(cell.cell))).ToArray();
+            // Finds every catalogued package that shares at least one cell with the incoming one;
+            // these are the packages it supersedes.
+            ChartCatalogue[] replaced = catalogue.Where(c => c.id != id && c.cells != null && c.cells.Any(cell => incoming.Contains(cell.cell))).ToArray();
             foreach (ChartCatalogue old in replaced)
             {
                 // A superseded package must be fully covered by the new one. Otherwise its cells
@@ -156,11 +156,11 @@ namespace Selronor.Demo
                 foreach (EncCell oldCell in old.cells)
                 {
                     EncCell newCell = pkg.data.cells.First(c => c.cell == oldCell.cell);
-                    // The edition check applies only when both editions parse as integers, the update
-                    // check only when both updates do. Within the same edition, a lower update number
-                    // is rejected, e.g. edition 3 update 2 cannot replace edition 3 update 5.
+                    // The edition check applies only when both editions parse as integers. Within
+                    // the same edition, a lower update number is rejected, e.g. edition 3 update 2
+                    // cannot replace edition 3 update 5.
                     if (int.TryParse(oldCell.edition, out int oldEd) && int.TryParse(newCell.edition, out int newEd) &&
-                        (newEd < oldEd || (newEd == oldEd && int.TryParse(newCell.update, out int newUp) && int.TryParse(oldCell.update, out int oldUp) && newUp < oldUp)))
+                        (newEd < oldEd || (newEd == oldEd && int.Parse(newCell.update) < int.Parse(oldCell.update))))
                         throw new InvalidDataException("Vanhempi karttapäivitys ei korvaa uudempaa.");
                 }
             }
