@@ -554,7 +554,7 @@ namespace Selronor.Demo
             switch (menu.SettingsCategory)
             {
                 case 0:
-                    if (menu.Section("Maanpinta, tiet ja rakennukset", true)) DrawLandPanel(false);
+                    if (Land != null && menu.Section("Maanpinta, tiet ja rakennukset", true)) DrawLandPanel(false);
                     if (menu.Section("Paikannimet", false)) GetComponent<NavigationPlaces>()?.DrawSettings();
                     if (menu.Section("Näyttötila", false)) voyage?.DrawDisplayModes();
                     break;
@@ -586,7 +586,7 @@ namespace Selronor.Demo
                     UnityEngine.GUILayout.Label("SELRONOR • Navigointidata / 3D");
                     UnityEngine.GUILayout.Label("MML korkeusmalli 2 m / N2000 • näyttöverkko 25 / 100 m\nDigiroad • korkeuden näyttökerroin 3×\nMaan ja merisyvyyden vertailutasot ovat erilliset.");
                     UnityEngine.GUILayout.Label("Fintraffic / Digitraffic • CC BY 4.0\nMaanmittauslaitos • CC BY 4.0\nNatural Earth • public domain\nTarkat aineistokohtaiset lähteet ovat aineistoluettelossa.");
-                    if (menu.Section("Suorituskyky ja aineistotiedot", false)) DrawLandPanel(true);
+                    if (Land != null && menu.Section("Suorituskyky ja aineistotiedot", false)) DrawLandPanel(true);
                     break;
             }
         }
