@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using Selronor.Demo;
 using Selronor.Player;
@@ -86,6 +87,54 @@ namespace Selronor.Tests
             Assert.Empty(errors);
             Assert.True(scene.Ready, "Kotka3D did not reach Ready");
             Assert.True(scene.Land.Loaded && scene.Marine.Loaded && scene.Marine.RoutingReady);
+        }
+    }
+
+    // The self-check runs that read their flags from the command line, started as a user starts them: the player in its
+    // own process, on the plain Kotka3D data. Each ends by itself with its verdict and its report.
+    public class SelfCheckRunTests : IDisposable
+    {
+        readonly string folder = Path.Combine(Path.GetTempPath(), "selronor-run-" + Guid.NewGuid().ToString("N"));
+
+        public SelfCheckRunTests() { Directory.CreateDirectory(folder); }
+
+        public void Dispose() { try { Directory.Delete(folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
+
+        /// <summary>Runs the player with the given arguments; returns its exit code (-1 if it still runs after five
+        /// minutes) and what it logged.</summary>
+        (int exit, string log) Player(params string[] args)
+        {
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+            foreach (string arg in args) info.ArgumentList.Add(arg);
+            info.Environment["SELRONOR_PERSISTENT_DATA"] = Path.Combine(folder, "data");
+            info.Environment["SELRONOR_WEB_HOSTS"] = "meri.digitraffic.fi=http://127.0.0.1:9";
+            using Process process = Process.Start(info)!;
+            var log = process.StandardOutput.ReadToEndAsync();
+            bool ended = process.WaitForExit(300000);
+            if (!ended) process.Kill(true);
+            return (ended ? process.ExitCode : -1, log.Result);
+        }
+
+        [Fact]
+        public void PerformanceRunMeasuresEveryViewAndWritesItsReport()
+        {
+            string report = Path.Combine(folder, "performance.json");
+            var (exit, log) = Player("-scene", "Kotka3D", "--selronor-performance", "--uxv-report", report);
+            Assert.True(exit == 0, log);
+            var result = JsonUtility.FromJson<PerformanceChecks.Report>(File.ReadAllText(report));
+            Assert.Equal(5, result.views.Count);
+            Assert.Equal(0, result.runtimeErrors);
+        }
+
+        [Fact]
+        public void StressRunVisitsEveryViewAndWritesItsReport()
+        {
+            string report = Path.Combine(folder, "stress.json");
+            var (exit, log) = Player("-scene", "Kotka3D", "--uxv-stress", "--uxv-stress-report", report);
+            Assert.True(exit == 0, log);
+            Assert.Contains("UXV30FLEET_STRESS_VIEW 24 ", log);
+            Assert.StartsWith("{\"views\":24,\"runtimeErrors\":0,", File.ReadAllText(report));
         }
     }
 }

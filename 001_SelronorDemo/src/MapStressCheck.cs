@@ -42,8 +42,8 @@ namespace Selronor.Demo
             Debug.Log("UXV30FLEET_STRESS_START");
             float deadline = Time.realtimeSinceStartup + 90;
             AisGulfDemo map;
-            // Waits up to 90 real seconds for the map and its land data to load.
-            while (!(map = FindAnyObjectByType<AisGulfDemo>()) || map.Land == null || !map.Land.Loaded)
+            // Waits up to 90 real seconds for the map, its land data and the rest of its layers to load.
+            while (!(map = FindAnyObjectByType<AisGulfDemo>()) || map.Land == null || !map.Land.Loaded || !map.Ready)
             {
                 if (Time.realtimeSinceStartup >= deadline) break;
                 yield return null;

@@ -285,10 +285,11 @@ namespace UnityEngine
             pendingDestroy.Clear(); pendingScene = null; quitRequested = false; exitCode = 0;
         }
 
-        /// <summary>Destroys everything not kept with DontDestroyOnLoad and builds the named scene.</summary>
-        internal static void SwitchScene(string name)
+        /// <summary>Destroys everything not kept with DontDestroyOnLoad and builds the named scene. The first scene of a
+        /// run destroys nothing: objects made before it (BeforeSceneLoad) belong to it, as in Unity.</summary>
+        internal static void SwitchScene(string name, bool first = false)
         {
-            foreach (var go in objects.Where(g => g.transform.parent == null && !g.keepOnLoad).ToArray()) if (!go.destroyed) DestroyNow(go);
+            if (!first) foreach (var go in objects.Where(g => g.transform.parent == null && !g.keepOnLoad).ToArray()) if (!go.destroyed) DestroyNow(go);
             var previous = SceneManagement.SceneManager.active;
             SceneManagement.SceneManager.active = new SceneManagement.Scene(name);
             Time.LevelLoaded();
