@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Selronor.Demo;
 using Selronor.Player;
 using UnityEngine;
@@ -15,10 +16,10 @@ namespace Selronor.Tests
     public class SceneStartTests
     {
         /// <summary>
-        /// Runs the scene for the given frames with a fresh persistentDataPath; returns the errors it logged. The AIS
+        /// Runs the scene for the given frames (and player options) with a fresh persistentDataPath; returns the errors it logged. The AIS
         /// layer's fetch goes to a closed local port, so it fails at once and the bundled snapshot stays in use.
         /// </summary>
-        static List<string> Run(string scene, int frames)
+        static List<string> Run(string scene, int frames, params string[] options)
         {
             string folder = Path.Combine(Path.GetTempPath(), "selronor-" + scene + "-" + Guid.NewGuid().ToString("N"));
             string saved = Environment.GetEnvironmentVariable("SELRONOR_PERSISTENT_DATA");
@@ -31,7 +32,7 @@ namespace Selronor.Tests
             Environment.SetEnvironmentVariable("SELRONOR_PERSISTENT_DATA", folder);
             Environment.SetEnvironmentVariable("SELRONOR_WEB_HOSTS", "meri.digitraffic.fi=http://127.0.0.1:9");
             Application.logMessageReceived += capture;
-            try { Assert.Equal(0, PlayerProgram.Run(new[] { "-scene", scene, "-frames", frames.ToString() })); }
+            try { Assert.Equal(0, PlayerProgram.Run(new[] { "-scene", scene, "-frames", frames.ToString() }.Concat(options).ToArray())); }
             finally
             {
                 Application.logMessageReceived -= capture;
@@ -75,6 +76,16 @@ namespace Selronor.Tests
             Assert.True(scene.Ready, "AisGulf did not reach Ready");
             Assert.True(scene.Ais.Traffic.Count > 0, "no vessel from the AIS snapshot");
             Assert.True(scene.Waterways.FeatureCount > 0, "no waterway feature");
+        }
+
+        [Fact]
+        public void AisGulfSettingsPagesThatShowTheKotkaLandDrawWithoutIt()
+        {
+            string script = Path.GetTempFileName();
+            File.WriteAllLines(script, new[] { "35 click Asetukset", "40 click \"Kartta ja maasto\"", "45 click \"Kaikki asetukset\"",
+                "50 click \"Tietoja ja lähteet\"", "55 click \"Suorituskyky ja aineistotiedot\"" });
+            try { Assert.Empty(Run("AisGulf", 60, "-input", script)); }
+            finally { File.Delete(script); }
         }
 
         [Fact]
