@@ -149,6 +149,7 @@ namespace Selronor.Demo
             ChartCatalogue[] replaced = catalogue.Where(c => c.id != id && c.cells != null && c.cells.Any(cell => incoming.Contains(cell.cell))).ToArray();
             foreach (ChartCatalogue old in replaced)
             {
+                if (old.retail) throw new InvalidDataException("Paketti sisältää lisenssiin sidotussa karttapaketissa olevan karttasolun.");
                 // A superseded package must be fully covered by the new one. Otherwise its cells
                 // that are missing from the new import would disappear once the old entry is
                 // retired.
