@@ -524,6 +524,7 @@ public sealed class MapViewportRig : MonoBehaviour
             if (GUI.Button(row, "Seuraa valittua AIS"))
             {
                 follow[i] = ais?.SelectedMmsi ?? 0;
+                followOwn[i] = false;
                 followFleet[i] = "";
                 linked[i] = false;
                 controls[i].Reset();
@@ -534,6 +535,7 @@ public sealed class MapViewportRig : MonoBehaviour
             {
                 follow[i] = 0;
                 followFleet[i] = fleet?.SelectedIdentity ?? "";
+                followOwn[i] = false;
                 linked[i] = false;
                 controls[i].Reset();
                 options = -1;
