@@ -147,7 +147,7 @@ namespace Selronor.Demo
             // Quit is requested before throwing, so a timeout still ends the process with exit
             // code 1.
             if (demo == null || !demo.Ready) { Application.Quit(1); throw new Exception("Performance startup timeout"); }
-            if (!RenderParticipants<SpatialMapPresentation>.Active.Contains(demo.Land.Presentation)) throw new Exception("Presentation missing from active rendering registry");
+            if (!RenderParticipants<SpatialMapPresentation>.Active.Contains(demo.Land.Presentation)) { Application.Quit(1); throw new Exception("Presentation missing from active rendering registry"); }
             var result = new Report {
                 interfaceSeconds = demo.InterfaceSeconds,
                 startupSeconds = wait.Elapsed.TotalSeconds,
