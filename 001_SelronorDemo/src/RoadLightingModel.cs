@@ -103,7 +103,7 @@ namespace Selronor.Demo {
       // Indexes every non-tunnel motorway segment into 50 m cells so divided carriageways can find
       // their parallel twin without scanning all segments.
       var motorwaysNearby = new Dictionary<Vector2Int, List<Tuple<LitRoadSection, LitRoadPoint, LitRoadPoint>>>();
-      foreach (var section in data.segments.Where(r => r.motorway && !r.tunnel))
+      foreach (var section in data.segments.Where(r => r.motorway && !r.tunnel && r.points != null))
         for (var i = 1; i < section.points.Length; i++) {
           var a = section.points[i - 1]; var b = section.points[i];
           // Sampling at most every 50 m along the segment guarantees each 50 m cell it crosses
@@ -206,7 +206,8 @@ namespace Selronor.Demo {
       if (includeUrban)
         foreach (var area in data.parking ?? Array.Empty<LitParkingArea>())
           foreach (var lamp in area.lamps ?? Array.Empty<LitRoadPoint>())
-            AddLamp(new Vector3(lamp.x, ground?.Invoke(lamp.x, lamp.z) ?? 0f, lamp.z), 8f, area.id, true);
+            AddLamp(new Vector3(lamp.x, lamp.hasElevation ? lamp.elevation : ground?.Invoke(lamp.x, lamp.z) ?? 0f,
+              lamp.z), 8f, area.id, true);
       return result;
 
       void AddLamp(Vector3 position, float height, string section, bool assumed) {
