@@ -97,6 +97,15 @@ namespace Selronor.Demo
             refresh = null;
         }
 
+        void OnDisable()
+        {
+            // A load cut short by disabling is run again once the component is enabled.
+            if (refresh == null) return;
+            StopCoroutine(refresh);
+            refresh = null;
+            dirty = true;
+        }
+
         void OnDestroy()
         {
             // Nodes are children of this object and go with it; only meshes and materials need

@@ -203,6 +203,8 @@ namespace UnityEngine
             }
             return Engine.StartCoroutine(this, routine);
         }
+
+        public void StopCoroutine(Coroutine routine) => Engine.StopCoroutine(routine);
     }
 
     public class Transform : Component

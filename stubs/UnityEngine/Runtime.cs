@@ -158,6 +158,7 @@ namespace UnityEngine
             Step(c);
             return c;
         }
+        internal static void StopCoroutine(Coroutine c) => Finish(c, false);
         internal static void StopAllCoroutines(MonoBehaviour owner) { foreach (var c in coroutines.Where(c => ReferenceEquals(c.owner, owner)).ToArray()) Finish(c, false); }
 
         static void Finish(Coroutine c, bool resumeWaiters)
