@@ -27,6 +27,7 @@ namespace Selronor.Demo {
 		readonly List<Task<List<Chunk>>> preparations=
 			new List<Task<List<Chunk>>>();
 		readonly HashSet<Transform> removedParents=new HashSet<Transform>();
+		readonly Dictionary<Transform,int> removalCounts=new Dictionary<Transform,int>();
 		public int CullCandidates { get; private set; }
 		public int CullLeafTests { get; private set; }
 		public int CullNodesVisited { get; private set; }
@@ -93,6 +94,7 @@ namespace Selronor.Demo {
 		public void Remove (Transform parent)
 		{
 			removedParents.Add(parent);
+			removalCounts.TryGetValue(parent,out int removalCount);removalCounts[parent]=removalCount+1;
 			// Bumping the generation makes any in-flight index build stale. The empty index keeps
 			// queries valid while positions in the chunk list change.
 			indexGeneration++;
@@ -123,6 +125,7 @@ namespace Selronor.Demo {
 			public float FarOnlyPixel;
 			public ZoomClass ZoomCategory;
 			public int ViewMask;
+			public int Removals;
 			public float LastSeen; public bool Visible;
 			/// <summary>
 			/// Estimated GPU size. Each vertex takes 28 bytes (position 12, normal 12, colour 4),
@@ -175,15 +178,19 @@ namespace Selronor.Demo {
 					detailMetres,topology,uv,boundsPadding,suppliedNormals,nearOnlyPixel,farOnlyPixel,
 					annotation,zoomCategory,microPixel));
 			} else {
+				removedParents.Remove(parent);
+				removalCounts.TryGetValue(parent,out int removals);
 				// Reconstructing bounds and mesh batches is the lengthy work, so keep
 				// it off the presentation thread; source objects are immutable.
 				void Schedule () => preparations.Add(Task.Run(async()=>
 						{
 							await preparationSlots.WaitAsync().ConfigureAwait(false);
 							try {
-						return Build(name,parent,vertices,triangles,colors,material,
+						var result=Build(name,parent,vertices,triangles,colors,material,
 							detailMetres,topology,uv,boundsPadding,suppliedNormals,nearOnlyPixel,farOnlyPixel,
 							annotation,zoomCategory,microPixel);
+						foreach(var built in result)built.Removals=removals;
+						return result;
 					} finally {
 						preparationSlots.Release();
 					}
@@ -288,7 +295,8 @@ namespace Selronor.Demo {
 				// Tasks started before a Remove can still return chunks for that parent, so those
 				// are dropped here, as are chunks whose parent has been destroyed.
 				foreach (var chunk in task.Result)
-					if (chunk.Parent!=null && !removedParents.Contains(chunk.Parent))
+					if (chunk.Parent!=null && !removedParents.Contains(chunk.Parent) &&
+						(removalCounts.TryGetValue(chunk.Parent,out int current)?current:0)==chunk.Removals)
 						chunks.Add(chunk);
 				nextCull=0;
 			}
