@@ -132,8 +132,8 @@ namespace Selronor.Demo
         public List<VoyagePlan> ListMetadata(){var list=new List<VoyagePlan>();foreach(var row in Rows("SELECT id,kind,name,display_background FROM voyages ORDER BY utc DESC",4))list.Add(new VoyagePlan{id=row[0],kind=row[1],name=row[2],showInBackground=row[3]=="1"});return list;}
         public VoyagePlan Get(string id)
         {
-            var rows=Rows("SELECT payload FROM voyages WHERE id=?",1,id);if(rows.Count!=1)throw new InvalidDataException("Suunnitelmaa ei löytynyt.");
-            var p=JsonUtility.FromJson<VoyagePlan>(rows[0][0]);
+            var rows=Rows("SELECT payload,display_background FROM voyages WHERE id=?",2,id);if(rows.Count!=1)throw new InvalidDataException("Suunnitelmaa ei löytynyt.");
+            var p=JsonUtility.FromJson<VoyagePlan>(rows[0][0]);p.showInBackground=rows[0][1]=="1";
             // The payload of a track holds no points, so they are rebuilt from gps_samples in
             // sequence order; if no samples exist, whatever points the payload held are kept.
             if(p.kind=="track"){var points=Rows("SELECT payload FROM gps_samples WHERE voyage_id=? ORDER BY sequence",1,id);if(points.Count>0){p.points.Clear();foreach(var row in points)p.points.Add(JsonUtility.FromJson<VoyagePoint>(row[0]));}}
