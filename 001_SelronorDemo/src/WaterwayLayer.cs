@@ -599,7 +599,7 @@ namespace Selronor.Demo
             {
                 GUILayout.Label(selected.Data.name + " • " + selected.Data.id);
                 LightView.DrawPanel(visible => SetLayerVisible("sectors", visible));
-                GUILayout.TextArea(selected.Data.attributes);
+                GUILayout.TextArea(selected.Data.attributes ?? "");
                 if (GUILayout.Button("Poista kohdevalinta")) { selected = null; LightView.Clear(); }
             }
             GUILayout.Label("Väylävirasto / CC BY 4.0 • alue rajattu ja esitystä muokattu\n" +
