@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
-namespace Selronor.Demo{[Serializable]public sealed class RotatingOptic{public string lightId,source;public float period,phase,width=5;public float[] panels;}[Serializable]public sealed class LighthouseOpticsData{public RotatingOptic[] optics=Array.Empty<RotatingOptic>();}public static class LighthouseOptics{public static LighthouseOpticsData Parse(string json){if(json==null||json.Length>1048576) throw new InvalidDataException("Optiikka-aineisto on liian suuri.");LighthouseOpticsData data=JsonUtility.FromJson<LighthouseOpticsData>(json);if(data?.optics==null||data.optics.Length>1000) throw new InvalidDataException("Optiikkaluettelo puuttuu.");foreach(RotatingOptic o in data.optics){if(o!=null&&!string.IsNullOrWhiteSpace(o.lightId)&&Uri.TryCreate(o.source,UriKind.Absolute,out Uri source)&&source.Scheme=="https"&&Finite(o.period)&&o.period>=1&&o.period<=3600&&Finite(o.width)&&o.width>0&&o.width<=90&&Finite(o.phase)&&o.panels!=null&&o.panels.Length>0&&o.panels.Length<=16&&!o.panels.Any(a=>!Finite(a)||a<0||a>=360))continue;throw new InvalidDataException("Pyörivä optiikka vaatii lähdeosoitteen, kierrosajan ja keilojen suuntakulmat.");}if(data.optics.Select(o=>o.lightId).Distinct().Count()!=data.optics.Length)throw new InvalidDataException("Sama loisto esiintyy kahdesti.");return data;}static bool Finite(float n){return !float.IsNaN(n)&&!float.IsInfinity(n);}public static float BeamBearing(RotatingOptic o,double time,float panel){return Mathf.Repeat(o.phase+((float)(time%o.period)/o.period)*360+panel,360);}}
+namespace Selronor.Demo{
 
 /// <summary>
 /// Bounding-volume tree over the given boxes; the array is held by reference, not copied, so the
