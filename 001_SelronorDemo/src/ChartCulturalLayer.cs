@@ -245,34 +245,34 @@ namespace Selronor.Demo
     /// <summary>Runtime checks of the station, landmark and installation classification.</summary>
     public static class ChartCulturalChecks
     {
-        internal static ChartCulturalKind of(string kind, string attrs = "{}") { return ChartCultural.FromEnc(kind, attrs); }
+        internal static ChartCulturalKind Classify(string kind, string attrs = "{}") { return ChartCultural.FromEnc(kind, attrs); }
         public static int Run()
         {
             // Every passed check increments n, and the first failed check throws. The returned
             // count is therefore the number of passed checks.
             int n = 0; void Check(bool ok, string name) { if (!ok) throw new System.Exception("Stations/landmarks/installations: " + name); n++; }
-            Check(of("PILBOP") == ChartCulturalKind.Pilot, "pilot boarding place");
-            Check(of("BUISGL", "{\"FUNCTN\":[\"11\"]}") != ChartCulturalKind.Pilot, "pilot office is not offshore boarding place");
-            Check(of("CGUSTA") == ChartCulturalKind.Coastguard, "coastguard station");
-            Check(of("CHKPNT", "{\"CATCHP\":2}") == ChartCulturalKind.Border, "border checkpoint explicit category");
-            Check(of("CHKPNT", "{\"INFORM\":\"Border Control for pleasure boats\"}") == ChartCulturalKind.Border, "explicit source border information");
-            Check(of("CHKPNT") == ChartCulturalKind.None, "unspecified checkpoint is not passport control");
-            Check(of("CHKPNT", "{\"CATCHP\":1}") == ChartCulturalKind.Customs && of("CUSTST") == ChartCulturalKind.Customs, "customs categories");
-            Check(of("BUISGL", "{\"FUNCTN\":[\"3\"]}") == ChartCulturalKind.Customs, "customs office in building");
-            Check(of("LNDMRK", "{\"CATLMK\":[\"19\"]}") == ChartCulturalKind.Wind, "windmotor");
-            Check(of("LNDMRK", "{\"CATLMK\":[\"18\"]}") != ChartCulturalKind.Wind, "windmill is not wind turbine");
-            Check(of("LNDMRK", "{\"CATLMK\":[\"7\"],\"FUNCTN\":[\"31\"]}") == ChartCulturalKind.RadioMast, "radio mast confirmed");
-            Check(of("LNDMRK", "{\"CATLMK\":[\"7\"],\"FUNCTN\":[\"30\"]}") == ChartCulturalKind.RadioMast, "TV mast same broadcasting graphic");
-            Check(of("LNDMRK", "{\"CATLMK\":[\"7\"],\"FUNCTN\":[\"29\"]}") == ChartCulturalKind.Mast, "general communications not falsely specialised as radio");
-            Check(of("LNDMRK", "{\"CATLMK\":[\"17\"]}") == ChartCulturalKind.Tower, "tower");
-            Check(of("SILTNK", "{\"CATSIL\":4}") == ChartCulturalKind.WaterTower, "water tower actual silo/tank category");
-            Check(of("SILTNK", "{\"CATSIL\":2}") == ChartCulturalKind.None, "ordinary tank not water tower");
-            Check(of("CBLSUB") == ChartCulturalKind.Cable && of("PIPSOL") == ChartCulturalKind.Pipeline, "submarine lines");
-            Check(of("FERYRT", "{\"CATFRY\":1}") == ChartCulturalKind.Ferry && of("FERYRT", "{\"CATFRY\":2}") == ChartCulturalKind.CableFerry, "free ferry versus cable ferry");
-            Check(of("FERYRT", "{\"CATFRY\":3}") == ChartCulturalKind.IceFerry, "ice ferry not cable ferry");
-            Check(of("FERYRT") == ChartCulturalKind.UnknownFerry, "missing ferry category explicit");
+            Check(Classify("PILBOP") == ChartCulturalKind.Pilot, "pilot boarding place");
+            Check(Classify("BUISGL", "{\"FUNCTN\":[\"11\"]}") != ChartCulturalKind.Pilot, "pilot office is not offshore boarding place");
+            Check(Classify("CGUSTA") == ChartCulturalKind.Coastguard, "coastguard station");
+            Check(Classify("CHKPNT", "{\"CATCHP\":2}") == ChartCulturalKind.Border, "border checkpoint explicit category");
+            Check(Classify("CHKPNT", "{\"INFORM\":\"Border Control for pleasure boats\"}") == ChartCulturalKind.Border, "explicit source border information");
+            Check(Classify("CHKPNT") == ChartCulturalKind.None, "unspecified checkpoint is not passport control");
+            Check(Classify("CHKPNT", "{\"CATCHP\":1}") == ChartCulturalKind.Customs && Classify("CUSTST") == ChartCulturalKind.Customs, "customs categories");
+            Check(Classify("BUISGL", "{\"FUNCTN\":[\"3\"]}") == ChartCulturalKind.Customs, "customs office in building");
+            Check(Classify("LNDMRK", "{\"CATLMK\":[\"19\"]}") == ChartCulturalKind.Wind, "windmotor");
+            Check(Classify("LNDMRK", "{\"CATLMK\":[\"18\"]}") != ChartCulturalKind.Wind, "windmill is not wind turbine");
+            Check(Classify("LNDMRK", "{\"CATLMK\":[\"7\"],\"FUNCTN\":[\"31\"]}") == ChartCulturalKind.RadioMast, "radio mast confirmed");
+            Check(Classify("LNDMRK", "{\"CATLMK\":[\"7\"],\"FUNCTN\":[\"30\"]}") == ChartCulturalKind.RadioMast, "TV mast same broadcasting graphic");
+            Check(Classify("LNDMRK", "{\"CATLMK\":[\"7\"],\"FUNCTN\":[\"29\"]}") == ChartCulturalKind.Mast, "general communications not falsely specialised as radio");
+            Check(Classify("LNDMRK", "{\"CATLMK\":[\"17\"]}") == ChartCulturalKind.Tower, "tower");
+            Check(Classify("SILTNK", "{\"CATSIL\":4}") == ChartCulturalKind.WaterTower, "water tower actual silo/tank category");
+            Check(Classify("SILTNK", "{\"CATSIL\":2}") == ChartCulturalKind.None, "ordinary tank not water tower");
+            Check(Classify("CBLSUB") == ChartCulturalKind.Cable && Classify("PIPSOL") == ChartCulturalKind.Pipeline, "submarine lines");
+            Check(Classify("FERYRT", "{\"CATFRY\":1}") == ChartCulturalKind.Ferry && Classify("FERYRT", "{\"CATFRY\":2}") == ChartCulturalKind.CableFerry, "free ferry versus cable ferry");
+            Check(Classify("FERYRT", "{\"CATFRY\":3}") == ChartCulturalKind.IceFerry, "ice ferry not cable ferry");
+            Check(Classify("FERYRT") == ChartCulturalKind.UnknownFerry, "missing ferry category explicit");
             var text = Resources.Load<TextAsset>("MarineENC/Kotka"); var recorded = JsonUtility.FromJson<EncData>(text.text); Resources.UnloadAsset(text);
-            var kinds = recorded.features.Select(f => of(f.kind, f.attributes)).ToArray();
+            var kinds = recorded.features.Select(f => Classify(f.kind, f.attributes)).ToArray();
             // These counts are fixed to the recorded Kotka data, so any change to that resource or
             // to the classification rules has to be matched here.
             Check(kinds.Count(k => k == ChartCulturalKind.Wind) == 17 && kinds.Count(k => k == ChartCulturalKind.WaterTower) == 9, "actual Kotka wind / water towers");
