@@ -250,9 +250,9 @@ namespace Selronor.Demo
                 // Every vertex is at one point, so the bounds are widened by hand to keep the
                 // renderer from being culled once offsets expand it.
                 mesh.bounds = new Bounds(position, Vector3.one * 2000); meshes.Add(mesh);
-                var object_ = new GameObject("Anchorage symbol") { layer = root.layer };
-                object_.transform.SetParent(root.transform, false); object_.AddComponent<MeshFilter>().sharedMesh = mesh;
-                object_.AddComponent<MeshRenderer>().sharedMaterial = material;
+                var symbol = new GameObject("Anchorage symbol") { layer = root.layer };
+                symbol.transform.SetParent(root.transform, false); symbol.AddComponent<MeshFilter>().sharedMesh = mesh;
+                symbol.AddComponent<MeshRenderer>().sharedMaterial = material;
             }
         }
 
@@ -266,11 +266,11 @@ namespace Selronor.Demo
             {
                 var batch = pair.Value;
                 // Area kinds pass 150 to the presentation; line-only kinds pass 0.
-                var topology = batch.Kind == ChartBoundaryKind.NatureReserve || batch.Kind == ChartBoundaryKind.MagneticAnomaly ||
+                var maximumPixel = batch.Kind == ChartBoundaryKind.NatureReserve || batch.Kind == ChartBoundaryKind.MagneticAnomaly ||
                                batch.Kind == ChartBoundaryKind.FiringArea || batch.Kind == ChartBoundaryKind.RestrictedArea || batch.Kind == ChartBoundaryKind.Anchorage ? 150 : 0;
                 if (presentation != null)
                 {
-                    batch.Lines.Register(presentation, pair.Key, batch.Root.transform, batch.Material, 0f, topology);
+                    batch.Lines.Register(presentation, pair.Key, batch.Root.transform, batch.Material, 0f, maximumPixel);
                 }
                 else
                 {

@@ -128,26 +128,26 @@ namespace Selronor.Demo {
             foreach (Vector3[] path in paths) {
                 // All paths are flattened to a height of 2 so lines sit above the verified area
                 // surface, which is laid at height 1.
-                Vector3[] endpoint = path.Select(p => new Vector3(p.x, 2f, p.z)).ToArray();
-                if (endpoint.Length < 2) continue;
+                Vector3[] flatPath = path.Select(p => new Vector3(p.x, 2f, p.z)).ToArray();
+                if (flatPath.Length < 2) continue;
                 if (area) {
                     bool verified = d != null && d.verifiedArea;
-                    Line(root, verified ? "verified boundary" : "other boundary", endpoint, verified ? ChartAidSymbols.Magenta : new Color(.5f, .5f, .5f, .55f), 1.2f, 12f, 7f);
+                    Line(root, verified ? "verified boundary" : "other boundary", flatPath, verified ? ChartAidSymbols.Magenta : new Color(.5f, .5f, .5f, .55f), 1.2f, 12f, 7f);
                 } else {
                     ++CentreLines;
                     int classification = d != null ? d.classification : 0;
-                    if (classification == 4) Line(root, "green backing", endpoint, new Color(.55f, .76f, .36f), 7f, 0f, 10f);
+                    if (classification == 4) Line(root, "green backing", flatPath, new Color(.55f, .76f, .36f), 7f, 0f, 10f);
                     // Classification 0 draws grey, 6 is dashed with 24-pixel dashes, and 4 also
                     // gets a wider green backing line beneath.
-                    Line(root, "core" + classification, endpoint, classification == 0 ? new Color(.4f, .4f, .4f) : ChartAidSymbols.Ink, 1.8f, classification == 6 ? 24 : 0, 17f);
+                    Line(root, "core" + classification, flatPath, classification == 0 ? new Color(.4f, .4f, .4f) : ChartAidSymbols.Ink, 1.8f, classification == 6 ? 24 : 0, 17f);
                     string text = DraftText(d);
                     if (text.Length > 0) {
-                        Tuple<Vector3, Vector3> anchor = Halfway(endpoint);
+                        Tuple<Vector3, Vector3> anchor = Halfway(flatPath);
                         annotations.Add(new Annotation { Position = anchor.Item1, Tangent = anchor.Item2, Text = text, Root = root });
                         if (d != null && d.approved && d.hasDepth && !d.estimated && !OmitCommercialDraft(d) && !string.IsNullOrEmpty(d.routeId)) {
                             // Remember only ends of approved, depth-qualified fairways and, where another piece of the
                             // same route ends at the same point with a different draft, show both drafts there.
-                            foreach (Vector3 terminus in new[] { endpoint[0], endpoint[endpoint.Length - 1] }) {
+                            foreach (Vector3 terminus in new[] { flatPath[0], flatPath[flatPath.Length - 1] }) {
                                 // Endpoints are matched by route, reference and position rounded
                                 // to whole units, so ends within about half a unit of each other
                                 // meet.
@@ -254,8 +254,7 @@ namespace Selronor.Demo {
             if (view != null && view.GetComponent<MapDistancePresentation>() == null) RenderFor(view);
         }
         public void RenderFor(Camera camera) {
-            Camera cam = camera;
-            if (cam == null || fontMaterial == null) return;
+            if (camera == null || fontMaterial == null) return;
             fontMaterial.mainTexture = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf").material.mainTexture;
             // Placement runs at most every 0.15 seconds, unless the viewport is in quad mode or
             // the zoom calibration changed.
@@ -263,7 +262,7 @@ namespace Selronor.Demo {
                     calibrationRevision == ZoomCalibration.Revision) return;
             nextLabels = Time.unscaledTime + .15f;
             calibrationRevision = ZoomCalibration.Revision;
-            float group = ZoomCalibration.CameraPixel(cam);
+            float cameraPixel = ZoomCalibration.CameraPixel(camera);
             int count = 0;
             List<Tuple<Rect, string>> placed = new List<Tuple<Rect, string>>();
             foreach (Annotation a in annotations) {
@@ -273,14 +272,14 @@ namespace Selronor.Demo {
                     if (a.Category == ZoomClass.Always) a.Category = ZoomCalibration.Category(a.Root.transform, "");
                     a.Classified = true;
                 }
-                if (!a.Root.activeInHierarchy || MapDistancePresentation.At(cam, a.Position) < .4f) continue;
+                if (!a.Root.activeInHierarchy || MapDistancePresentation.At(camera, a.Position) < .4f) continue;
                 Vector3 position = ChartAnnotationSurface.Place(a.Position);
-                Vector3 screen = cam.WorldToScreenPoint(position); if (screen.z <= cam.nearClipPlane || !cam.pixelRect.Contains(screen)) continue;
-                float pixel = ChartHoverIndex.MetresPerPixel(cam, screen.z); if (pixel > a.MaximumPixel || !ZoomCalibration.Visible(a.Category, Mathf.Max(pixel, group))) continue;
+                Vector3 screen = camera.WorldToScreenPoint(position); if (screen.z <= camera.nearClipPlane || !camera.pixelRect.Contains(screen)) continue;
+                float pixel = ChartHoverIndex.MetresPerPixel(camera, screen.z); if (pixel > a.MaximumPixel || !ZoomCalibration.Visible(a.Category, Mathf.Max(pixel, cameraPixel))) continue;
                 float scale = ChartHoverIndex.AnnotationScale(pixel);
                 screen.x += a.PixelOffset.x * scale;
                 screen.y += a.PixelOffset.y * scale;
-                Vector3 along = cam.WorldToScreenPoint(position + a.Tangent * 100f) - screen;
+                Vector3 along = camera.WorldToScreenPoint(position + a.Tangent * 100f) - screen;
                 // The angle is folded into -90 to 90 so text never reads upside down; a near-zero
                 // tangent keeps it horizontal.
                 float angle = a.Tangent.sqrMagnitude < .001f ? 0f : Mathf.Atan2(along.y, along.x) * Mathf.Rad2Deg; if (angle > 90f) angle -= 180f; if (angle < -90f) angle += 180f;
@@ -299,8 +298,8 @@ namespace Selronor.Demo {
                 placed.Add(Tuple.Create(box, a.CollisionGroup));
                 TextMesh t = labels[count++]; t.gameObject.SetActive(true); t.text = a.Text; t.color = a.Colour; t.characterSize = pixel * 3.2f * scale;
                 t.fontStyle = a.Italic ? FontStyle.Italic : FontStyle.Normal;
-                t.transform.position = ChartAnnotationSurface.Place(position + (cam.transform.right * a.PixelOffset.x + cam.transform.up * a.PixelOffset.y) * pixel * scale);
-                t.transform.rotation = cam.transform.rotation * Quaternion.Euler(0, 0, angle);
+                t.transform.position = ChartAnnotationSurface.Place(position + (camera.transform.right * a.PixelOffset.x + camera.transform.up * a.PixelOffset.y) * pixel * scale);
+                t.transform.rotation = camera.transform.rotation * Quaternion.Euler(0, 0, angle);
                 float radians = angle * Mathf.Deg2Rad; Func<Vector2, Vector2> rotate = p => new Vector2(p.x * Mathf.Cos(radians) - p.y * Mathf.Sin(radians), p.x * Mathf.Sin(radians) + p.y * Mathf.Cos(radians));
                 t.transform.GetChild(0).gameObject.SetActive(a.Mask || a.Underline);
                 // Underlined labels get a thin band just below the text instead of a backing block
