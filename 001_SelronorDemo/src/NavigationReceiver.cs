@@ -192,10 +192,10 @@ namespace Selronor.Demo
                 // Arrow keys are ignored while an IMGUI text field has keyboard focus or the
                 // window is unfocused.
                 var keyboard=Application.isFocused&&GUIUtility.keyboardControl==0;
-                float speed=keyboard?((Input.GetKey(KeyCode.RightArrow)?1:0)-(Input.GetKey(KeyCode.LeftArrow)?1:0))*35:0;
-                float turn=keyboard?((Input.GetKey(KeyCode.UpArrow)?1:0)-(Input.GetKey(KeyCode.DownArrow)?1:0))*3:0;
+                float steering=keyboard?((Input.GetKey(KeyCode.RightArrow)?1:0)-(Input.GetKey(KeyCode.LeftArrow)?1:0))*35:0;
+                float acceleration=keyboard?((Input.GetKey(KeyCode.UpArrow)?1:0)-(Input.GetKey(KeyCode.DownArrow)?1:0))*3:0;
                 if(keyboard&&Input.GetKey(KeyCode.Space))Fix.Speed=0;
-                SimulateStep(Time.unscaledDeltaTime,speed+PanelSteering,turn+PanelAcceleration);
+                SimulateStep(Time.unscaledDeltaTime,steering+PanelSteering,acceleration+PanelAcceleration);
             }
             // At most 128 lines are parsed per frame. While simulating, queued lines are discarded
             // so a real feed cannot overwrite the simulated fix.
@@ -208,8 +208,8 @@ namespace Selronor.Demo
             // The marker graphic is rebuilt only when the typed dimensions parse, fall within
             // these limits and differ from the current ones. These limits are looser than the ones
             // in SetDimensions.
-            if (float.TryParse(length.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var glengths) && float.TryParse(beam.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var gbeams) && float.TryParse(draft.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var gdrafts) && glengths > 0 && glengths <= 600 && gbeams > 0 && gbeams <= 100 && gdrafts >= 0 && gdrafts <= 40)
-                if (marker.Length != glengths || marker.Beam != gbeams || marker.Draft != gdrafts) { marker.GetComponent<VesselGraphic>().Configure(glengths, gbeams, gdrafts, marker.Colour); marker.Length = glengths; marker.Beam = gbeams; marker.Draft = gdrafts; }
+            if (float.TryParse(length.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var markerLength) && float.TryParse(beam.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var markerBeam) && float.TryParse(draft.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var markerDraft) && markerLength > 0 && markerLength <= 600 && markerBeam > 0 && markerBeam <= 100 && markerDraft >= 0 && markerDraft <= 40)
+                if (marker.Length != markerLength || marker.Beam != markerBeam || marker.Draft != markerDraft) { marker.GetComponent<VesselGraphic>().Configure(markerLength, markerBeam, markerDraft, marker.Colour); marker.Length = markerLength; marker.Beam = markerBeam; marker.Draft = markerDraft; }
             marker.transform.position=position;
             // Heading is used while it is less than 5 s old; otherwise the marker falls back to
             // course over ground.
