@@ -117,7 +117,7 @@ namespace Selronor.Demo
                 camera.targetTexture = texture;
                 camera.Render();
                 // ReadPixels copies from RenderTexture.active, so the target must be bound first;
-                // line 94 keeps the previous one so line 114 can restore it.
+                // previous keeps the old one so it can be restored afterwards.
                 RenderTexture.active = texture;
                 image.ReadPixels(new Rect(0f, 0f, width, height), 0, 0);
                 image.Apply();

@@ -389,7 +389,7 @@ namespace Selronor.Demo
             // Same range-and-bearing conversion as the detour loop, applied to the start point. It
             // is evaluated twice, once for latitude and once for longitude.
             diagnosticsPlan.points.Add(new VoyagePoint { lat = OpenCpnGeodesy.TravelWorld(nativeOrigin, Math.Sqrt((double)sea.x * sea.x + (double)sea.z * sea.z), Math.Atan2(sea.x, sea.z) * 180 / Math.PI).Latitude, lon = OpenCpnGeodesy.TravelWorld(nativeOrigin, Math.Sqrt((double)sea.x * sea.x + (double)sea.z * sea.z), Math.Atan2(sea.x, sea.z) * 180 / Math.PI).Longitude });
-            var d2 = OpenCpnGeodesy.TravelWorld(nativeOrigin, Math.Sqrt((double)seaDestination.x * seaDestination.x + (double)seaDestination.z * seaDestination.z), Math.Atan2(seaDestination.x, seaDestination.z) * 180 / Math.PI); diagnosticsPlan.points.Add(new VoyagePoint { lat = d2.Latitude, lon = d2.Longitude });
+            var destination = OpenCpnGeodesy.TravelWorld(nativeOrigin, Math.Sqrt((double)seaDestination.x * seaDestination.x + (double)seaDestination.z * seaDestination.z), Math.Atan2(seaDestination.x, seaDestination.z) * 180 / Math.PI); diagnosticsPlan.points.Add(new VoyagePoint { lat = destination.Latitude, lon = destination.Longitude });
             // Injected hazard and depth issues must keep the proposal visible but unable to start
             // guidance.
             voyages.SetPlan(diagnosticsPlan); voyages.Plan.landChecked = true; voyages.Plan.validationVersion = 1; voyages.RefreshPlan(false);
@@ -480,14 +480,14 @@ namespace Selronor.Demo
             receiver.SetSimulation(false, Vector3.zero); receiver.OpenUdp(46101); yield return new WaitForSecondsRealtime(0.3f);
             // The course field of this sentence is 90. The course-up orientation check below
             // expects exactly 90°, so both must change together.
-            const string aisSentence = "GNRMC,120000,A,6027.960,N,02656.760,E,5.2,90,141026,,,A";
+            const string rmcSentence = "GNRMC,120000,A,6027.960,N,02656.760,E,5.2,90,141026,,,A";
             // The NMEA checksum is the XOR of every character between '$' and '*'. Neither
             // delimiter belongs in the sentence constant, which is why they are added only when
             // the datagram is built. The result is sent as two uppercase hex digits.
-            byte aisChecksum = 0; foreach (char ch in aisSentence) aisChecksum ^= (byte)ch;
+            byte rmcChecksum = 0; foreach (char ch in rmcSentence) rmcChecksum ^= (byte)ch;
             using (var sender = new System.Net.Sockets.UdpClient())
             {
-                var datagram = System.Text.Encoding.ASCII.GetBytes("$" + aisSentence + "*" + aisChecksum.ToString("X2") + "\r\n");
+                var datagram = System.Text.Encoding.ASCII.GetBytes("$" + rmcSentence + "*" + rmcChecksum.ToString("X2") + "\r\n");
                 sender.Send(datagram, datagram.Length, "127.0.0.1", 46101);
             }
             yield return new WaitForSecondsRealtime(0.3f);

@@ -145,10 +145,9 @@ namespace Selronor.Demo
                 Require(seabed.GetComponent<Renderer>().sharedMaterial.shader.isSupported, "seabed shader supported", ref checks);
                 Require(GameObject.Find("Selected vessel navigable cells") != null, "vessel clearance preview initialized", ref checks);
                 Debug.Log("UXV30FLEET_PLAYER_CHECKS_OK " + checks);
-                var text = Environment.GetCommandLineArgs();
-                var index = Array.IndexOf(text, "--uxv-report");
-                if (index >= 0 && index + 1 < text.Length)
-                    File.WriteAllText(text[index + 1], "{\"passed\":" + checks + ",\"runtimeErrors\":" + runtimeErrors + ",\"unity\":\"" + Application.unityVersion + "\"}");
+                var index = Array.IndexOf(args, "--uxv-report");
+                if (index >= 0 && index + 1 < args.Length)
+                    File.WriteAllText(args[index + 1], "{\"passed\":" + checks + ",\"runtimeErrors\":" + runtimeErrors + ",\"unity\":\"" + Application.unityVersion + "\"}");
                 Application.Quit(0);
             }
             catch (Exception error)
