@@ -252,11 +252,11 @@ public sealed class MarineEncLayer : MonoBehaviour {
         // The seabed starts hidden. SetBottomVisible controls it together with the water
         // visibility callback.
         bottom.SetActive(false);
-        for (var i2 = 0; i2 < Data.features.Length; i2++) {
-            var feature = Data.features[i2];
+        for (var featureIndex = 0; featureIndex < Data.features.Length; featureIndex++) {
+            var feature = Data.features[featureIndex];
             if (!catalogue.TryGetValue(feature.kind, out var l))
                 catalogue[feature.kind] = l = new List<int>();
-            l.Add(i2);
+            l.Add(featureIndex);
         }
         // Sorting the kinds by name keeps the panel's selection grid in a stable order. The labels
         // show the feature count for each kind, for example "DEPCNT 412".
@@ -306,11 +306,11 @@ public sealed class MarineEncLayer : MonoBehaviour {
                 var derived = kind == "CBLSUB" || kind == "PIPSOL" ?
                     culturalLayer.SeabedPaths(points) :
                     new List<Vector3[]> { points };
-                foreach (var p2 in derived) {
-                    var bounds = new Bounds(p2[0], Vector3.zero);
-                    foreach (var p3 in p2) bounds.Encapsulate(p3);
+                foreach (var pickPath in derived) {
+                    var bounds = new Bounds(pickPath[0], Vector3.zero);
+                    foreach (var point in pickPath) bounds.Encapsulate(point);
                     paths.Add(new Path { Feature = p.featureIndex,
-                        Points = p2, Bounds = bounds });
+                        Points = pickPath, Bounds = bounds });
                 }
                 var feature = Data.features[p.featureIndex];
                 var boundary = ChartBoundary.FromEnc(kind, feature.attributes);
