@@ -489,7 +489,7 @@ public sealed class MapViewportRig : MonoBehaviour
             if (GUI.Button(row, "Ylhäältä ↓")) TopDown(i);
             row.y += 28;
             bool hasCourse = TryCourse(i, out float heading);
-            bool saved2 = GUI.enabled;
+            bool wasEnabled = GUI.enabled;
             // The course button stays enabled while course-up is on but the course has gone stale,
             // so the user can still switch it off.
             GUI.enabled = hasCourse || courseUp[i];
@@ -505,7 +505,7 @@ public sealed class MapViewportRig : MonoBehaviour
                     EnableCourseUp(i);
                 }
             }
-            GUI.enabled = saved2;
+            GUI.enabled = wasEnabled;
             if (options != i) continue;
             row = new Rect(header.x, header.yMax + 2, 200, 24);
             GUI.Box(new Rect(row.x - 3, row.y - 3, 206, 172), "");

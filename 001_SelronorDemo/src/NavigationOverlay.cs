@@ -158,7 +158,7 @@ namespace Selronor.Demo
         readonly Dictionary<int, int> levels = new Dictionary<int, int>();
         Camera primary;
         Catalogue catalogue;
-        Material style;
+        Material lineMaterial;
         float next;
         MapBoundsIndex tileIndex;
 
@@ -189,7 +189,7 @@ namespace Selronor.Demo
             var topLevelBounds = new Bounds[catalogue.tiles.Length];
             for (int i = 0; i < topLevelBounds.Length; i++) topLevelBounds[i] = TileBounds(catalogue.tiles[i]);
             tileIndex = new MapBoundsIndex(topLevelBounds);
-            style = S57Lines.Material(new Color(0.22f, 0.43f, 0.52f)); style.SetFloat("_Width", 1.1f); style.renderQueue = 1802;
+            lineMaterial = S57Lines.Material(new Color(0.22f, 0.43f, 0.52f)); lineMaterial.SetFloat("_Width", 1.1f); lineMaterial.renderQueue = 1802;
         }
 
         void Update()
@@ -245,12 +245,12 @@ namespace Selronor.Demo
                 while (!work.IsCompleted) yield return null; if (work.IsFaulted) { Debug.LogException(work.Exception.GetBaseException()); yield break; }
                 // The result is dropped if, while it loaded, the tile stopped being wanted or its
                 // level changed.
-                if (!wanted.TryGetValue(index, out int current) || current != level) yield break; var result = work.Result;
+                if (!wanted.TryGetValue(index, out int current) || current != level) yield break;
                 // Uploading with true frees the CPU-side copy of the mesh, so its vertices cannot
                 // be read back later.
-                var mesh = result.Mesh(); mesh.UploadMeshData(true);
+                var mesh = work.Result.Mesh(); mesh.UploadMeshData(true);
                 var go = new GameObject("Navigation water boundaries " + index); go.transform.SetParent(transform, false);
-                go.AddComponent<MeshFilter>().sharedMesh = mesh; var renderer = go.AddComponent<MeshRenderer>(); renderer.sharedMaterial = style; go.AddComponent<OwnedMapMesh>().Mesh = mesh;
+                go.AddComponent<MeshFilter>().sharedMesh = mesh; var renderer = go.AddComponent<MeshRenderer>(); renderer.sharedMaterial = lineMaterial; go.AddComponent<OwnedMapMesh>().Mesh = mesh;
                 // The old object is replaced only after the new one exists, so the tile never
                 // shows a gap.
                 if (active.TryGetValue(index, out var old)) Destroy(old);
@@ -258,6 +258,6 @@ namespace Selronor.Demo
             }
             finally { loading.Remove(index); next = 0; }
         }
-        void OnDestroy() { if (style != null) Destroy(style); }
+        void OnDestroy() { if (lineMaterial != null) Destroy(lineMaterial); }
     }
 }
