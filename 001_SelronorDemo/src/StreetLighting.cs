@@ -66,15 +66,15 @@ public sealed class StreetLighting : MonoBehaviour {
             foreach (var node in source.Root.Element("elements")?.Elements() ?? Enumerable.Empty<XElement>()) {
                 if (node.Element("type")?.Value != "node") continue;
                 var tags = node.Element("tags"); if (tags?.Element("highway")?.Value != "street_lamp") continue;
-                if (!double.TryParse(node.Element("lat")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double los)) continue;
-                if (!double.TryParse(node.Element("lon")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double lox)) continue;
+                if (!double.TryParse(node.Element("lat")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double latitude)) continue;
+                if (!double.TryParse(node.Element("lon")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double longitude)) continue;
                 // Non-finite or out-of-range coordinates are skipped rather than failing the whole
                 // import.
-                if (!VesselProfile.Finite(los)||!VesselProfile.Finite(lox)||Math.Abs(los)>90||Math.Abs(lox)>180) continue;
+                if (!VesselProfile.Finite(latitude)||!VesselProfile.Finite(longitude)||Math.Abs(latitude)>90||Math.Abs(longitude)>180) continue;
                 // A height counts as measured only between 1 and 80 m; anything else uses the 6 m
                 // display default.
                 bool measured = float.TryParse(tags?.Element("height")?.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out float h) && h >= 1 && h <= 80;
-                result.Add(new StreetLamp{id = node.Element("id")?.Value, lat = los, lon = lox, height = measured ? h : 6f, measuredHeight = measured});
+                result.Add(new StreetLamp{id = node.Element("id")?.Value, lat = latitude, lon = longitude, height = measured ? h : 6f, measuredHeight = measured});
                 if (result.Count > 10000) throw new InvalidDataException("Tuo enintään 10000 valopylvästä kerralla.");
             }
         }
@@ -113,7 +113,7 @@ public sealed class StreetLighting : MonoBehaviour {
         if (DateTime.UtcNow.Ticks - lastFetch < TimeSpan.FromMinutes(1).Ticks) { Status = "Odota minuutti ennen uutta hakua."; return; }
         lastFetch = DateTime.UtcNow.Ticks; StartCoroutine(Download());
     }
-    private static string rj(double n) {return n.ToString("F5", CultureInfo.InvariantCulture);}
+    private static string Coordinate(double n) {return n.ToString("F5", CultureInfo.InvariantCulture);}
     private string path;
     private string cache;
     private bool loading;
@@ -129,7 +129,7 @@ public sealed class StreetLighting : MonoBehaviour {
         // The query box spans ±0.035° latitude and ±0.06° longitude around that point; coordinates
         // use five invariant decimals.
         string query = "[out:json][timeout:20];node[\"highway\"=\"street_lamp\"](" +
-            rj(at.Latitude-0.035)+","+rj(at.Longitude-0.06)+","+rj(at.Latitude+0.035)+","+rj(at.Longitude+0.06)+");out body;";
+            Coordinate(at.Latitude-0.035)+","+Coordinate(at.Longitude-0.06)+","+Coordinate(at.Latitude+0.035)+","+Coordinate(at.Longitude+0.06)+");out body;";
         using (var request = UnityWebRequest.Get("https://overpass-api.de/api/interpreter?data=" + Uri.EscapeDataString(query))) {
             request.timeout = 30; request.SetRequestHeader("User-Agent", "Selronor/0.1 (+https://selronor.example/)");
             yield return request.SendWebRequest();
