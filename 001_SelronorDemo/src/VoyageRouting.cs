@@ -200,14 +200,13 @@ namespace Selronor.Demo
                 float signedArea = 0f;
                 for (int i = 1; i < land.points.Length; i++)
                     signedArea += land.points[i - 1].x * land.points[i].z - land.points[i].x * land.points[i - 1].z;
-                // Land areas under 10 km² are treated as islands for the island preference,
-                // despite the name "larger".
-                bool larger = land.kind == "LNDARE" && Mathf.Abs(signedArea) * 0.5f < 10000000f;
+                // Land areas under 10 km² are treated as islands for the island preference.
+                bool smallLandArea = land.kind == "LNDARE" && Mathf.Abs(signedArea) * 0.5f < 10000000f;
                 for (int i = 1; i < land.points.Length; i++)
                 {
                     var a = land.points[i - 1]; var b = land.points[i];
                     MarkLine(y => shore[y] = 0, a.x, a.z, b.x, b.z);
-                    if (larger) MarkLine(y => island[y] = 0, a.x, a.z, b.x, b.z);
+                    if (smallLandArea) MarkLine(y => island[y] = 0, a.x, a.z, b.x, b.z);
                 }
             }
             // After the land lines are marked, shore and island hold the grid-step distance to the

@@ -1,4 +1,4 @@
-using N = Selronor.Core;
+using Core = Selronor.Core;
 using System; using System.Collections.Generic; using System.Globalization; using System.IO; using System.Linq; using UnityEngine;
 namespace Selronor.Demo
 {
@@ -16,7 +16,7 @@ public sealed class VoyageWorkspace : MonoBehaviour
     public PlanningVessel Vessel = new PlanningVessel();
     public string Status = "Ctrl+napsautus: reittipiste. Shift+napsautus: oma kohde. Ctrl+raahaus: siirrä omaa kohdetta tai reittipistettä.";
     Rect window = new Rect(415, 140, 610, 660);
-    PersonalPortalBridge portal; VoyageController controller; AisGulfDemo overview; NavigationReceiver gps; Camera primary; N.GeoPosition origin; OwnMapPresentation presentation; SavedRoutePresentation savedPresentation;
+    PersonalPortalBridge portal; VoyageController controller; AisGulfDemo overview; NavigationReceiver gps; Camera primary; Core.GeoPosition origin; OwnMapPresentation presentation; SavedRoutePresentation savedPresentation;
     int tab, selectedPoint = -1, issuePage; Vector2 scroll; string selectedId = "", query = "", newKind = "note", transfer = "", awaitingVesselPlan = "", deleteId = "";
     bool loaded, drag; readonly Dictionary<string,string> numbers = new Dictionary<string,string>(); string undoItem, undoPlan;
     /// <summary>
@@ -24,14 +24,14 @@ public sealed class VoyageWorkspace : MonoBehaviour
     /// so loading or starting another plan cancels the wait.
     /// </summary>
     bool RouteWaitingForVessel => awaitingVesselPlan == controller.Plan.id && controller.Plan.points.Count >= 2;
-    public void Initialize(VoyageController owner, AisGulfDemo map, NavigationReceiver receiver, Camera camera, N.GeoPosition frame)
+    public void Initialize(VoyageController owner, AisGulfDemo map, NavigationReceiver receiver, Camera camera, Core.GeoPosition frame)
     { Current=this; controller=owner; portal=gameObject.AddComponent<PersonalPortalBridge>(); portal.Initialize(owner,this); overview=map; gps=receiver; primary=camera; origin=frame; presentation=gameObject.AddComponent<OwnMapPresentation>(); presentation.Initialize(this,camera,frame); savedPresentation=gameObject.AddComponent<SavedRoutePresentation>(); savedPresentation.Initialize(owner,this,camera); transfer=Path.Combine(Application.persistentDataPath,"Selronor-omat-kohteet.json"); }
-    public Vector3 World(double lat,double lon){ var p=N.AisTraffic.Project(origin,new N.GeoPosition(lat,lon)); return new Vector3((float)p.X,0,(float)p.Z); }
+    public Vector3 World(double lat,double lon){ var p=Core.AisTraffic.Project(origin,new Core.GeoPosition(lat,lon)); return new Vector3((float)p.X,0,(float)p.Z); }
     /// <summary>
     /// The world offset is turned back into a distance and a bearing from the origin, with atan2(x,
     /// z) measured clockwise from north in degrees.
     /// </summary>
-    public VoyagePoint Geographic(Vector3 p){ var g=N.OpenCpnGeodesy.TravelWorld(origin,Math.Sqrt(p.x*p.x+p.z*p.z),Math.Atan2(p.x,p.z)*180/Math.PI); return new VoyagePoint{lat=g.Latitude,lon=g.Longitude,utc=DateTime.UtcNow.Ticks}; }
+    public VoyagePoint Geographic(Vector3 p){ var g=Core.OpenCpnGeodesy.TravelWorld(origin,Math.Sqrt(p.x*p.x+p.z*p.z),Math.Atan2(p.x,p.z)*180/Math.PI); return new VoyagePoint{lat=g.Latitude,lon=g.Longitude,utc=DateTime.UtcNow.Ticks}; }
     /// <summary>
     /// The hazard radius is passed in the y component of each projected position, since the map
     /// plane uses only x and z.
@@ -154,7 +154,7 @@ public sealed class VoyageWorkspace : MonoBehaviour
             // A segment range covers point firstSegment to point lastSegment+1, which shows
             // one-based as firstSegment+1 to lastSegment+2. New acceptances are allowed only for
             // issues of validation version 1, while withdrawing one is always allowed.
-            for(int k=issuePage*8;k<Math.Min(controller.Plan.issues.Count,issuePage*8+8);k++){var x=controller.Plan.issues[k];GUILayout.BeginVertical("box");GUILayout.BeginHorizontal();if(GUILayout.Button((x.accepted?"✓ ":"⚠ ")+"Pistevälit "+(x.firstSegment+1)+"–"+(x.lastSegment+2))){var p=controller.Plan.points[x.firstSegment];overview.FocusMap(World(p.lat,p.lon),1200,55);Status=x.message;}bool g=GUI.enabled;GUI.enabled=g&&!controller.Planning&&(x.accepted||controller.Plan.validationVersion==1);if(GUILayout.Button(x.accepted?"Peru kuittaus":"Hyväksy",GUILayout.Width(130)))controller.SetIssueAccepted(k,!x.accepted);GUI.enabled=g;GUILayout.EndHorizontal();GUILayout.Label(x.message);if(x.accepted)GUILayout.Label("Hyväksytty "+DateTime.Parse(x.acceptedUtc,CultureInfo.InvariantCulture,DateTimeStyles.RoundtripKind).ToLocalTime().ToString("dd.MM.yyyy HH:mm"));GUILayout.EndVertical();}
+            for(int k=issuePage*8;k<Math.Min(controller.Plan.issues.Count,issuePage*8+8);k++){var x=controller.Plan.issues[k];GUILayout.BeginVertical("box");GUILayout.BeginHorizontal();if(GUILayout.Button((x.accepted?"✓ ":"⚠ ")+"Pistevälit "+(x.firstSegment+1)+"–"+(x.lastSegment+2))){var p=controller.Plan.points[x.firstSegment];overview.FocusMap(World(p.lat,p.lon),1200,55);Status=x.message;}bool wasEnabled=GUI.enabled;GUI.enabled=wasEnabled&&!controller.Planning&&(x.accepted||controller.Plan.validationVersion==1);if(GUILayout.Button(x.accepted?"Peru kuittaus":"Hyväksy",GUILayout.Width(130)))controller.SetIssueAccepted(k,!x.accepted);GUI.enabled=wasEnabled;GUILayout.EndHorizontal();GUILayout.Label(x.message);if(x.accepted)GUILayout.Label("Hyväksytty "+DateTime.Parse(x.acceptedUtc,CultureInfo.InvariantCulture,DateTimeStyles.RoundtripKind).ToLocalTime().ToString("dd.MM.yyyy HH:mm"));GUILayout.EndVertical();}
         }
         Preference=(RoutePreference)GUILayout.SelectionGrid((int)Preference,new[]{"Soveltuvat väylät","Poissa väyliltä","Rantoja seuraten","Suorin reitti","Rauhallisin reitti","Saarimaisemat"},2);GUILayout.Label("Rauhallisin: tuulen ja rantaviivan suoja-arvio; ei aallokon tai liikenteen tarkka simulointi.");GUILayout.Label($"Pisteitä {controller.Plan.points.Count} • Ctrl+napsautus lisää • Ctrl+raahaus siirtää • Ctrl+Delete poistaa valitun");
         if(selectedPoint>=0&&selectedPoint<controller.Plan.points.Count){GUILayout.Label($"Valittu piste {selectedPoint+1}");if(GUILayout.Button("Poista valittu piste"))DeleteSelected();if(GUILayout.Button("Lisää huomio valittuun pisteeseen")){var p=controller.Plan.points[selectedPoint];AddItem(World(p.lat,p.lon),"note");}}
@@ -173,7 +173,7 @@ public sealed class VoyageWorkspace : MonoBehaviour
     {
         string[] kinds={"note","rock","shoal","danger","dock","place"}; newKind=kinds[GUILayout.SelectionGrid(Math.Max(0,Array.IndexOf(kinds,newKind)),new[]{"Huomio","Kivi","Kari","Vaara","Laituri","Paikka"},3)]; GUILayout.Label("Shift+napsautus lisää valitun oman kohteen. Ctrl+Shift+napsautus rakennusta: oma nimi."); query=GUILayout.TextField(query);
         foreach(var item in Items.Where(p=>query.Length==0||p.name.IndexOf(query,StringComparison.OrdinalIgnoreCase)>=0).Take(100)){GUILayout.BeginHorizontal();bool n=GUILayout.Toggle(item.visible,"",GUILayout.Width(25)); if(n!=item.visible){item.visible=n;SaveItem(item);Refresh();} if(GUILayout.Button(item.name+" • "+item.kind)){selectedId=item.id;selectedPoint=-1;overview.FocusMap(World(item.lat,item.lon),1000,55);}GUILayout.EndHorizontal();}
-        var item2=Selected;if(item2!=null){GUILayout.Label("OMA KOHDE • "+item2.kind);item2.name=GUILayout.TextField(item2.name);item2.text=GUILayout.TextArea(item2.text,GUILayout.MinHeight(90));GUILayout.Label("Vaaran suojaetäisyys "+item2.radius.ToString("F0")+" m (käytössä reitityksessä myös piilotettuna)");item2.radius=GUILayout.HorizontalSlider(item2.radius,0,500);item2.shape=GUILayout.SelectionGrid(item2.shape,new[]{"! kolmio","Ympyrä","Neliö","Vinoneliö","Tähti"},3);item2.colour=Palette(item2.colour);GUILayout.Label("Koko × "+item2.size.ToString("F1"));item2.size=GUILayout.HorizontalSlider(item2.size,.4f,4);item2.visible=GUILayout.Toggle(item2.visible,"Näkyy kartalla");GUILayout.BeginHorizontal();if(GUILayout.Button("Tallenna kohde")){SaveItem(item2);Refresh();}if(GUILayout.Button("Poista oma kohde"))DeleteSelected();GUILayout.EndHorizontal();}
+        var selectedItem=Selected;if(selectedItem!=null){GUILayout.Label("OMA KOHDE • "+selectedItem.kind);selectedItem.name=GUILayout.TextField(selectedItem.name);selectedItem.text=GUILayout.TextArea(selectedItem.text,GUILayout.MinHeight(90));GUILayout.Label("Vaaran suojaetäisyys "+selectedItem.radius.ToString("F0")+" m (käytössä reitityksessä myös piilotettuna)");selectedItem.radius=GUILayout.HorizontalSlider(selectedItem.radius,0,500);selectedItem.shape=GUILayout.SelectionGrid(selectedItem.shape,new[]{"! kolmio","Ympyrä","Neliö","Vinoneliö","Tähti"},3);selectedItem.colour=Palette(selectedItem.colour);GUILayout.Label("Koko × "+selectedItem.size.ToString("F1"));selectedItem.size=GUILayout.HorizontalSlider(selectedItem.size,.4f,4);selectedItem.visible=GUILayout.Toggle(selectedItem.visible,"Näkyy kartalla");GUILayout.BeginHorizontal();if(GUILayout.Button("Tallenna kohde")){SaveItem(selectedItem);Refresh();}if(GUILayout.Button("Poista oma kohde"))DeleteSelected();GUILayout.EndHorizontal();}
         TransferPanel();
     }
     /// <summary>
