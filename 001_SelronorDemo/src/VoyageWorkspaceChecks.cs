@@ -32,44 +32,44 @@ namespace Selronor.Demo
             Check(!RenderParticipants<SpatialMapPresentation>.Active.Contains(participant), "removed renderer is absent from camera registry");
             UnityEngine.Object.DestroyImmediate(renderer);
 
-            var vv = new List<ChartDepthVertex>(); var tt = new List<int>();
+            var depthVertices = new List<ChartDepthVertex>(); var depthTriangles = new List<int>();
             // Appends an axis-aligned rectangle of constant depth to the shared vertex and
             // triangle lists; scenarios build up by calling it repeatedly and reset with Clear.
-            void O(float x, float z, float w, float h, float depth = 10f)
+            void AddRectangle(float x, float z, float w, float h, float depth = 10f)
             {
-                int i = vv.Count;
-                vv.AddRange(new ChartDepthVertex[] {
+                int i = depthVertices.Count;
+                depthVertices.AddRange(new ChartDepthVertex[] {
                     new ChartDepthVertex{ x=x, z=z, depth=depth }, new ChartDepthVertex{ x=x+w, z=z, depth=depth },
                     new ChartDepthVertex{ x=x, z=z+h, depth=depth }, new ChartDepthVertex{ x=x+w, z=z+h, depth=depth } });
                 // Two triangles per rectangle over corners (x,z), (x+w,z), (x,z+h), (x+w,z+h); the
                 // index i is taken before AddRange so indices point at this rectangle's four new
                 // vertices.
-                tt.AddRange(new[] { i, i + 2, i + 1, i + 1, i + 2, i + 3 });
+                depthTriangles.AddRange(new[] { i, i + 2, i + 1, i + 1, i + 2, i + 3 });
             }
-            EncData Enc() => new EncData{ features = Array.Empty<EncFeature>(), paths = Array.Empty<ChartPath>(), seabedVertices = vv.ToArray(), seabedTriangles = tt.ToArray() };
-            O(0, 0, 10, 10);
+            EncData Enc() => new EncData{ features = Array.Empty<EncFeature>(), paths = Array.Empty<ChartPath>(), seabedVertices = depthVertices.ToArray(), seabedTriangles = depthTriangles.ToArray() };
+            AddRectangle(0, 0, 10, 10);
             Check(RouteSurfaceGrid.Build(Enc(), 0, 0, 1, 1, 10)[0] == 10, "full source triangle union covers cell");
-            vv.Clear(); tt.Clear();
+            depthVertices.Clear(); depthTriangles.Clear();
             // Four rectangles tile the 10 m cell except a 0.1 m gap at x 4..4.1 between z 4 and
             // 4.1; the hole is smaller than the sample spacing, so only exact coverage testing can
             // find it.
-            O(0, 0, 4, 10); O(4.1f, 0, 5.9f, 10); O(4, 0, .1f, 4); O(4, 4.1f, .1f, 5.9f);
+            AddRectangle(0, 0, 4, 10); AddRectangle(4.1f, 0, 5.9f, 10); AddRectangle(4, 0, .1f, 4); AddRectangle(4, 4.1f, .1f, 5.9f);
             Check(double.IsNaN(RouteSurfaceGrid.Build(Enc(), 0, 0, 1, 1, 10)[0]), "subsample-sized coverage hole cannot be routed across");
             // Adding a duplicate of the left rectangle raises the total covered area but leaves
             // the gap; the cell must stay unroutable, so coverage cannot be judged by summed area.
-            O(0, 0, 4, 10);
+            AddRectangle(0, 0, 4, 10);
             Check(double.IsNaN(RouteSurfaceGrid.Build(Enc(), 0, 0, 1, 1, 10)[0]), "overlap area cannot compensate a coverage hole");
-            vv.Clear(); tt.Clear();
-            O(0, 0, 10, 10);
+            depthVertices.Clear(); depthTriangles.Clear();
+            AddRectangle(0, 0, 10, 10);
             // A 5 x 6cm shoal inside one 10-metre routing cell. The source
             // triangle itself must prevail at subcell resolution.
-            O(3.17f, 4.26f, .05f, .06f, .4f);
+            AddRectangle(3.17f, 4.26f, .05f, .06f, .4f);
             Check(RouteSurfaceGrid.Build(Enc(), 0, 0, 1, 1, 10)[0] < .41,
                 "subcell shoal limits depth even between sample locations");
-            vv.Clear(); tt.Clear();
+            depthVertices.Clear(); depthTriangles.Clear();
             // A depth of -1 stands for drying or land in the source; the cell must be NaN rather
             // than a negative navigable depth.
-            O(0, 0, 10, 10, -1);
+            AddRectangle(0, 0, 10, 10, -1);
             Check(double.IsNaN(RouteSurfaceGrid.Build(Enc(), 0, 0, 1, 1, 10)[0]),
                 "nonpositive source depth is not navigable water");
 
@@ -87,7 +87,7 @@ namespace Selronor.Demo
             rounded = false; VoyageRouting.Round(sharp, 1000, (a,b) => true, ref rounded);
             Check(rounded, "unachievable vessel turn radius requires review");
 
-            vv.Clear(); tt.Clear(); O(0, 0, 1000, 1000, 10);
+            depthVertices.Clear(); depthTriangles.Clear(); AddRectangle(0, 0, 1000, 1000, 10);
             var deep = Enc();
             var planningVessel = new PlanningVessel { confirmed = true };
             var origin = new GeoPosition(60, 26);
@@ -117,8 +117,8 @@ namespace Selronor.Demo
             withLand.paths = Array.Empty<ChartPath>();
             var source = new EncRoutingData {
                 version = 1,
-                depthVertices = vv.Select(v => new ChartDepthVertex{ x=v.x, z=v.z, depth=3 }).ToArray(),
-                depthTriangles = tt.ToArray(),
+                depthVertices = depthVertices.Select(v => new ChartDepthVertex{ x=v.x, z=v.z, depth=3 }).ToArray(),
+                depthTriangles = depthTriangles.ToArray(),
                 landVertices = Array.Empty<LandVertex>(), landTriangles = Array.Empty<int>(),
                 barriers = Array.Empty<EncRoutingBarrier>(), minX = 0, minZ = 0, maxX = 1000, maxZ = 1000
             };
@@ -136,10 +136,10 @@ namespace Selronor.Demo
 
             // Route explicitly through a land strip. Repeated search
             // expansion may be needed before a water detour is found.
-            vv.Clear(); tt.Clear(); O(0, 0, 10000, 12000, 10);
+            depthVertices.Clear(); depthTriangles.Clear(); AddRectangle(0, 0, 10000, 12000, 10);
             var widened = Enc();
-            widened.routing = new EncRoutingData { version = 1, depthVertices = vv.ToArray(),
-                depthTriangles = tt.ToArray(),
+            widened.routing = new EncRoutingData { version = 1, depthVertices = depthVertices.ToArray(),
+                depthTriangles = depthTriangles.ToArray(),
                 landVertices = new[] { new LandVertex{ x=4500, z=0 }, new LandVertex{ x=5500, z=0 },
                     new LandVertex{ x=4500, z=8000 }, new LandVertex{ x=5500, z=8000 } },
                 landTriangles = new[] { 0, 2, 1, 1, 2, 3 },
@@ -219,13 +219,13 @@ namespace Selronor.Demo
 
             // Ll turns local metre offsets into geographic positions, so this fairway runs along z
             // 300 from x 180 to 820 near the south leg of the route.
-            var fairways = new WaterwayBundle { layers = new[] { new WaterwayDataset { key = "fairways", features = new[] { new WaterwayFeature { fairway = new FairwayChartData { hasDepth = true, approved = true, designDraft = 3 }, paths = new[] { new WaterwayPath { points = new[] { Ll(180,300), Ll(820,300) } } } } } } } };
+            var fairways = new WaterwayBundle { layers = new[] { new WaterwayDataset { key = "fairways", features = new[] { new WaterwayFeature { fairway = new FairwayChartData { hasDepth = true, approved = true, designDraft = 3 }, paths = new[] { new WaterwayPath { points = new[] { WaterwayPointAt(180,300), WaterwayPointAt(820,300) } } } } } } } };
             var prefersFairway = VoyageRouting.Plan(deep, fairways, origin, startWorld, new Vector3(800, 0, 200), planningVessel, .5f,
                 RoutePreference.PreferFairways);
             Check(prefersFairway.Points.Count > 2 && prefersFairway.Points.Max(p => p.z) > 275,
                 "suitable fairway preference changes route toward approved navigable channel");
             var blockingFairways = new WaterwayBundle { layers = new[] { new WaterwayDataset { key = "areas", features = new[] { new WaterwayFeature {
-                fairway = new FairwayChartData { hasDepth=true, approved=true, designDraft=3, vertices=new[] { Ll(400,150), Ll(600,150), Ll(400,250), Ll(600,250) }, triangles=new[]{0,1,2,1,3,2} } } } } } };
+                fairway = new FairwayChartData { hasDepth=true, approved=true, designDraft=3, vertices=new[] { WaterwayPointAt(400,150), WaterwayPointAt(600,150), WaterwayPointAt(400,250), WaterwayPointAt(600,250) }, triangles=new[]{0,1,2,1,3,2} } } } } } };
             var avoided = VoyageRouting.Plan(deep, blockingFairways, origin, startWorld, new Vector3(800, 0, 200), planningVessel, .5f,
                 RoutePreference.AvoidFairways);
             // Minimum 50 m turning may place a necessary waypoint just outside
@@ -432,7 +432,7 @@ namespace Selronor.Demo
                 new LandVertex{ x=x, z=z+h, elevation=-2 }, new LandVertex{ x=x+w, z=z+h, elevation=-2 } },
                 new[] { 0, 2, 1, 1, 2, 3 }, 1, false);
 
-            WaterwayPoint Ll(float x, float z)
+            WaterwayPoint WaterwayPointAt(float x, float z)
             {
                 // Local x is east and z north; distance is the hypotenuse and bearing is atan2(x,
                 // z) in degrees clockwise from north, e.g. (100,100) gives about 141 m at 45°.
