@@ -29,16 +29,16 @@ namespace Selronor.Demo
             bool subdivide = indices.Length / 3 < 200000;
             var points = new List<Vector3>(original);
             var edges = new Dictionary<long, Edge>(new EdgeKeyComparer());
-            Edge GetEdge(int a, int dz)
+            Edge GetEdge(int a, int b)
             {
-                long id = Key(a, dz);
+                long id = Key(a, b);
                 if (!edges.TryGetValue(id, out var e))
                 {
-                    e = new Edge { A = a, B = dz, Mid = subdivide ? points.Count : a };
+                    e = new Edge { A = a, B = b, Mid = subdivide ? points.Count : a };
                     edges.Add(id, e);
                     // A new midpoint's index is points.Count, read before this Add, so Mid and the
                     // list position match.
-                    if (subdivide) points.Add((original[a] + original[dz]) * .5f);
+                    if (subdivide) points.Add((original[a] + original[b]) * .5f);
                 }
                 // Count is the number of triangles that share this edge. An edge used by only one
                 // triangle lies on the mesh rim.

@@ -27,17 +27,17 @@ namespace Selronor.Demo
             void Face(Vector3 a, Vector3 c, Vector3 e) { int first = vertices.Count; vertices.Add(a); vertices.Add(c); vertices.Add(e); triangles.Add(first); triangles.Add(first + 1); triangles.Add(first + 2); }
             // Deck height is 18% of beam, held between 0.4 and 6 m; a negative draft is treated as
             // zero.
-            float deckZ = Mathf.Max(0.4f, Mathf.Min(b * .18f, 6f)), keelZ = -Mathf.Max(d, 0f);
+            float deckY = Mathf.Max(0.4f, Mathf.Min(b * .18f, 6f)), keelY = -Mathf.Max(d, 0f);
             for (int i=0;i<outline.Length;i++)
             {
                 Vector2 current = outline[i], next = outline[(i + 1) % outline.Length];
-                Vector3 deckA = new Vector3(current.x, deckZ, current.y), deckB = new Vector3(next.x, deckZ, next.y),
-                        keelA = new Vector3(current.x * .7f, keelZ, current.y), keelB = new Vector3(next.x * .7f, keelZ, next.y);
+                Vector3 deckA = new Vector3(current.x, deckY, current.y), deckB = new Vector3(next.x, deckY, next.y),
+                        keelA = new Vector3(current.x * .7f, keelY, current.y), keelB = new Vector3(next.x * .7f, keelY, next.y);
                 // Deck and keel are fanned from the centre with opposite winding so both face
                 // outward.
-                Face(Vector3.up * deckZ, deckB, deckA);
+                Face(Vector3.up * deckY, deckB, deckA);
                 Face(deckA, deckB, keelA); Face(deckB, keelB, keelA);
-                Face(Vector3.up * keelZ, keelA, keelB);
+                Face(Vector3.up * keelY, keelA, keelB);
             }
             mesh = new Mesh { name = "Dimensioned abstract vessel", vertices = vertices.ToArray(), triangles = triangles.ToArray() };
             mesh.RecalculateNormals(); mesh.RecalculateBounds(); GetComponent<MeshFilter>().sharedMesh = mesh;

@@ -173,8 +173,8 @@ public sealed class ZoomCalibration : MonoBehaviour {
         // Starts at 1 to skip the enum's first value, which gets no toggle.
         for (int i = 1; i < classes.Length; i++) {
             bool on = (band.visible & (int)classes[i]) != 0;
-            bool next2 = GUILayout.Toggle(on, names[i]);
-            if (next2 != on) { band.visible = next2 ? band.visible | (int)classes[i] : band.visible & ~(int)classes[i]; Revision++; }
+            bool shown = GUILayout.Toggle(on, names[i]);
+            if (shown != on) { band.visible = shown ? band.visible | (int)classes[i] : band.visible & ~(int)classes[i]; Revision++; }
         }
         GUILayout.EndScrollView();
         GUILayout.Label("Merimerkkien koko × " + band.markScale.ToString("0.00")); band.markScale = GUILayout.HorizontalSlider(band.markScale, .4f, 2.5f);
