@@ -97,8 +97,7 @@ namespace Selronor.Demo
             Shader overlay, Shader symbols, LandSurfaceGeometry terrain, SpatialMapPresentation spatialPresentation,
             Action<float> progress = null)
         {
-            var steps = InitializeSteps(camera, frameOrigin, settingsPanel, overlay, symbols, terrain, null, spatialPresentation, true, progress);
-            return steps;
+            return InitializeSteps(camera, frameOrigin, settingsPanel, overlay, symbols, terrain, null, spatialPresentation, true, progress);
         }
 
         IEnumerator InitializeSteps(Camera camera, GeoPosition frameOrigin, Rect settingsPanel,
@@ -686,12 +685,12 @@ namespace Selronor.Demo
             // Diagram placement is refreshed every 0.3 s.
             if (Time.unscaledTime < nextLightUpdate) return;
             nextLightUpdate = Time.unscaledTime + .3f;
-            var selected = new List<Feature>(); var occupied = new List<Rect>();
+            var placed = new List<Feature>(); var occupied = new List<Rect>();
             // Placements accumulate across all cameras of the viewport rig.
             var originalView = view;
             foreach (var camera in MapViewportRig.Cameras(originalView))
             {
-                // occupied is reset per camera, but selected is shared, so a light placed for one
+                // occupied is reset per camera, but placed is shared, so a light placed for one
                 // camera is not placed again for another. Each camera adds up to 24.
                 view = camera; occupied.Clear(); int added = 0;
                 if (!showSectorDiagrams || !ZoomCalibration.Visible(ZoomClass.Sectors, ZoomCalibration.CameraPixel(view))) continue;
@@ -699,7 +698,7 @@ namespace Selronor.Demo
                 // Lights already showing a diagram are considered first and kept with looser limits.
                 foreach (var f in chartLightFeatures.Where(f => f != null).Concat(sectorLights).Distinct())
                 {
-                    if (selected.Contains(f)) continue;
+                    if (placed.Contains(f)) continue;
                     bool parametric = chartLightFeatures.Contains(f);
                     if (!f.Group.Visible) continue;
                     if (f.Group.Data.key == "lights" && aidGroup.Visible && aidNumbers.Contains(f.Data.aidNumber)) continue; // colour-only lateral
@@ -711,13 +710,13 @@ namespace Selronor.Demo
                     // left of the light.
                     var box = new Rect(p.x - 80, Screen.height - p.y - 80, 220, 160);
                     if (!parametric && (box.Overlaps(MapSettingsMenu.ResolveBounds(panel)) || occupied.Any(r => r.Overlaps(box)))) continue;
-                    occupied.Add(box); selected.Add(f); if (++added == 24) break;
+                    occupied.Add(box); placed.Add(f); if (++added == 24) break;
                 }
             }
             view = originalView;
             // chartLights and chartLightFeatures stay the same length. Pooled objects are reused
             // by index and only grow.
-            for (int i = 0; i < selected.Count; i++)
+            for (int i = 0; i < placed.Count; i++)
             {
                 if (i >= chartLights.Count)
                 {
@@ -725,9 +724,9 @@ namespace Selronor.Demo
                     chartLights.Add(child.AddComponent<ChartLightObject>()); chartLightFeatures.Add(null);
                 }
                 // view has already been restored here, so sizes are measured from the main camera.
-                var f = selected[i]; var component = chartLights[i]; var p = f.Points[0];
+                var f = placed[i]; var component = chartLights[i]; var p = f.Points[0];
                 // The diagram is 58 screen pixels converted to metres at the light's distance.
-                float diagramPixels = ChartHoverIndex.MetresPerPixel(view, view.WorldToScreenPoint(p).z) * 58f;
+                float diagramMetres = ChartHoverIndex.MetresPerPixel(view, view.WorldToScreenPoint(p).z) * 58f;
                 component.ScreenRadiusPixels = 58f;
                 // Reconfiguring is costly, so it happens only when the slot's feature or the
                 // white-fill option changes. The size in metres is therefore not updated on zoom
@@ -747,14 +746,14 @@ namespace Selronor.Demo
                     // The diagram must show a light that has a sector of non-zero width.
                     var light = f.Data.lights.First(l => l.sectors != null && l.sectors.Any(s => s.Width > 0));
                     component.FillWhiteSector = fillWhiteSectors;
-                    component.Configure(view, f.Data.name, light, p, Basis(0), Basis(90), terrain, sea, 0f, 3f, diagramPixels);
+                    component.Configure(view, f.Data.name, light, p, Basis(0), Basis(90), terrain, sea, 0f, 3f, diagramMetres);
                     chartLightFeatures[i] = f;
                 }
                 component.gameObject.SetActive(true);
             }
             // Unused pooled diagrams are hidden and their features forgotten, so a reused slot
             // always reconfigures.
-            for (int i = selected.Count; i < chartLights.Count; i++)
+            for (int i = placed.Count; i < chartLights.Count; i++)
             {
                 chartLights[i].gameObject.SetActive(false); chartLightFeatures[i] = null;
             }
