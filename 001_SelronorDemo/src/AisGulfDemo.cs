@@ -698,10 +698,10 @@ namespace Selronor.Demo
             {
                 SpatialMapPresentation p = Land.Presentation;
                 UnityEngine.GUILayout.Label("Korkeuskarttoja " + LocalInfo.demTileCount.ToString() + " • aineistorajaus noin 36 × 48 km\nPiirtoeriä "
-                    + p.VisibleChunks.ToString() + " / " + p.CatalogChunks.ToString() + " • GPU-välimuisti " + p.ResidentMeshes.ToString() + " / " + 2048.ToString());
+                    + p.VisibleChunks.ToString() + " / " + p.CatalogChunks.ToString() + " • GPU-välimuisti " + p.ResidentMeshes.ToString() + " / " + SpatialMapPresentation.MeshCacheLimit.ToString());
                 UnityEngine.GUILayout.Label("Näkyviä kolmioita " + p.VisibleTriangles.ToString("N0") + " • ruutuaika p50 / p95 "
                     + p.FrameP50.ToString("F1") + " / " + p.FrameP95.ToString("F1") + " ms");
-                UnityEngine.GUILayout.Label("Geometrian GPU-arvio " + (p.ResidentBytes / 1048576L).ToString() + " / " + 512L.ToString() + " Mt");
+                UnityEngine.GUILayout.Label("Geometrian GPU-arvio " + (p.ResidentBytes / 1048576L).ToString() + " / " + (SpatialMapPresentation.MeshCacheBytes / 1048576L).ToString() + " Mt");
                 UnityEngine.GUILayout.Label("Piirtojako: " + (p.ActiveLevel == 0 ? "2" : p.ActiveLevel == 1 ? "8" : "16") + " km • etäisyyden mukaan");
             }
             Boolean selected = UnityEngine.GUILayout.Toggle(showLand, "Maanpinta (MML korkeusmalli)");

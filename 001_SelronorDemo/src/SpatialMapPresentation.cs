@@ -435,9 +435,9 @@ namespace Selronor.Demo {
 				if(chunk.NearOnlyPixel>0&&metresPerPixel>=chunk.NearOnlyPixel)continue;
 				if(chunk.FarOnlyPixel>0&&metresPerPixel<chunk.FarOnlyPixel)continue;
 				// The boat view skips the fade-end limit.
-				bool all= !boat&&(chunk.Annotation||chunk.DetailMetres>0)&&distToBox>=atlasEnds[cameraIndex];
+				bool beyondFadeEnd= !boat&&(chunk.Annotation||chunk.DetailMetres>0)&&distToBox>=atlasEnds[cameraIndex];
 				if(chunk.MicroPixel>0&&span>chunk.MicroPixel)continue;
-				if(all)continue;
+				if(beyondFadeEnd)continue;
 				// Detail is hidden when its feature size covers too little of a pixel. For
 				// example, 1 m detail at 3.5 m per pixel gives 0.29, so it is hidden.
 				if(chunk.DetailMetres>0&&chunk.DetailMetres/span<.35f)continue;
@@ -474,12 +474,12 @@ namespace Selronor.Demo {
 				var chunk=pendingUploads[pendingUploadIndex++];
 				if(chunk.Parent==null||!chunk.Visible||chunk.Mesh!=null)continue;
 				// The 4 ms budget is checked before any allocation, then again after each upload.
-				if(upload.Elapsed.TotalMilliseconds>=4)break;
+				if(upload.Elapsed.TotalMilliseconds>=UploadMilliseconds)break;
 				bool fits=true;
 				// Only hidden resident meshes are evicted, oldest LastSeen first. If nothing
 				// hidden is left, or time runs out, the upload waits.
 				while(meshes>=MeshCacheLimit||bytes+chunk.Bytes>MeshCacheBytes){
-					if(upload.Elapsed.TotalMilliseconds>=4){fits=false;break;}
+					if(upload.Elapsed.TotalMilliseconds>=UploadMilliseconds){fits=false;break;}
 					if(evictionOrder==null)evictionOrder=residentChunks.Where(t=>!t.Visible)
 						.OrderBy(t=>t.LastSeen).ToList();
 					if(evictionIndex>=evictionOrder.Count){fits=false;break;}
@@ -511,7 +511,7 @@ namespace Selronor.Demo {
 				chunk.Renderer.sharedMaterial=chunk.Material;
 				chunk.Renderer.shadowCastingMode=ShadowCastingMode.Off;
 				chunk.Renderer.receiveShadows=false;
-				if(upload.Elapsed.TotalMilliseconds>=4)break;
+				if(upload.Elapsed.TotalMilliseconds>=UploadMilliseconds)break;
 			}
 		}
 		void Release (Chunk chunk)
