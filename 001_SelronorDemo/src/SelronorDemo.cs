@@ -66,8 +66,7 @@ namespace Selronor.Demo
             markerMaterial = new Material(OverlayShader != null ? OverlayShader : Shader.Find("Sprites/Default"));
             allowedMaterial = new Material(seabedMaterial) {color=new Color(.07f,.45f,.40f)};
             CreateSeabed();
-            var lightObject = new GameObject("Sun");
-            var light = lightObject.AddComponent<Light>();
+            var light = new GameObject("Sun").AddComponent<Light>();
             light.type = LightType.Directional;
             light.intensity = 1.1f;
             light.transform.rotation = Quaternion.Euler(45,-35,0);

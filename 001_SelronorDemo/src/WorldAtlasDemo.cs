@@ -254,18 +254,18 @@ g.AddComponent<OwnedMapMesh>().Mesh=m;
 // Tile resources are named by the tile resource plus "_" plus the level, for example a resource
 // name followed by "_1".
 TextAsset resource=Resources.Load<TextAsset>(data.tiles[index].resource+"_"+detail);
-WorldLevel g=JsonUtility.FromJson<WorldLevel>(resource.text);
+WorldLevel geography=JsonUtility.FromJson<WorldLevel>(resource.text);
 // JsonUtility copies values; release the raw TextAsset as soon as the tile is parsed.
 Resources.UnloadAsset(resource);
-Surface("World land",g.land,land,.015f);
+Surface("World land",geography.land,land,.015f);
 // Lakes sit above land by a small height offset and use a later render queue. Their depth test is
 // set to Always, so they draw over the land.
-Surface("World lakes",g.lakes,water,.025f);Lines("World coast",g.coast,shore);Lines("Lake shores",g.lakeShores,shore);
+Surface("World lakes",geography.lakes,water,.025f);Lines("World coast",geography.coast,shore);Lines("Lake shores",geography.lakeShores,shore);
 if(detail==0)
 {
 Material rivers=S57Lines.Material(new Color(.25f,.55f,.7f));
 rivers.SetFloat("_Width",1f);
-Lines("World rivers",g.rivers,rivers);
+Lines("World rivers",geography.rivers,rivers);
 // This material is created for each tile, so the tile root owns it and destroys it with the tile.
 root.AddComponent<OwnedMapMesh>().Material=rivers;
 }
