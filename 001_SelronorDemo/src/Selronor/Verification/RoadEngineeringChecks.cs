@@ -72,11 +72,11 @@ namespace Selronor.Verification
             // crest stays at 4.
             Pass(groundPath.points.All(p => p.elevation == 0f) && verts[4].elevation == 4f, "source road XYZ and DEM remain unchanged");
 
-            LandPath Link(int level, float n, float w, float n2, float w2) => new()
+            LandPath Link(int level, float x1, float z1, float x2, float z2) => new()
             {
                 width = 6,
                 attributes = "{\"SILTA_ALIK\":" + level + ",\"LINKKITYYP\":3}",
-                points = new[] { new LandVertex { x = n, z = w, elevation = 0 }, new LandVertex { x = n2, z = w2, elevation = 0 } }
+                points = new[] { new LandVertex { x = x1, z = z1, elevation = 0 }, new LandVertex { x = x2, z = z2, elevation = 0 } }
             };
             var connected = EngineeredRoads.Build(new[] { Link(1, 2, 20, 78, 20), Link(-1, 40, 2, 40, 38), Link(0, 78, 20, 178, 20) }, terrain, 3f);
             // Deck vertices are assumed to follow the order of the input paths, so the bridge's

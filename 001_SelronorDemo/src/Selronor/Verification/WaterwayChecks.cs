@@ -18,8 +18,7 @@ namespace Selronor.Verification
                 if (!condition) throw new Exception("Waterway verification: " + name);
                 checks++;
             }
-            var text = Resources.Load<TextAsset>("Waterways/GulfWaterways").text;
-            var data = JsonUtility.FromJson<WaterwayBundle>(text);
+            var data = JsonUtility.FromJson<WaterwayBundle>(Resources.Load<TextAsset>("Waterways/GulfWaterways").text);
             Assert(data.source.Contains("Väylävirasto") && data.licence == "CC BY 4.0", "source and licence retained");
             Assert(data.layers.Length == 15 && data.layers.Select(l => l.key).Distinct().Count() == 15, "complete imported layers");
             var all = data.layers.SelectMany(l => l.features).ToArray();
