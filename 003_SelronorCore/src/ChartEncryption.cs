@@ -9,7 +9,7 @@ namespace Selronor.Core
  {
   /// <summary>Packet: "SLNR", version 1, 16-byte salt, 16-byte IV, AES-256-CBC ciphertext, HMAC-SHA256 of all before it; 85 bytes for empty data.</summary>
   static readonly byte[] Magic = { (byte)'S', (byte)'L', (byte)'N', (byte)'R', 1 };
-  const int Iterations = 100000, Salt = 16, Iv = 16, MacLength = 32;
+  const int Iterations = 100000, SaltLength = 16, IvLength = 16, MacLength = 32;
   /// <summary>Sealed for the current user of this machine.</summary>
   public static byte[] Local(byte[] data, bool protect)
   {
@@ -28,12 +28,12 @@ namespace Selronor.Core
   public static byte[] Export(byte[] data, string password)
   {
    if (data == null || string.IsNullOrEmpty(password)) throw new ArgumentException("Salasana ja aineisto vaaditaan.");
-   byte[] salt = Random(Salt), iv = Random(Iv), keys = Keys(password, salt), cipher;
+   byte[] salt = Random(SaltLength), iv = Random(IvLength), keys = Keys(password, salt), cipher;
    try
    {
     using (Aes aes = Aes.Create()) { aes.Key = Part(keys, 0); aes.IV = iv; using (var encryptor = aes.CreateEncryptor()) cipher = encryptor.TransformFinalBlock(data, 0, data.Length); }
-    byte[] packet = new byte[Magic.Length + Salt + Iv + cipher.Length + MacLength];
-    Buffer.BlockCopy(Magic, 0, packet, 0, Magic.Length); Buffer.BlockCopy(salt, 0, packet, Magic.Length, Salt); Buffer.BlockCopy(iv, 0, packet, Magic.Length + Salt, Iv); Buffer.BlockCopy(cipher, 0, packet, Magic.Length + Salt + Iv, cipher.Length);
+    byte[] packet = new byte[Magic.Length + SaltLength + IvLength + cipher.Length + MacLength];
+    Buffer.BlockCopy(Magic, 0, packet, 0, Magic.Length); Buffer.BlockCopy(salt, 0, packet, Magic.Length, SaltLength); Buffer.BlockCopy(iv, 0, packet, Magic.Length + SaltLength, IvLength); Buffer.BlockCopy(cipher, 0, packet, Magic.Length + SaltLength + IvLength, cipher.Length);
     using (var hmac = new HMACSHA256(Part(keys, 32))) Buffer.BlockCopy(hmac.ComputeHash(packet, 0, packet.Length - MacLength), 0, packet, packet.Length - MacLength, MacLength);
     return packet;
    }
@@ -42,17 +42,17 @@ namespace Selronor.Core
   /// <summary>The MAC is checked before anything is decrypted; a wrong password or any changed byte throws.</summary>
   public static byte[] Import(byte[] packet, string password)
   {
-   int header = Magic.Length + Salt + Iv;
+   int header = Magic.Length + SaltLength + IvLength;
    if (packet == null || password == null || packet.Length < header + 16 + MacLength || (packet.Length - header - MacLength) % 16 != 0) throw new CryptographicException("Salattu paketti on virheellinen.");
    for (int i = 0; i < Magic.Length; i++) if (packet[i] != Magic[i]) throw new CryptographicException("Salattu paketti on virheellinen.");
-   byte[] salt = new byte[Salt]; Buffer.BlockCopy(packet, Magic.Length, salt, 0, Salt);
+   byte[] salt = new byte[SaltLength]; Buffer.BlockCopy(packet, Magic.Length, salt, 0, SaltLength);
    byte[] keys = Keys(password, salt);
    try
    {
     byte[] mac; using (var hmac = new HMACSHA256(Part(keys, 32))) mac = hmac.ComputeHash(packet, 0, packet.Length - MacLength);
     int difference = 0; for (int i = 0; i < MacLength; i++) difference |= mac[i] ^ packet[packet.Length - MacLength + i];
     if (difference != 0) throw new CryptographicException("Väärä salasana tai muuttunut paketti.");
-    byte[] iv = new byte[Iv]; Buffer.BlockCopy(packet, Magic.Length + Salt, iv, 0, Iv);
+    byte[] iv = new byte[IvLength]; Buffer.BlockCopy(packet, Magic.Length + SaltLength, iv, 0, IvLength);
     using (Aes aes = Aes.Create()) { aes.Key = Part(keys, 0); aes.IV = iv; using (var decryptor = aes.CreateDecryptor()) return decryptor.TransformFinalBlock(packet, header, packet.Length - header - MacLength); }
    }
    finally { Array.Clear(keys, 0, keys.Length); }

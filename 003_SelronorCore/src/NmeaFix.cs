@@ -46,9 +46,7 @@ namespace Selronor.Core
    if (b != checksum) return false;
    // The first field is a two-letter talker plus a three-letter type, so any talker is accepted.
    var fields = sentence.Substring(1, star - 1).Split(','); if (fields[0].Length != 5) return false;
-   string type = fields[0].Substring(2); double depth;
-   // The local variable depth is reused as the parse target for the heading in the HDT branch
-   // below.
+   string type = fields[0].Substring(2); double depth, heading;
    if (type == "DPT" && fields.Length >= 2 && Number(fields[1], out depth) && depth >= 0 && depth <= 12000) { Depth = depth; DepthReceived = now; return true; }
    // DBT is only used when its metres unit field is present.
    if (type == "DBT" && fields.Length >= 5 && fields[4] == "M" && Number(fields[3], out depth) && depth >= 0 && depth <= 12000) { Depth = depth; DepthReceived = now; return true; }
@@ -83,7 +81,7 @@ namespace Selronor.Core
     MotionReceived = now;
     return true;
    }
-   if (type == "HDT" && fields.Length >= 3 && fields[2] == "T" && Number(fields[1], out depth) && depth >= 0 && depth < 360) { Heading = depth; HeadingReceived = now; return true; }
+   if (type == "HDT" && fields.Length >= 3 && fields[2] == "T" && Number(fields[1], out heading) && heading >= 0 && heading < 360) { Heading = heading; HeadingReceived = now; return true; }
    return false;
   }
   public bool Fresh(DateTime now) { return Valid && (now - Received).TotalSeconds >= 0 && (now - Received).TotalSeconds < 5; }
