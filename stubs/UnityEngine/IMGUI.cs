@@ -348,13 +348,12 @@ namespace UnityEngine
 
     public static class GUILayout
     {
-        static GUIStyle Label() => GUI.skin.label;
         public static GUILayoutOption Width(float width) => new GUILayoutOption(GUILayoutOption.Kind.Width, width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption(GUILayoutOption.Kind.Height, height);
         public static GUILayoutOption MinHeight(float minHeight) => new GUILayoutOption(GUILayoutOption.Kind.MinHeight, minHeight);
 
         public static void Label(string text, params GUILayoutOption[] options) => Label(text, GUI.skin.label, options);
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { Imgui.Next(style ?? Label(), new GUIContent(text), options); Imgui.Label(text); }
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { Imgui.Next(style ?? GUI.skin.label, new GUIContent(text), options); Imgui.Label(text); }
         public static void Label(GUIContent content, params GUILayoutOption[] options) => Label(Imgui.Text(content), GUI.skin.label, options);
         public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => Label(Imgui.Text(content), style, options);
         public static void Label(Texture image, params GUILayoutOption[] options) { Imgui.Next(64, 64, options); }
@@ -420,8 +419,7 @@ namespace UnityEngine
         public static int keyboardControl { get; set; }
         public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
         {
-            var t = Matrix4x4.TRS(pivotPoint, Quaternion.Euler(0, 0, angle), Vector3.one) * Matrix4x4.TRS(-pivotPoint, Quaternion.identity, Vector3.one);
-            GUI.matrix = t * GUI.matrix;
+            GUI.matrix = Matrix4x4.TRS(pivotPoint, Quaternion.Euler(0, 0, angle), Vector3.one) * Matrix4x4.TRS(-pivotPoint, Quaternion.identity, Vector3.one) * GUI.matrix;
         }
     }
 }

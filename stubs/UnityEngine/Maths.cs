@@ -51,7 +51,7 @@ namespace UnityEngine
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static int RoundToInt(float f) => (int)Math.Round(f);
         public static float GammaToLinearSpace(float value) => value <= 0.04045f ? value / 12.92f : (float)Math.Pow((value + 0.055) / 1.055, 2.4);
-        internal static string F(float f) => f.ToString("F2", CultureInfo.InvariantCulture);
+        internal static string TwoDecimals(float f) => f.ToString("F2", CultureInfo.InvariantCulture);
     }
 
     public struct Vector2 : IEquatable<Vector2>
@@ -100,7 +100,7 @@ namespace UnityEngine
         public bool Equals(Vector2 other) => x == other.x && y == other.y;
         public override bool Equals(object other) => other is Vector2 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
-        public override string ToString() => "(" + Mathf.F(x) + ", " + Mathf.F(y) + ")";
+        public override string ToString() => "(" + Mathf.TwoDecimals(x) + ", " + Mathf.TwoDecimals(y) + ")";
         public string ToString(string format) => "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) + ")";
     }
 
@@ -155,7 +155,7 @@ namespace UnityEngine
         public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;
         public override bool Equals(object other) => other is Vector3 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
-        public override string ToString() => "(" + Mathf.F(x) + ", " + Mathf.F(y) + ", " + Mathf.F(z) + ")";
+        public override string ToString() => "(" + Mathf.TwoDecimals(x) + ", " + Mathf.TwoDecimals(y) + ", " + Mathf.TwoDecimals(z) + ")";
         public string ToString(string format) => "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) + ", " + z.ToString(format, CultureInfo.InvariantCulture) + ")";
     }
 
@@ -186,7 +186,7 @@ namespace UnityEngine
         public bool Equals(Vector4 other) => x == other.x && y == other.y && z == other.z && w == other.w;
         public override bool Equals(object other) => other is Vector4 v && Equals(v);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-        public override string ToString() => "(" + Mathf.F(x) + ", " + Mathf.F(y) + ", " + Mathf.F(z) + ", " + Mathf.F(w) + ")";
+        public override string ToString() => "(" + Mathf.TwoDecimals(x) + ", " + Mathf.TwoDecimals(y) + ", " + Mathf.TwoDecimals(z) + ", " + Mathf.TwoDecimals(w) + ")";
     }
 
     public struct Vector2Int : IEquatable<Vector2Int>
@@ -317,7 +317,7 @@ namespace UnityEngine
         public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
         public override bool Equals(object other) => other is Quaternion q && Equals(q);
         public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
-        public override string ToString() => "(" + Mathf.F(x) + ", " + Mathf.F(y) + ", " + Mathf.F(z) + ", " + Mathf.F(w) + ")";
+        public override string ToString() => "(" + Mathf.TwoDecimals(x) + ", " + Mathf.TwoDecimals(y) + ", " + Mathf.TwoDecimals(z) + ", " + Mathf.TwoDecimals(w) + ")";
     }
 
     /// <summary>Column-major 4×4 matrix acting on column vectors, as Unity's.</summary>
@@ -453,8 +453,7 @@ namespace UnityEngine
         }
         public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up)
         {
-            var rotation = Quaternion.LookRotation(to - from, up);
-            return TRS(from, rotation, Vector3.one);
+            return TRS(from, Quaternion.LookRotation(to - from, up), Vector3.one);
         }
         public static bool operator ==(Matrix4x4 a, Matrix4x4 b) => a.GetColumn(0) == b.GetColumn(0) && a.GetColumn(1) == b.GetColumn(1) && a.GetColumn(2) == b.GetColumn(2) && a.GetColumn(3) == b.GetColumn(3);
         public static bool operator !=(Matrix4x4 a, Matrix4x4 b) => !(a == b);
@@ -548,7 +547,7 @@ namespace UnityEngine
         public bool Equals(Rect other) => this == other;
         public override bool Equals(object other) => other is Rect r && Equals(r);
         public override int GetHashCode() => m_X.GetHashCode() ^ (m_Width.GetHashCode() << 2) ^ (m_Y.GetHashCode() >> 2) ^ (m_Height.GetHashCode() >> 1);
-        public override string ToString() => "(x:" + Mathf.F(m_X) + ", y:" + Mathf.F(m_Y) + ", width:" + Mathf.F(m_Width) + ", height:" + Mathf.F(m_Height) + ")";
+        public override string ToString() => "(x:" + Mathf.TwoDecimals(m_X) + ", y:" + Mathf.TwoDecimals(m_Y) + ", width:" + Mathf.TwoDecimals(m_Width) + ", height:" + Mathf.TwoDecimals(m_Height) + ")";
     }
 
     public struct Bounds : IEquatable<Bounds>
@@ -599,7 +598,7 @@ namespace UnityEngine
             if (Mathf.Approximately(vdot, 0f)) { enter = 0f; return false; }
             enter = ndot / vdot; return enter > 0f;
         }
-        public override string ToString() => "(normal:" + m_Normal + ", distance:" + Mathf.F(m_Distance) + ")";
+        public override string ToString() => "(normal:" + m_Normal + ", distance:" + Mathf.TwoDecimals(m_Distance) + ")";
     }
 
     public static class GeometryUtility

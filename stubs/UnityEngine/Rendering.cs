@@ -456,8 +456,7 @@ namespace UnityEngine
         /// <summary>Writes the last frame (the clear colour of the cameras that drew it) as a PNG of the screen's size.</summary>
         public static void CaptureScreenshot(string filename, int superSize = 1)
         {
-            var texture = CaptureScreenshotAsTexture(superSize);
-            System.IO.File.WriteAllBytes(filename, texture.EncodeToPNG());
+            System.IO.File.WriteAllBytes(filename, CaptureScreenshotAsTexture(superSize).EncodeToPNG());
         }
         public static Texture2D CaptureScreenshotAsTexture(int superSize = 1)
         {

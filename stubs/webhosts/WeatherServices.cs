@@ -27,7 +27,7 @@ static class WeatherServices
             var time = new DateTime((start.Ticks + stepTicks - 1) / stepTicks * stepTicks, DateTimeKind.Utc);
             for (int n = 0; time <= end && n < 500; time = time.AddMinutes(step), n++)
                 foreach (string name in parameters) {
-                    double? value = Point(name, lat, lon, time);
+                    double? value = ParameterValue(name, lat, lon, time);
                     if (value == null) continue;
                     members.Add(new XElement(wfs + "member", new XElement(bs + "BsWfsElement",
                         new XAttribute(gml + "id", "BsWfsElement.1." + n + "." + members.Count),
@@ -93,7 +93,7 @@ static class WeatherServices
         return 31 - 0.45 * Math.Abs(lat) + 9 * season + 3 * day;
     }
 
-    static double? Point(string name, double lat, double lon, DateTime t)
+    static double? ParameterValue(string name, double lat, double lon, DateTime t)
     {
         switch (name) {
             case "WindSpeedMS": return Wind(lat, lon, t);
