@@ -49,7 +49,7 @@ namespace Selronor.Demo
             // Results are cached by array reference, not by contents, so a caller passing a new
             // array with equal points will drape it again. With no seabed, the path is drawn
             // unchanged as a single piece.
-            if (!submarinePaths.TryGetValue(points, out path)) submarinePaths[points] = path = seabed == null ? new List<Vector3[]> { points } : seabed.DrapeLine(points, 0.18f);
+            if (!submarinePaths.TryGetValue(points, out path)) submarinePaths[points] = path = seabed == null ? new List<Vector3[]> { points } : seabed.DrapeLine(points, LandSurfaceGeometry.Clearance);
             return path;
         }
 
@@ -62,7 +62,7 @@ namespace Selronor.Demo
             if (seabed == null) return float.PositiveInfinity;
             foreach (var positions in submarinePositions.Values) foreach (var p in positions)
                 if (!seabed.TryHeightOnEdge(p.x, p.z, out float expected, 0.003f)) { Debug.Log("SUBMARINE_SAMPLE_MISSING " + p.ToString("F6")); return float.PositiveInfinity; }
-                else error = Mathf.Max(error, Mathf.Abs(p.y - expected - 0.18f));
+                else error = Mathf.Max(error, Mathf.Abs(p.y - expected - LandSurfaceGeometry.Clearance));
             return error;
         }
 

@@ -25,7 +25,7 @@ namespace Selronor.Demo
             camera.transform.rotation = Quaternion.Euler(90, 0, 0);
             // Only layer 31 is rendered, which is why the root and every caption are put on layer
             // 31; anything left on another layer stays out of the image.
-            camera.cullingMask = -2147483648;
+            camera.cullingMask = int.MinValue;
             camera.clearFlags = CameraClearFlags.SolidColor;
             camera.backgroundColor = Color.white;
             var target = new RenderTexture(1600, 1200, 24) { antiAliasing = 4 };

@@ -22,7 +22,7 @@ namespace Selronor.Demo
             camera.farClipPlane = 5000;
             camera.transform.position = new Vector3(0, 2000, 0);
             camera.transform.rotation = Quaternion.Euler(90, 0, 0);
-            camera.cullingMask = -2147483648;
+            camera.cullingMask = int.MinValue;
             camera.backgroundColor = Color.white;
             camera.clearFlags = CameraClearFlags.SolidColor;
             var target = new RenderTexture(1600, 1000, 24) { antiAliasing = 4 };

@@ -275,7 +275,7 @@ namespace Selronor.Demo
             // then re-apply the grade limits.
             for (var pass=0;pass<4;pass++)
             {
-                var before=nodes.Select(n=>n.Height).ToArray();
+                var raised=nodes.Select(n=>n.Height).ToArray();
                 foreach (var strip in strips.Where(s=>s.Level==0))
                     for (var i=1;i<strip.Nodes.Length-1;i++)
                     {
@@ -283,9 +283,9 @@ namespace Selronor.Demo
                         var chord=Mathf.Lerp(nodes[strip.Nodes[i-1]].Height,nodes[strip.Nodes[i+1]].Height,f);
                         // The Max means the chord pull can only raise a node, so the ground
                         // clearance and grade floors already set are kept.
-                        before[strip.Nodes[i]]=Math.Max(before[strip.Nodes[i]],(nodes[strip.Nodes[i]].Height+chord)/2);
+                        raised[strip.Nodes[i]]=Math.Max(raised[strip.Nodes[i]],(nodes[strip.Nodes[i]].Height+chord)/2);
                     }
-                for (var i=0;i<nodes.Count;i++) nodes[i].Height=before[i];
+                for (var i=0;i<nodes.Count;i++) nodes[i].Height=raised[i];
                 PropagateGrades();
             }
             var smoothed=0;
@@ -380,8 +380,8 @@ namespace Selronor.Demo
             {
                 // Only crossings still short by more than 0.002 are reported. At most eight are
                 // listed.
-                var downstream = crossings.Where(c => Math.Min(nodes[c.Upper.Nodes[c.UpperSegment - 1]].Height, nodes[c.Upper.Nodes[c.UpperSegment]].Height) < Mathf.Lerp(nodes[c.Lower.Nodes[c.Segment - 1]].Height, nodes[c.Lower.Nodes[c.Segment]].Height, c.Fraction) + c.Clearance * scale - .002f);
-                throw new InvalidOperationException("Road crossing levels conflict with grade limits: " + string.Join("; ", downstream.Take(8).Select(c => c.Upper.Source.id + " / " + c.Lower.Source.id + " @ " + nodes[c.Upper.Nodes[c.UpperSegment]].Position)));
+                var unresolved = crossings.Where(c => Math.Min(nodes[c.Upper.Nodes[c.UpperSegment - 1]].Height, nodes[c.Upper.Nodes[c.UpperSegment]].Height) < Mathf.Lerp(nodes[c.Lower.Nodes[c.Segment - 1]].Height, nodes[c.Lower.Nodes[c.Segment]].Height, c.Fraction) + c.Clearance * scale - .002f);
+                throw new InvalidOperationException("Road crossing levels conflict with grade limits: " + string.Join("; ", unresolved.Take(8).Select(c => c.Upper.Source.id + " / " + c.Lower.Source.id + " @ " + nodes[c.Upper.Nodes[c.UpperSegment]].Position)));
             }
             Debug.Log("UXV30FLEET_ROAD_CROSSINGS " + crossings.Count + " displayClearanceMetres=4.5 road / 2.5 walking");
             void PropagateGrades()

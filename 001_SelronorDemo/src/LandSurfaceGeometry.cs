@@ -138,7 +138,7 @@ public sealed class LandSurfaceGeometry
             }
         }
     }
-    public List<Vector3[]> DrapeLine(IList<Vector3> path, float offset = .18f)
+    public List<Vector3[]> DrapeLine(IList<Vector3> path, float offset = Clearance)
     {
         var result = new List<Vector3[]>(); var run = new List<Vector3>();
         void Flush() { if (run.Count > 1) result.Add(run.ToArray()); run.Clear(); }
