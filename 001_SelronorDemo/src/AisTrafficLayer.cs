@@ -400,7 +400,7 @@ namespace Selronor.Demo {
             HoveredMmsi = 0; HoverText = "";
             if (MapViewportRig.OverControls(pointer) || MapMouseNavigation.OverPanel(pointer, panel, Screen.height) ||
                 MapMouseNavigation.OverPanel(pointer, MapCompass.Bounds, Screen.height)) return false;
-            Camera hit = MapViewportRig.PointerCamera(view, pointer);
+            Camera pointerCamera = MapViewportRig.PointerCamera(view, pointer);
             // The pointer must be within 18 px of a marker; the nearest one wins.
             const float maximumDistanceSquared = 18f * 18f;
             float best = maximumDistanceSquared;
@@ -408,9 +408,9 @@ namespace Selronor.Demo {
                 HashSet<int> visible;
                 // If this camera has not rendered yet it has no visible set, and every position is
                 // considered.
-                if (visibleInView.TryGetValue(hit, out visible) && !visible.Contains(e.Key)) continue;
-                Vector3 s = hit.WorldToScreenPoint(e.Value);
-                if (s.z <= hit.nearClipPlane) continue;
+                if (visibleInView.TryGetValue(pointerCamera, out visible) && !visible.Contains(e.Key)) continue;
+                Vector3 s = pointerCamera.WorldToScreenPoint(e.Value);
+                if (s.z <= pointerCamera.nearClipPlane) continue;
                 float d = ((Vector2)s - pointer).sqrMagnitude;
                 if (d < best) { best = d; HoveredMmsi = e.Key; }
             }

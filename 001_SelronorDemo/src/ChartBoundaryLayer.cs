@@ -305,8 +305,8 @@ namespace Selronor.Demo
         {
             // Everything sits on layer 31 and the camera mask int.MinValue selects only bit 31,
             // isolating the sheet from the scene.
-            var root = new GameObject("Boundary symbol comparison") { layer = 31 }; var camera = new GameObject("Boundary preview camera");
-            var capture = camera.AddComponent<Camera>(); capture.enabled = false; capture.orthographic = true;
+            var root = new GameObject("Boundary symbol comparison") { layer = 31 }; var cameraObject = new GameObject("Boundary preview camera");
+            var capture = cameraObject.AddComponent<Camera>(); capture.enabled = false; capture.orthographic = true;
             capture.orthographicSize = 450; capture.aspect = 1.6f; capture.farClipPlane = 5000;
             // The camera looks straight down from 2000 with far plane 5000, so the y of 2 used
             // below is well inside range.
@@ -353,7 +353,7 @@ namespace Selronor.Demo
             var image = new Texture2D(1600, 1000, TextureFormat.RGB24, false); image.ReadPixels(new Rect(0, 0, 1600, 1000), 0, 0); image.Apply();
             System.IO.File.WriteAllBytes(path, image.EncodeToPNG());
             capture.targetTexture = null; RenderTexture.active = previous; texture.Release();
-            foreach (var o in new UnityEngine.Object[] { root, camera, texture, image })
+            foreach (var o in new UnityEngine.Object[] { root, cameraObject, texture, image })
                 if (Application.isPlaying) UnityEngine.Object.Destroy(o); else UnityEngine.Object.DestroyImmediate(o);
         }
     }

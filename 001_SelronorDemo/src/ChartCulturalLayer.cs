@@ -280,8 +280,8 @@ namespace Selronor.Demo
             Check(kinds.Count(k => k == ChartCulturalKind.Cable) == 170 && kinds.Count(k => k == ChartCulturalKind.Pipeline) == 112, "actual cables and pipelines");
             Check(kinds.Count(k => k == ChartCulturalKind.IceFerry) == 1 && kinds.Count(k => k == ChartCulturalKind.CableFerry) == 0, "real ferry remains ice category");
             Check(kinds.Count(k => k == ChartCulturalKind.Mast) == 62 && kinds.Count(k => k == ChartCulturalKind.RadioMast) == 0, "source communications specialisation preserved");
-            var host = new GameObject("Station cluster check"); var cameraObject = host.AddComponent<Camera>(); var layer = host.AddComponent<ChartCulturalLayer>();
-            layer.Initialize(cameraObject, new Rect(), null, null);
+            var host = new GameObject("Station cluster check"); var camera = host.AddComponent<Camera>(); var layer = host.AddComponent<ChartCulturalLayer>();
+            layer.Initialize(camera, new Rect(), null, null);
             // The two points are about 0.81 apart, which falls inside the 2-unit cluster radius.
             // Border sorts before Coastguard here, since the checks expect Border to get the
             // positive slot.

@@ -141,11 +141,11 @@ namespace Selronor.Demo
             var groups = data.features.Where(f => f.kind == "LIGHTS" && f.displayed && f.isPoint)
                 .GroupBy(f => f.x.ToString("R", CultureInfo.InvariantCulture) + ":" +
                     f.z.ToString("R", CultureInfo.InvariantCulture));
-            foreach (var feature in groups)
+            foreach (var group in groups)
             {
                 GeoPosition geo;
-                EncFeature first = feature.First();
-                LightSector[] sectors = feature.Select(f =>
+                EncFeature first = group.First();
+                LightSector[] sectors = group.Select(f =>
                 {
                     var colors = JsonUtility.FromJson<Colours>(f.attributes ?? "{}").COLOUR;
                     string colour = colors.FirstOrDefault() == "1" ? "v" : colors.FirstOrDefault() == "3" ? "p" :
