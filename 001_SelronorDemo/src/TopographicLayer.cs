@@ -344,11 +344,11 @@ namespace Selronor.Demo
                     {
                         // Buildings too far away to cover a noticeable part of
                         // a pixel are not indexed.
-                        float maximum = Vector3.Distance(view.transform.position,
+                        float distance = Vector3.Distance(view.transform.position,
                             entry.Bounds.ClosestPoint(view.transform.position));
                         // Six units over metres per pixel gives pixels covered; at 20 m per pixel
                         // that is 0.3 px, below the 0.35 cut, so the building is left out.
-                        if (6f / ChartHoverIndex.MetresPerPixel(view, maximum) < .35f) continue;
+                        if (6f / ChartHoverIndex.MetresPerPixel(view, distance) < .35f) continue;
                     }
                     if (entry.Building != null)
                     {
@@ -444,8 +444,8 @@ namespace Selronor.Demo
             // smaller depth can replace it.
             float bestDistance = 8f, bestDepth = float.MaxValue;
             if (bins.TryGetValue(new Vector2Int(Mathf.FloorToInt(pointer.x / 32f),
-                    Mathf.FloorToInt(pointer.y / 32f)), out var pairs))
-                foreach (var p in pairs)
+                    Mathf.FloorToInt(pointer.y / 32f)), out var picks))
+                foreach (var p in picks)
                 {
                     if (p.BuildingBounds)
                     {

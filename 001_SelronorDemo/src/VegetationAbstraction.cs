@@ -148,14 +148,14 @@ namespace Selronor.Demo
                 if (!surface.TrySample(point.x, point.y, out height, out code) || !Eligible(code)) continue;
                 // Ground radius per class: 5–9 m for code 20, 7–11 m for code 10, 12–24 m for the
                 // rest.
-                float single = Random(identity, 16), radius = code==20 ? 5f + single * 4f : code==10 ? 7f + single * 4f : 12f + single * 12f;
-                float visual = code==100 ? 2f : code==20 ? 1f + single : code==10 ? 4f + single*4f : code==90 ? .6f : .25f+single*.45f;
-                List<Obstacle> cell; bool space = true;
+                float sizeJitter = Random(identity, 16), radius = code==20 ? 5f + sizeJitter * 4f : code==10 ? 7f + sizeJitter * 4f : 12f + sizeJitter * 12f;
+                float visual = code==100 ? 2f : code==20 ? 1f + sizeJitter : code==10 ? 4f + sizeJitter*4f : code==90 ? .6f : .25f+sizeJitter*.45f;
+                List<Obstacle> cell; bool rimEligible = true;
                 if (grid.TryGetValue(new Vector2Int(Mathf.FloorToInt(point.x / 200f), Mathf.FloorToInt(point.y / 200f)), out cell) && Blocked(point, radius, cell)) continue;
                 // All eight rim points must sample as eligible land too, so mounds do not spill
                 // over water or other classes.
-                for (int i=0; i<8; i++) { Vector2 sample = point + new Vector2(Mathf.Cos(i*Mathf.PI/4f), Mathf.Sin(i*Mathf.PI/4f))*radius; int sampleCode; space &= surface.TrySample(sample.x, sample.y, out height, out sampleCode) && Eligible(sampleCode); }
-                if (space) candidates.Add(System.Tuple.Create(identity, point, code, radius, visual));
+                for (int i=0; i<8; i++) { Vector2 sample = point + new Vector2(Mathf.Cos(i*Mathf.PI/4f), Mathf.Sin(i*Mathf.PI/4f))*radius; int sampleCode; rimEligible &= surface.TrySample(sample.x, sample.y, out height, out sampleCode) && Eligible(sampleCode); }
+                if (rimEligible) candidates.Add(System.Tuple.Create(identity, point, code, radius, visual));
             }
             // Ordering by hash then capping at 4500 keeps a stable, evenly spread subset rather
             // than favouring one corner of the chart.
