@@ -247,17 +247,17 @@ namespace Selronor.Demo
             // The preferred distance from shore is at least 150 m, or vessel length plus shore
             // margin plus 50 m.
             float shoreRange = Mathf.Max(150, selected.length + selected.shoreMargin + 50);
-            double[] volume = Enumerable.Repeat(1d, width * height).ToArray();
-            for (int i = 0; i < volume.Length; i++)
+            double[] costs = Enumerable.Repeat(1d, width * height).ToArray();
+            for (int i = 0; i < costs.Length; i++)
             {
                 // Unreachable cells count as 100 km from shore, so their cost saturates at the
                 // maximum of 6.
-                float land = shore[i] < 0 ? 100000 : shore[i] * cellSize;
-                float isle = island[i] < 0 ? 100000 : island[i] * cellSize;
-                if (preference == RoutePreference.PreferFairways) volume[i] = suitable[i] ? 1 : 3;
-                else if (preference == RoutePreference.AvoidFairways) volume[i] = fairway[i] ? 6 : 1;
-                else if (preference == RoutePreference.FollowShore) volume[i] = 1 + Math.Min(5, Math.Abs(land - shoreRange) / shoreRange);
-                else if (preference == RoutePreference.Islands) volume[i] = 1 + Math.Min(5, Math.Abs(isle - shoreRange) / shoreRange);
+                float shoreDistance = shore[i] < 0 ? 100000 : shore[i] * cellSize;
+                float islandDistance = island[i] < 0 ? 100000 : island[i] * cellSize;
+                if (preference == RoutePreference.PreferFairways) costs[i] = suitable[i] ? 1 : 3;
+                else if (preference == RoutePreference.AvoidFairways) costs[i] = fairway[i] ? 6 : 1;
+                else if (preference == RoutePreference.FollowShore) costs[i] = 1 + Math.Min(5, Math.Abs(shoreDistance - shoreRange) / shoreRange);
+                else if (preference == RoutePreference.Islands) costs[i] = 1 + Math.Min(5, Math.Abs(islandDistance - shoreRange) / shoreRange);
                 else if (preference == RoutePreference.Calmest)
                 {
                     // Exposure grows with the open-water fetch upwind and with the wind speed.
@@ -276,7 +276,7 @@ namespace Selronor.Demo
                     }
                     // Example: a full fetch of 24 in 10 m/s wind gives 1 + 4 × 2 = 9. Winds of 5
                     // m/s or less use factor 1.
-                    volume[i] = 1 + (fetch / 6) * Math.Max(1, conditions.windSpeed / 5);
+                    costs[i] = 1 + (fetch / 6) * Math.Max(1, conditions.windSpeed / 5);
                 }
             }
             // Without any shore or island line, every cost would be flat, so the scenic
@@ -285,7 +285,7 @@ namespace Selronor.Demo
                 !island.Contains(0))
                 return new Result { Message = "Reititysalueelta puuttuu valitun maisemareitin rantaviiva- tai saariaineisto." };
             var grid = new DepthGrid(width, height, cellSize, depths,
-                preference == RoutePreference.Direct ? null : volume);
+                preference == RoutePreference.Direct ? null : costs);
             var vessel = new VesselProfile(selected.id, selected.length, selected.beam, selected.draft, margin, selected.shoreMargin);
             // Edited routes keep their waypoints; otherwise the grid search proposes the path.
             bool direct = false, edited = manual != null;
@@ -301,7 +301,7 @@ namespace Selronor.Demo
                 // wider area.
                 direct = !search.Found; if (direct && !diagnose) return new Result { SearchFailed = true, Message = search.Reason, SearchCellMetres = cellSize };
                 finalPath = direct ? RouteDiagnostics.Propose(grid, vessel, flags, new Point(start.x - minX, start.z - minZ),
-                    new Point(goal.x - minX, goal.z - minZ), volume)
+                    new Point(goal.x - minX, goal.z - minZ), costs)
                     : VoyageGuidance.Simplify(search.Points, 0.001);
             }
             if (finalPath == null || finalPath.Count < 2)
@@ -445,11 +445,11 @@ namespace Selronor.Demo
             for (int i = 1; i + 1 < source.Count; i++)
             {
                 var a = source[i - 1]; var b = source[i]; var c = source[i + 1];
-                double ax = a.Distance(b), cx = b.Distance(c);
+                double incomingLength = a.Distance(b), outgoingLength = b.Distance(c);
                 // Coincident points have no direction, so the corner is dropped.
-                if (ax < .01 || cx < .01) continue;
-                double ux = (b.X - a.X) / ax, uz = (b.Z - a.Z) / ax;
-                double vx = (c.X - b.X) / cx, vz = (c.Z - b.Z) / cx;
+                if (incomingLength < .01 || outgoingLength < .01) continue;
+                double ux = (b.X - a.X) / incomingLength, uz = (b.Z - a.Z) / incomingLength;
+                double vx = (c.X - b.X) / outgoingLength, vz = (c.Z - b.Z) / outgoingLength;
                 double angle = Math.Acos(Math.Max(-1, Math.Min(1, ux * vx + uz * vz)));
                 if (angle < .001) continue;
                 // t is the tangent length from the corner to the start of the arc. Example: a 20 m
@@ -457,20 +457,20 @@ namespace Selronor.Demo
                 double t = radius * Math.Tan(angle / 2);
                 // Near-reversals, and arcs needing more than 40 % of either leg, keep the sharp
                 // corner and flag it.
-                if (angle > Math.PI - .05 || t > Math.Min(ax, cx) * .4)
+                if (angle > Math.PI - .05 || t > Math.Min(incomingLength, outgoingLength) * .4)
                 { result.Add(b); review = true; problem?.Invoke(b); continue; }
                 var p = new Point(b.X - ux * t, b.Z - uz * t); var q = new Point(b.X + vx * t, b.Z + vz * t);
                 // The sign of the cross product chooses the turn side, so the centre lies
                 // perpendicular to the incoming leg.
                 double side = ux * vz - uz * vx >= 0 ? 1 : -1;
-                double cxv = p.X - uz * side * radius, czv = p.Z + ux * side * radius;
-                double start = Math.Atan2(p.Z - czv, p.X - cxv);
+                double centreX = p.X - uz * side * radius, centreZ = p.Z + ux * side * radius;
+                double start = Math.Atan2(p.Z - centreZ, p.X - centreX);
                 // The arc uses a chord of about 5 m, with at least four steps.
                 int steps = Math.Max(4, (int)Math.Ceiling(angle * radius / 5));
                 var curve = new List<Point> { p };
                 for (int s = 1; s <= steps; s++)
-                    curve.Add(new Point(cxv + Math.Cos(start + side * angle * s / steps) * radius,
-                        czv + Math.Sin(start + side * angle * s / steps) * radius));
+                    curve.Add(new Point(centreX + Math.Cos(start + side * angle * s / steps) * radius,
+                        centreZ + Math.Sin(start + side * angle * s / steps) * radius));
                 // The final point is snapped to the exact tangent point to remove rounding drift.
                 curve[curve.Count - 1] = q;
                 // The link from the previous output point to the arc is checked as well as each
