@@ -258,13 +258,13 @@ namespace Selronor.Demo
         /// Projects a source point into the local frame, lifted above the terrain where it is known.
         Vector3 World(WaterwayPoint p)
         {
-            var geographic = AisTraffic.Project(origin, new GeoPosition(p.lat, p.lon));
+            var projected = AisTraffic.Project(origin, new GeoPosition(p.lat, p.lon));
             float sea = 10f;
             float terrainHeight;
             // Points fall back to 10 m when there is no terrain or the height is unknown.
-            if (surface != null && surface.TryHeight((float)geographic.X, (float)geographic.Z, out terrainHeight))
+            if (surface != null && surface.TryHeight((float)projected.X, (float)projected.Z, out terrainHeight))
                 sea = terrainHeight + 5f; // keep dense point symbols above MML land materials
-            return new Vector3((float)geographic.X, sea, (float)geographic.Z);
+            return new Vector3((float)projected.X, sea, (float)projected.Z);
         }
 
         static void AddMesh(GameObject parent, string name, Mesh mesh, Material material)
@@ -738,8 +738,8 @@ namespace Selronor.Demo
                     {
                         // Basis vectors point 100 m toward the given bearing, so they follow true
                         // north (0°) and east (90°) at the light rather than the frame axes.
-                        var by = AisTraffic.Project(origin, OpenCpnGeodesy.Travel(location, 100, bearing));
-                        return new Vector3((float)by.X - p.x, 0, (float)by.Z - p.z).normalized;
+                        var target = AisTraffic.Project(origin, OpenCpnGeodesy.Travel(location, 100, bearing));
+                        return new Vector3((float)target.X - p.x, 0, (float)target.Z - p.z).normalized;
                     }
                     float sea = 0f;
                     bool terrain = surface != null && surface.TryHeight(p.x, p.z, out sea);
