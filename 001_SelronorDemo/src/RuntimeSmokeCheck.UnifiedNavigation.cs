@@ -133,17 +133,17 @@ namespace Selronor.Demo
             if (screenshotArg >= 0) { ScreenCapture.CaptureScreenshot(Path.Combine(Path.GetDirectoryName(commandLine[screenshotArg + 1]), "navigation-area-sectors.png")); yield return new WaitForEndOfFrame(); }
             // The calibration band is a bitmask. Clearing 512 must hide sector graphics, and the
             // original mask is kept so it can be restored exactly afterwards.
-            var band = ZoomCalibration.Band(ZoomCalibration.CameraPixel(camera)); var oldLight = band.visible; band.visible &= ~512;
+            var band = ZoomCalibration.Band(ZoomCalibration.CameraPixel(camera)); var originalMask = band.visible; band.visible &= ~512;
             // Diagnostic suppression uses only the ordinary structured calibration.
             ZoomCalibration.Revision++; yield return new WaitForSecondsRealtime(0.5f);
             Require(!SectorGraphicsDrawn(), "sector calibration can hide actual graphics");
             // Sector geometry must remain drawn even when light symbols are off.
-            band.visible = (oldLight | 512) & ~256;
+            band.visible = (originalMask | 512) & ~256;
             ZoomCalibration.Revision++; yield return new WaitForSecondsRealtime(0.5f);
             Require(SectorGraphicsDrawn(), "sector graphics are independent of light symbol toggle");
             // Restores the original mask before later checks. Leaving it edited would change
             // sector visibility for everything that follows.
-            band.visible = oldLight; ZoomCalibration.Revision++;
+            band.visible = originalMask; ZoomCalibration.Revision++;
 
             overview.FocusMap(new Vector3((float)initialSector.X - 100f, 0f, (float)initialSector.Z - 80f), 1000f, 12f); yield return new WaitForSecondsRealtime(3f);
             if (screenshotArg >= 0) { ScreenCapture.CaptureScreenshot(Path.Combine(Path.GetDirectoryName(commandLine[screenshotArg + 1]), "navigation-oblique-sectors.png")); yield return new WaitForEndOfFrame(); yield return new WaitForSecondsRealtime(0.3f); }
@@ -151,12 +151,12 @@ namespace Selronor.Demo
             // An empty light set must fail rather than pass vacuously, because SequenceEqual over
             // two empty lists would be true.
             bool identityStable = names.Length != 0;
-            for (int zoom = 0; zoom < 4; zoom++)
+            for (int step = 0; step < 4; step++)
             {
                 // Nudges the camera by ±1 m and tilts it 0.1° per step. Each frame is a real
                 // camera movement while the set of visible lights stays unchanged, so any change
                 // in names or rotation points to re-created or reoriented diagrams.
-                overview.FocusMap(new Vector3((float)initialSector.X - 100f + (zoom % 2 == 0 ? 1 : -1), 0f, (float)initialSector.Z - 80f), 1000f, 12f + zoom * 0.1f);
+                overview.FocusMap(new Vector3((float)initialSector.X - 100f + (step % 2 == 0 ? 1 : -1), 0f, (float)initialSector.Z - 80f), 1000f, 12f + step * 0.1f);
                 yield return new WaitForSecondsRealtime(0.4f);
                 var after = overview.Waterways.GetComponentsInChildren<ChartLightObject>();
                 identityStable &= names.SequenceEqual(after.Select(l => l.LightName).OrderBy(n => n));
