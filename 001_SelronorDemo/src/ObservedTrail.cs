@@ -144,8 +144,8 @@ public sealed class OwnVesselPilot:MonoBehaviour{
             var camera=cameras[screen];Vector3 at=camera.WorldToScreenPoint(ownWorld);
             if(at.z>camera.nearClipPlane&&camera.pixelRect.Contains(at)){
                 Vector2 p=new Vector2(at.x,Screen.height-at.y);
-                Color nightVessel=NavigationNight.Active?new Color(0.9f,0.08f,0.06f):new Color(1,0.38f,0.08f);
-                for(int s=0;s<24;s++){float a=s*Mathf.PI*2/24,b=(s+1)*Mathf.PI*2/24;RouteNavigationOverlay.Stroke(p+new Vector2(Mathf.Cos(a),Mathf.Sin(a))*20,p+new Vector2(Mathf.Cos(b),Mathf.Sin(b))*20,nightVessel,2);}
+                Color markerColour=NavigationNight.Active?new Color(0.9f,0.08f,0.06f):new Color(1,0.38f,0.08f);
+                for(int s=0;s<24;s++){float a=s*Mathf.PI*2/24,b=(s+1)*Mathf.PI*2/24;RouteNavigationOverlay.Stroke(p+new Vector2(Mathf.Cos(a),Mathf.Sin(a))*20,p+new Vector2(Mathf.Cos(b),Mathf.Sin(b))*20,markerColour,2);}
                 var label=new Rect(p.x+24,p.y-14,110,28);
                 GUI.DrawTexture(label,Texture2D.whiteTexture,ScaleMode.StretchToFill,false,0,new Color(.055f,.085f,.12f),0,4);
                 GUI.Label(label,gps.Simulating?"OMA • SIM":"OMA VENE");
@@ -167,9 +167,9 @@ public sealed class OwnVesselPilot:MonoBehaviour{
         GUILayout.Label(gps.Fix.Speed.ToString("F1")+" kn   "+gps.Fix.Course.ToString("000")+"°");
         // Controls stay visible but only accept input while simulating. The prior enabled state is
         // restored afterwards.
-        var interactive=GUI.enabled;GUI.enabled=gps.Simulating;
+        var wasEnabled=GUI.enabled;GUI.enabled=gps.Simulating;
         GUILayout.BeginHorizontal();if(GUILayout.RepeatButton("◀"))gps.PanelSteering=-25;if(GUILayout.RepeatButton("▲"))gps.PanelAcceleration=2;if(GUILayout.RepeatButton("▶"))gps.PanelSteering=25;GUILayout.EndHorizontal();
-        GUILayout.BeginHorizontal();if(GUILayout.RepeatButton("▼"))gps.PanelAcceleration=-3;if(GUILayout.Button("STOP"))gps.Fix.Speed=0;GUILayout.EndHorizontal();GUI.enabled=interactive;
+        GUILayout.BeginHorizontal();if(GUILayout.RepeatButton("▼"))gps.PanelAcceleration=-3;if(GUILayout.Button("STOP"))gps.Fix.Speed=0;GUILayout.EndHorizontal();GUI.enabled=wasEnabled;
         if(GUILayout.Button("Menosuunta ylös"))MapViewportRig.Current?.EnableCourseUp(index);
         GUILayout.Label("↑↓ nopeus • ←→ ohjaus");GUILayout.EndArea();
     }

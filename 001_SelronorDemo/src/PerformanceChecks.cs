@@ -131,10 +131,10 @@ namespace Selronor.Demo
         IEnumerator Start()
         {
             string[] args = Environment.GetCommandLineArgs();
-            int i = Array.IndexOf(args, "--uxv-report");
+            int reportIndex = Array.IndexOf(args, "--uxv-report");
             // The report path is read from the argument after this flag; the screenshots go to
             // that path's directory.
-            if (i < 0) throw new ArgumentException("Performance report path missing");
+            if (reportIndex < 0) throw new ArgumentException("Performance report path missing");
             Stopwatch wait = Stopwatch.StartNew();
             AisGulfDemo demo = null;
             // Waits up to 180 seconds for the demo to report Ready, polling once per frame because
@@ -242,7 +242,7 @@ namespace Selronor.Demo
                     Destroy(capture);
                 }
                 contact.Apply();
-                File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(args[i + 1]), "performance-" + name + ".png"), contact.EncodeToPNG());
+                File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(args[reportIndex + 1]), "performance-" + name + ".png"), contact.EncodeToPNG());
                 Destroy(contact);
                 RenderTexture.active = previous;
             }
@@ -288,8 +288,8 @@ namespace Selronor.Demo
             // runtime rather than as proof of zero allocation.
             result.allocationCounterAvailable = result.gridAllocatedBytes > 0 || result.landQueryAllocatedBytes > 0 || result.views.Any(v => v.allocatedBytesPerFrame > 0);
             result.runtimeErrors = errors;
-            File.WriteAllText(args[i + 1], JsonUtility.ToJson(result, true));
-            Debug.Log("SELRONOR_PERFORMANCE_OK " + args[i + 1]);
+            File.WriteAllText(args[reportIndex + 1], JsonUtility.ToJson(result, true));
+            Debug.Log("SELRONOR_PERFORMANCE_OK " + args[reportIndex + 1]);
             Application.Quit(errors == 0 ? 0 : 1);
         }
     }

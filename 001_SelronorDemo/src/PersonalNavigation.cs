@@ -91,19 +91,19 @@ namespace Selronor.Demo
             // 200000 route points in total, where a null route or point list counts as 0.
             if (d == null || d.version != 1 || d.routes == null || d.items == null || d.routes.Count > 500 ||
                 d.items.Count > 10000 || d.routes.Sum(r => r?.points?.Count ?? 0) > 200000) throw new InvalidDataException("Virheellinen oma aineisto.");
-            var routes = new HashSet<string>();
+            var ids = new HashSet<string>();
             foreach (VoyagePlan r in d.routes)
             {
                 VoyageStore.Validate(r);
-                if (r.kind != "route" || !routes.Add(r.id)) throw new InvalidDataException("Virheellinen tai toistuva reittitunnus.");
+                if (r.kind != "route" || !ids.Add(r.id)) throw new InvalidDataException("Virheellinen tai toistuva reittitunnus.");
             }
             // The same set is reused for item ids; route and item ids live in separate namespaces,
             // so an item may share an id with a route.
-            routes.Clear();
+            ids.Clear();
             foreach (OwnMapItem item in d.items)
             {
                 PersonalNavigationValidation.Item(item);
-                if (!routes.Add(item.id)) throw new InvalidDataException("Kohdetunnus toistuu.");
+                if (!ids.Add(item.id)) throw new InvalidDataException("Kohdetunnus toistuu.");
             }
             return d;
         }

@@ -192,7 +192,7 @@ namespace Selronor.Demo
             GUILayout.Space(12); GUILayout.Label("ASIAKASPORTAALI • OMAT REITIT JA KOHTEET");
             GUILayout.Label(status);
             if(GUILayout.Button("Avaa asiakasportaali")) Application.OpenURL("https://www.product.example/");
-            bool active=GUI.enabled;GUI.enabled=active&&!busy&&controller.StoreReady;
+            bool enabledBefore=GUI.enabled;GUI.enabled=enabledBefore&&!busy&&controller.StoreReady;
             if(string.IsNullOrEmpty(state.token))
               {
                 GUILayout.Label("Portaalin kertakäyttöinen yhdistämiskoodi");
@@ -211,9 +211,9 @@ namespace Selronor.Demo
                 if(GUILayout.Button("Hae valitun kokoelman uusin versio")) Pull();
                 bool nextAuto=GUILayout.Toggle(auto,"Hae valittu kokoelma automaattisesti verkossa (60 s)");
                 if(nextAuto!=auto){auto=nextAuto;state.autoFetch=auto;Persist();next=0;}
-                bool canEdit=collections.Any(c=>c.id==state.collectionId&&(c.role=="owner"||c.role=="editor"));bool primary=GUI.enabled;GUI.enabled=primary&&canEdit;
+                bool canEdit=collections.Any(c=>c.id==state.collectionId&&(c.role=="owner"||c.role=="editor"));bool wasEnabled=GUI.enabled;GUI.enabled=wasEnabled&&canEdit;
                 if(GUILayout.Button("Lähetä valitun kokoelman tallennetut muutokset portaaliin")) PushSelected();
-                GUI.enabled=primary;
+                GUI.enabled=wasEnabled;
                 if(GUILayout.Button("Lähetä tallennetut omat reitit ja kohteet uutena kokoelmana"))
                   {try{var document=All();StartCoroutine(Call("create",new(){name=boat+" • "+DateTime.Now.ToString("d.M.yyyy HH:mm"),document=document},
                       r=>{status="Omat aineistot lähetetty uutena yksityisenä kokoelmana. Jaa käyttöoikeudet portaalissa. Hae sitten kokoelmaluettelo.";}));}
@@ -243,7 +243,7 @@ namespace Selronor.Demo
                    password="";controller.Store.Import(PersonalDataTransfer.Remap(imported,_=>Guid.NewGuid().ToString("N")),null,null);
                    workspace.ReloadPersonalItems();controller.ReloadSaved();status="Omat aineistot tuotu uusina luonnoskopioina.";}
                catch(Exception e){status=e.Message;}}
-            GUI.enabled=active;
+            GUI.enabled=enabledBefore;
             GUILayout.Label("Portaali ei sisällä myytäviä kartta-aineistoja. Katseluoikeudella ladatut omat kopiot säilyvät myös käyttöoikeuden perumisen jälkeen.");
           }
         void Export(bool encrypted,bool gpx)
