@@ -80,9 +80,9 @@ namespace Selronor.Demo {
             for (var dx = -footprintCells; dx <= footprintCells; dx++) {
               // Distance from this cell's centre to the nearest edge of the offset cell, so partly
               // covered cells count.
-              var near = Math.Max(0, (Math.Abs(dx) - .5) * strict.CellSize);
+              var eastNear = Math.Max(0, (Math.Abs(dx) - .5) * strict.CellSize);
               var northNear = Math.Max(0, (Math.Abs(dz) - .5) * strict.CellSize);
-              if (near * near + northNear * northNear <= footprint * footprint) {
+              if (eastNear * eastNear + northNear * northNear <= footprint * footprint) {
                 penalty = Math.Max(penalty, Penalty(x + dx, z + dz));
               }
             }
@@ -173,18 +173,18 @@ namespace Selronor.Demo {
           var x1 = (int)Math.Floor((x + rasterRadius) / grid.CellSize);
           var z0 = (int)Math.Floor((z - rasterRadius) / grid.CellSize);
           var z1 = (int)Math.Floor((z + rasterRadius) / grid.CellSize);
-          for (var northZ = z0; northZ <= z1; northZ++)
-            for (var easting = x0; easting <= x1; easting++) {
+          for (var cellZ = z0; cellZ <= z1; cellZ++)
+            for (var cellX = x0; cellX <= x1; cellX++) {
               // Only cells within the swept footprint radius of this sample count.
-              var dx = Math.Max(Math.Max(easting * grid.CellSize - x, 0), x - (easting + 1) * grid.CellSize);
-              var dy = Math.Max(Math.Max(northZ * grid.CellSize - z, 0), z - (northZ + 1) * grid.CellSize);
-              if (dx * dx + dy * dy > rasterRadius * rasterRadius) continue;
+              var dx = Math.Max(Math.Max(cellX * grid.CellSize - x, 0), x - (cellX + 1) * grid.CellSize);
+              var dz = Math.Max(Math.Max(cellZ * grid.CellSize - z, 0), z - (cellZ + 1) * grid.CellSize);
+              if (dx * dx + dz * dz > rasterRadius * rasterRadius) continue;
               // Cells off the grid count as missing coverage.
-              if (easting < 0 || northZ < 0 || easting >= grid.Width || northZ >= grid.Height) problem |= RouteProblem.Coverage;
+              if (cellX < 0 || cellZ < 0 || cellX >= grid.Width || cellZ >= grid.Height) problem |= RouteProblem.Coverage;
               else {
-                var idx = northZ * grid.Width + easting;
+                var idx = cellZ * grid.Width + cellX;
                 problem |= flags[idx];
-                var depth = grid.Depth(easting, northZ);
+                var depth = grid.Depth(cellX, cellZ);
                 if (!double.IsNaN(depth) && !double.IsInfinity(depth)) {
                   localSafety = Math.Min(localSafety, depth);
                   if (depth < required) problem |= RouteProblem.Depth;

@@ -293,7 +293,7 @@ namespace Selronor.Demo
                 for (int cy = bottom; cy <= top; cy++)
                     for (int cx = left; cx <= right; cx++)
                     {
-                        double pxv = minX + (cx + 0.5) * cell, pzv = minZ + (cy + 0.5) * cell;
+                        double centreX = minX + (cx + 0.5) * cell, centreZ = minZ + (cy + 0.5) * cell;
                         // Separating-axis test along one edge normal: the triangle and the cell
                         // square are compared by projecting both. rad is the square's projected
                         // half-extent. The square's own x and z axes are already handled by the
@@ -302,7 +302,7 @@ namespace Selronor.Demo
                         {
                             double nx = -az, nz = ax;
                             double a0 = p.x * nx + p.z * nz, a1 = q.x * nx + q.z * nz, a2 = r.x * nx + r.z * nz;
-                            double pt = pxv * nx + pzv * nz, rad = half * (Math.Abs(nx) + Math.Abs(nz));
+                            double pt = centreX * nx + centreZ * nz, rad = half * (Math.Abs(nx) + Math.Abs(nz));
                             return Math.Max(a0, Math.Max(a1, a2)) < pt - rad || Math.Min(a0, Math.Min(a1, a2)) > pt + rad;
                         }
                         if (!Separated(q.x - p.x, q.z - p.z) && !Separated(r.x - q.x, r.z - q.z) && !Separated(p.x - r.x, p.z - r.z))
