@@ -623,13 +623,13 @@ namespace Selronor.Demo
                 // moves, so a stopped or blocked boat shows zero speed and no course.
                 b.sog = 0; b.course = double.NaN;
                 if (b.next < b.route.Count) {
-                    Point proposal = b.route[b.next];
-                    if (b.position.Distance(proposal) > .001) {
-                        b.heading = Bearing(b.position, proposal);
+                    Point nextPoint = b.route[b.next];
+                    if (b.position.Distance(nextPoint) > .001) {
+                        b.heading = Bearing(b.position, nextPoint);
                         // The model's yaw uses Atan2 of the east and north differences, so 0°
                         // faces +Z and 90° faces +X, matching a compass bearing on the map plane.
-                        b.model.rotation = Quaternion.Euler(0, (float)(Math.Atan2(proposal.X - b.position.X,
-                                                                               proposal.Z - b.position.Z) * 180 / Math.PI), 0);
+                        b.model.rotation = Quaternion.Euler(0, (float)(Math.Atan2(nextPoint.X - b.position.X,
+                                                                               nextPoint.Z - b.position.Z) * 180 / Math.PI), 0);
                     }
                 }
                 if (running && b.next < b.route.Count) {
@@ -675,9 +675,8 @@ namespace Selronor.Demo
         void UpdateCamera() {
             float extent = (float)(Mathf.Max(Data.width, Data.height) * Data.cellSize);
             Vector3 target = MapCenter + mouseNavigation.Offset;
-            Vector3 universalCenter;
             SurfaceCamera.Place(cameraView, target, extent * zoom, pitch, yaw,
-                cameraView.GetComponent<MapViewportRig>()?.TryPrimaryFollow(out universalCenter) != true);
+                cameraView.GetComponent<MapViewportRig>()?.TryPrimaryFollow(out _) != true);
         }
 
         public void FocusMap(Vector3 target, float distance) {
