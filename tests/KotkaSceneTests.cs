@@ -40,20 +40,5 @@ namespace Selronor.Tests
             finally { Environment.SetEnvironmentVariable("SELRONOR_PERSISTENT_DATA", saved); }
             try { Directory.Delete(folder, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
-
-        [Fact]
-        public void SplitViewLeavesTheOwnBoatWhenAnotherFollowIsPicked()
-        {
-            // In the four-view layout, view 1 follows the own boat; picking "Seuraa valittua AIS" from the same menu must end it.
-            string script = Path.Combine(Path.GetTempPath(), "selronor-follow-" + Guid.NewGuid().ToString("N") + ".txt");
-            File.WriteAllLines(script, new[] { "90 click Kartta", "95 click Nelikenttä", "100 key Tab", "110 click \"Näkymä 1\"",
-                "115 click \"Seuraa omaa venettä\"", "120 click \"Näkymä 1\"", "125 click \"Seuraa valittua AIS\"" });
-            try
-            {
-                Assert.Equal(0, PlayerProgram.Run(new[] { "-scene", "Kotka3D", "-frames", "130", "-input", script }));
-                Assert.False(MapViewportRig.Current.FollowingOwn(0));
-            }
-            finally { File.Delete(script); }
-        }
     }
 }

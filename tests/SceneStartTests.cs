@@ -89,6 +89,21 @@ namespace Selronor.Tests
         }
 
         [Fact]
+        public void SplitViewLeavesTheOwnBoatWhenAnotherFollowIsPicked()
+        {
+            // In the four-view layout, view 1 follows the own boat; picking "Seuraa valittua AIS" from the same menu must end it.
+            string script = Path.GetTempFileName();
+            File.WriteAllLines(script, new[] { "90 click Kartta", "95 click Nelikenttä", "100 key Tab", "110 click \"Näkymä 1\"",
+                "115 click \"Seuraa omaa venettä\"", "120 click \"Näkymä 1\"", "125 click \"Seuraa valittua AIS\"" });
+            try
+            {
+                Run("Kotka3D", 130, "-input", script);
+                Assert.False(MapViewportRig.Current.FollowingOwn(0));
+            }
+            finally { File.Delete(script); }
+        }
+
+        [Fact]
         public void Kotka3DReachesReadyWithLandChartAndRouting()
         {
             var errors = Run("Kotka3D", 600);
